@@ -1,0 +1,256 @@
+using Common.FunctionsHelper;
+using Common.Helper;
+using DbManager.DbOperatons;
+using Z.EntityFramework.Extensions;
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+
+namespace Server.SF_ItemsManager
+{
+    public partial class ItemsManager : ServerFunction
+    {
+        #region Fetch data from BackOffice
+
+        long getItemsStocksLastUpdatedBackOffice(DatabaseEntities dbBo)
+        {
+            // The cast to long? makes Max return null on an empty table instead of throwing, and
+            // ?? 0 turns an empty table into 0.
+            long update = dbBo.ItemStocks.Max(i1 => (long?)i1.UpdateDate) ?? 0;
+            long update1 = dbBo.ItemValueStocks.Max(i1 => (long?)i1.UpdateDate) ?? 0;
+            long update2 = dbBo.ItemPriceHistory.Max(i1 => (long?)i1.UpdateDate) ?? 0;
+            long update3 = dbBo.ItemsCost.Max(i1 => (long?)i1.UpdateDate) ?? 0;
+
+            // The combined stamp is the newest UpdateDate across stocks, value stocks, price
+            // history and cost, so a change in any one of them counts. When all are empty the
+            // result is 0.
+            update = Math.Max(Math.Max(Math.Max(Math.Max(update, update1), update2), update3), update3);
+
+            return update;
+        }
+
+        public void getItemsStocksFromBOToHO(ServerSlave serverSlave = null)
+        {
+            // With no slave this is 0, so the early return below only happens when the back-office
+            // stamp is also 0.
+            long maxUpdate = serverSlave?.ItemStocksUpdateTime ?? serverSlave?.ItemValueStocksUpdateTime ?? 0;
+            long update;
+            Logger.Debug(GetCurrentMethod() + ": *** Fetching Items stocks from BackOffice database ***");
+
+            List<ItemStocks> itemStockBO; List<ItemValueStocks> itemValueStocksBO;
+            List<ItemPriceHistory> itemPriceHistoryBO; List<ItemsCost> itemsCostBO;
+            List<ItemLotsAndExpirations> itemLotsAndExpirationsBO;
+            using (DatabaseEntities dbBo = DatabaseEntities.BackOffice())
+            {
+                #region Fetch data
+
+                update = getItemsStocksLastUpdatedBackOffice(dbBo);
+
+                // This skips only on an exact match. For example, a stored 5000 and a back-office
+                // maximum of 5000 means nothing changed, but any other value goes on.
+                if (maxUpdate == update) return;
+                // With no slave the whole table is copied. Otherwise only rows strictly newer than
+                // the slave's stamp are taken, oldest first.
+                itemStockBO = serverSlave == null ? dbBo.ItemStocks.ToList() :
+                    dbBo.ItemStocks.Where(i1 => i1.UpdateDate > serverSlave.ItemStocksUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+                itemValueStocksBO = serverSlave == null ? dbBo.ItemValueStocks.ToList() :
+                    dbBo.ItemValueStocks.Where(i1 => i1.UpdateDate > serverSlave.ItemValueStocksUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+                itemPriceHistoryBO = serverSlave == null ? dbBo.ItemPriceHistory.ToList() :
+                    dbBo.ItemPriceHistory.Where(i1 => i1.UpdateDate > serverSlave.ItemPriceHistoryUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+                itemsCostBO = serverSlave == null ? dbBo.ItemsCost.ToList() :
+                    dbBo.ItemsCost.Where(i1 => i1.UpdateDate > serverSlave.ItemsCostUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+                itemLotsAndExpirationsBO = serverSlave == null ? dbBo.ItemLotsAndExpirations.ToList() :
+                    dbBo.ItemLotsAndExpirations.Where(i1 => i1.UpdateDate > serverSlave.ItemsCostUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+
+                // Returning here avoids opening an upload transaction when there is nothing to
+                // write.
+                if (itemStockBO.Count == 0 && itemValueStocksBO.Count == 0 && itemPriceHistoryBO.Count == 0 && itemsCostBO.Count == 0 && itemLotsAndExpirationsBO.Count == 0) return;
+
+                #endregion
+                #region Massive write
+
+                Logger.Debug(GetCurrentMethod() + ": *** Writing Items stocks to HeadOffice database ***");
+
+                // All merges run in one RepeatableRead transaction, so the tables are written
+                // together.
+                executeUploadTransaction("ItemStocks", MasterServerId, trackItemsStocksDependencies, (transaction) =>
+                {
+                    if (itemStockBO.Any()) dbBo.ItemStocks.BulkMerge(itemStockBO);
+                    if (itemValueStocksBO.Any()) dbBo.ItemValueStocks.BulkMerge(itemValueStocksBO);
+                    if (itemPriceHistoryBO.Any()) dbBo.ItemPriceHistory.BulkMerge(itemPriceHistoryBO);
+                    if (itemsCostBO.Any()) dbBo.ItemsCost.BulkMerge(itemsCostBO);
+                    if (itemLotsAndExpirationsBO.Any())
+                    {
+                        // Rows with ID 0 are inserted as new, and rows with a positive ID are
+                        // updated. Rows with a negative ID are neither inserted nor updated.
+                        dbBo.ItemLotsAndExpirations.BulkInsert(itemLotsAndExpirationsBO.Where(w => w.ID == 0));
+                        dbBo.ItemLotsAndExpirations.BulkUpdate(itemLotsAndExpirationsBO.Where(w => w.ID > 0));
+                    }
+                }, serverSlave?.ServerId ?? 0, isolationLevel: System.Data.IsolationLevel.RepeatableRead);
+
+                #endregion
+            }
+        }
+
+        /// <summary>
+        /// For every document with this ServerSrvID, this bumps UpdateDate on its customer,
+        /// supplier, warehouse, payment type, lines and the document itself, so later syncs pick
+        /// them up. It does nothing when there are no changes.
+        /// </summary>
+        void trackItemsStocksDependencies(DatabaseEntities dbBackOffice, System.Data.Entity.DbContextTransaction transaction, long docServerSrvId, List<Optional<DocumentLines>> documentChanges)
+        {
+            if (documentChanges.Count == 0) return;
+
+            foreach (Documents docServer in dbBackOffice.Documents.Where(d1 => d1.ServerSrvID == docServerSrvId))
+            {
+                // Customer and supplier are optional and only touched when set, while warehouse
+                // and payment type are always touched.
+                if (docServer.CustomerId != null)
+                {
+                    dbBackOffice.Customers
+                        .Where(w => w.ID == docServer.CustomerId)
+                        .UpdateFromQuery(u => new DbManager.DbOperatons.Customers { UpdateDate = DateTime.Now.Ticks });
+                }
+
+                if (docServer.SupplierId != null)
+                {
+                    dbBackOffice.Suppliers
+                        .Where(w => w.ID == docServer.SupplierId)
+                        .UpdateFromQuery(u => new DbManager.DbOperatons.Suppliers { UpdateDate = DateTime.Now.Ticks });
+                }
+
+                dbBackOffice.Warehouses
+                    .Where(w => w.ID == docServer.WarehouseId)
+                    .UpdateFromQuery(u => new DbManager.DbOperatons.Warehouses { UpdateDate = DateTime.Now.Ticks });
+
+                dbBackOffice.PaymentTypes
+                    .Where(w => w.ID == docServer.PaymentType)
+                    .UpdateFromQuery(u => new DbManager.DbOperatons.PaymentTypes { UpdateDate = DateTime.Now.Ticks });
+
+                dbBackOffice.DocumentLines
+                    .Where(w => w.DocumentId == docServer.ID)
+                    .UpdateFromQuery(u => new DbManager.DbOperatons.DocumentLines { UpdateDate = DateTime.Now.Ticks });
+
+                dbBackOffice.Documents
+                    .Where(w => w.ID == docServer.ID)
+                    .UpdateFromQuery(u => new DbManager.DbOperatons.Documents { UpdateDate = DateTime.Now.Ticks });
+            }
+        }
+
+        #endregion
+        #region Upload Cards
+        /// <summary>
+        /// The back-office card is matched by ServerID equal to the head-office ID. When none
+        /// exists, a new one is built and its customer is resolved by ServerID.
+        /// </summary>
+        public void uploadGiftCardFromHOtoBO(DbManager.DbOperatons.GiftCards giftCard, ServerSlave serverSlave)
+        {
+            #region Db operations
+            var dbHo = DatabaseEntities.HeadOffice();
+            var dbBo = DatabaseEntities.BackOffice();
+            executeUploadTransaction("GiftCards", 0, trackGiftCardsDependencies, (transaction) =>
+                {
+                    try
+                    {
+                        var giftCard1 = dbBo.GiftCards.AsNoTracking().Where(w => w.ServerID == giftCard.ID).FirstOrDefault();
+                        if (giftCard1 == null)
+                        {
+                            giftCard1 = new DbManager.DbOperatons.GiftCards() { ServerID = giftCard.ID };
+                            try
+                            {
+                                // First throws when no back-office customer has that ServerID. The
+                                // error is logged and rethrown into the outer catch.
+                                giftCard1.CustomerID = dbBo.Customers.AsNoTracking().Where(w => w.ServerID == giftCard.CustomerID).Select(s => s.ID).First();
+                            }
+                            catch (Exception exc)
+                            {
+                                Logger.Error("Gift card Customer with SERVERID " + giftCard.CustomerID + " not found.", 1000, "getDocumentFromHOToBO", "E:\\Nerp\\SF.ItemsManager\\ItemsManager.cs", 2900);
+
+                                throw exc;
+                            }
+
+                        }
+                        giftCard1.Closed = giftCard.Closed;
+                        giftCard1.Expired = giftCard.Expired;
+                        giftCard1.CardCode = giftCard.CardCode;
+                        giftCard1.Amount = giftCard.Amount;
+                        giftCard1.Expired = giftCard.Expired;
+                        giftCard1.Info = giftCard.Info;
+                        giftCard1.Spent = giftCard.Spent;
+                        giftCard1.UpdateDate = giftCard.UpdateDate;
+                        giftCard1.ValidityFrom = giftCard.ValidityFrom;
+                        giftCard1.ValidityTo = giftCard.ValidityTo;
+                        // SingleMerge inserts the card when it is new and updates it otherwise.
+                        dbBo.GiftCards.SingleMerge(giftCard1);
+                    }
+                    catch (Exception)
+                    {
+                        // On any failure the head-office card gets a fresh UpdateDate, so a later
+                        // sync picks it up again.
+                        Logger.Error("CardCode not found: '" + giftCard.CardCode + "'", 1000, "getDocumentFromHOToBO", "E:\\Nerp\\SF.ItemsManager\\ItemsManager.cs", 2921);
+                        // The stamp is read once so the query uses a single fixed value.
+                        var ut = DateTime.Now.Ticks;
+                        dbHo.GiftCards
+                            .Where(w => w.ID == giftCard.ID)
+                            .UpdateFromQuery(u => new DbManager.DbOperatons.GiftCards
+                            {
+                                UpdateDate = ut
+                            });
+                    }
+                });
+            #endregion
+        }
+
+        /// <summary>
+        /// This bumps UpdateDate on the customer whose ID equals srvGiftCardId, and only when there
+        /// are changes.
+        /// </summary>
+        void trackGiftCardsDependencies(DatabaseEntities dbHeadOffice, System.Data.Entity.DbContextTransaction transaction, long srvGiftCardId, List<Optional<DocumentLines>> giftCardChanges)
+        {
+            if (giftCardChanges.Count == 0) return;
+
+            #region per identificar registres modificats en GiftCard
+            dbHeadOffice.Customers.Where(w => w.ID == srvGiftCardId)
+                    .UpdateFromQuery(u => new DbManager.DbOperatons.Customers
+                    {
+                        UpdateDate = DateTime.Now.Ticks
+
+                    });
+            #endregion
+        }
+        /// <summary>
+        /// The coupon is matched by ServerID, and its Amount is stored as Value.
+        /// </summary>
+        public void uploadCouponFromHOtoBO(Coupons coupon, ServerSlave serverSlave)
+        {
+            #region Db operations
+            var dbBo = DatabaseEntities.BackOffice();
+            executeUploadTransaction("Coupon", 0, trackCouponDependencies, (transaction) =>
+                {
+                    var coupon1 = dbBo.Coupons.AsNoTracking().Where(w => w.ServerID == coupon.ID).FirstOrDefault();
+                    if (coupon1 == null)
+                    {
+                        coupon1 = new Coupons()
+                        {
+                            ServerID = coupon.ID
+                        };
+                    }
+
+                    coupon1.Value = coupon.Amount;
+                    coupon1.Active = coupon.Active;
+                    coupon1.VoucherCode = coupon.VoucherCode;
+                    coupon1.UpdateDate = coupon.UpdateDate;
+                    coupon1.ValidityFrom = coupon.ValidityFrom;
+                    coupon1.ValidityTo = coupon.ValidityTo;
+
+                    dbBo.Coupons.SingleMerge(coupon1);
+                    // The merged coupon is committed inside the upload transaction callback.
+                    dbBo.Commit();
+                });
+            #endregion
+        }
+        #endregion
+
+    }
+}
