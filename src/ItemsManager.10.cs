@@ -1,19 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Common.DataManager;
-using Common.DataManager.Executor.Synchronization.Database;
-using Common.Debug;
 using Common.FunctionsHelper;
 using DbManager.DbOperatons;
-using Newtonsoft.Json.Linq;
-using LorviLio.Common.ConstantsManager.Debugs;
-using LorviLio.Common.ConstantsManager.NetDefaults;
-using ServiceStack;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Plus;
 
 namespace Server.SF_ItemsManager
 {

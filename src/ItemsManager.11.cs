@@ -1,16 +1,10 @@
-using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using System.Linq.Expressions;
-using Common;
 using Common.FunctionsHelper;
 using Common.Helper;
 using Common.Helper.Extention;
-using DbManager.DBSync;
 using DbManager.DbOperatons;
-using ServiceStack;
-using ServiceStack.Client;
 
 namespace Server.SF_ItemsManager
 {

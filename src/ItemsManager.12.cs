@@ -1,18 +1,9 @@
-using Common;
 using Common.FunctionsHelper;
 using DbManager.DbOperatons;
-using ServiceStack;
-using StandardHelper;
-using StandardHelper.Logs;
-using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.Entity;
-using System.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Z.BulkOperations;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Plus;
 
 namespace Server.SF_ItemsManager
 {
@@ -113,7 +104,8 @@ namespace Server.SF_ItemsManager
                     CreationDate = s.CreationDate,
                     Description = s.Description,
                     UpdateBy = s.UpdateBy,
-                    UpdateDate = s.UpdateDate
+                    UpdateDate = s.UpdateDate,
+                    ItemVariantLine = s.ItemVariantLine
                 })
                 .ToArray();
 
@@ -136,7 +128,7 @@ namespace Server.SF_ItemsManager
                 {
                     var lineDest = dbBo.ItemVariantLine.AsNoTracking().Where(w => w.ServerID == line.ID).FirstOrDefault();
 
-                    if (lineDest != null && lineDest.ID > 0)
+                    if (lineDest == null || lineDest.ID <= 0)
                     {
                         currLines.Add(new ItemVariantLine()
                         {

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using DbManager.DbOperatons;
 using StandardHelper.MessageDictionary._LR_Message;
 using StandardHelper.MessageDictionary._LR_Properties;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Plus;
 namespace Server.SF_ItemsManager
 {
     partial class ItemsManager

@@ -1,21 +1,19 @@
 using Common.FunctionsHelper;
 using Common.GlobalProperties;
 using Common.Helper;
-using Common.Service.ServiceHelper;
 using Common.Service.ServiceModel.File;
 using DbManager.DbOperatons;
-using DbManager.Interfaces;
 using StandardHelper.MessageDictionary._LR_Message;
 using StandardHelper.MessageDictionary._LR_Properties;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Z.EntityFramework.Extensions;
 
 namespace Server.SF_ItemsManager {
-    public class ItemsManager : ServerFunction
+    public partial class ItemsManager : ServerFunction
     {
         /// <summary>
         /// Maps a batch of head office items onto the branch database. Each item is rewritten in
@@ -311,20 +309,6 @@ namespace Server.SF_ItemsManager {
             dbBo.PLUTable.BulkSynchronize(pluItems);
         }
 
-        /// <summary>
-        /// True when path resolves to a location under folder. An empty folder means the current
-        /// directory.
-        /// </summary>
-        private static bool isInsideFolder(string folder, string path)
-        {
-            var baseFull = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-            // The trailing separator stops "C:\img" from matching "C:\img2\a.jpg".
-            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                baseFull += Path.DirectorySeparatorChar;
-            var full = Path.GetFullPath(path);
-            // Case-insensitive, matching Windows path rules.
-            return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
-        }
 
 
     }

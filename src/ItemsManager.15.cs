@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Common.FunctionsHelper;
 using Common.Helper;
@@ -205,16 +205,16 @@ namespace Server.SF_ItemsManager
                     var documents = dbBo.Documents
                         .AsNoTracking()
                         .Include(i => i.DocumentLines)
-                        .Include(i => i.DocumentLines.Select(ii => ii.CashBarrier))
-                        .Include(i => i.DocumentLines.Select(ii => ii.Customers))
-                        .Include(i => i.DocumentLines.Select(ii => ii.Items))
-                        .Include(i => i.DocumentLines.Select(ii => ii.SuppliersReference))
-                        .Include(i => i.DocumentLines.Select(ii => ii.TicketsType))
-                        .Include(i => i.DocumentLines.Select(ii => ii.ItemVariant))
-                        .Include(i => i.DocumentLines.Select(ii => ii.ItemVariant1))
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.CashBarrier)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.Customers)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.Items)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.SuppliersReference)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.TicketsType)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.ItemVariantLine)
+                        .Include(i => i.DocumentLines).ThenInclude(ii => ii.ItemVariantLine1)
                         .Include(i => i.MeatControl)
                         .Include(i => i.CashOperations)
-                        .Include(i => i.CashOperations.Select(ii => ii.CashBarrier))
+                        .Include(i => i.CashOperations).ThenInclude(ii => ii.CashBarrier)
                         .Include(i => i.Warehouses)
                         .Include(i => i.Customers)
                         .Include(i => i.Suppliers)
@@ -228,16 +228,16 @@ namespace Server.SF_ItemsManager
                         var document = dbBo.Documents
                             .AsNoTracking()
                             .Include(i => i.DocumentLines)
-                            .Include(i => i.DocumentLines.Select(ii => ii.CashBarrier))
-                            .Include(i => i.DocumentLines.Select(ii => ii.Customers))
-                            .Include(i => i.DocumentLines.Select(ii => ii.Items))
-                            .Include(i => i.DocumentLines.Select(ii => ii.SuppliersReference))
-                            .Include(i => i.DocumentLines.Select(ii => ii.TicketsType))
-                            .Include(i => i.DocumentLines.Select(ii => ii.ItemVariantLine))
-                            .Include(i => i.DocumentLines.Select(ii => ii.ItemVariantLine1))
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.CashBarrier)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.Customers)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.Items)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.SuppliersReference)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.TicketsType)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.ItemVariantLine)
+                            .Include(i => i.DocumentLines).ThenInclude(ii => ii.ItemVariantLine1)
                             .Include(i => i.MeatControl)
                             .Include(i => i.CashOperations)
-                            .Include(i => i.CashOperations.Select(ii => ii.CashBarrier))
+                            .Include(i => i.CashOperations).ThenInclude(ii => ii.CashBarrier)
                             .Include(i => i.Warehouses)
                             .Include(i => i.Customers)
                             .Include(i => i.Suppliers)
@@ -512,7 +512,7 @@ namespace Server.SF_ItemsManager
                             {
                                 // Lines without a reference are saved first so their head-office
                                 // IDs exist for the lookup below.
-                                docLines.DocumentID = documentIDHO;
+                                docLines.DocumentId = documentIDHO;
                                 dbHo.DocumentLines.Add(docLines);
                             }
                             dbHo.SaveChanges();
@@ -543,7 +543,7 @@ namespace Server.SF_ItemsManager
                                 // The reference is rewritten from the back-office line ID to the
                                 // head-office line ID.
                                 docLines.DocLineTicketId = keyPairDocLine.Value;
-                                docLines.DocumentID = documentIDHO;
+                                docLines.DocumentId = documentIDHO;
                                 dbHo.DocumentLines.Add(docLines);
                             }
                             dbHo.SaveChanges();
@@ -597,7 +597,7 @@ namespace Server.SF_ItemsManager
                                     dbHo.ExecuteTransaction(con =>
                                         {
                                             //update do ho database for delete imported row 
-                                            dbHo.DocumentLines.Where(w => w.DocumentID == documentIDHO)
+                                            dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO)
                                                 .Delete();
                                             dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO)
                                                 .Delete();

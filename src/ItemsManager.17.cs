@@ -1,20 +1,13 @@
 using System;
-using System.Data.Entity;
-using System.Linq.Expressions;
-using DbManager.Helper.DbContextExtensions;
+using Microsoft.EntityFrameworkCore;
 using Z.EntityFramework.Extensions;
 using Common.Helper;
-using DbManager.Helper;
 using System.Collections.Generic;
 using System.Linq;
 using DbManager.DbOperatons;
 using Common.Helper.Extention;
 using Common.FunctionsHelper;
 using Common.Enum;
-using System.Reflection;
-using ServiceStack.Messaging;
-using Common.FunctionsHelper.Interfaces;
-using String = System.String;
 
 namespace Server.SF_ItemsManager
 {

@@ -4,7 +4,7 @@ using DbManager.DbOperatons;
 using Z.EntityFramework.Extensions;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 
 namespace Server.SF_ItemsManager
@@ -98,7 +98,7 @@ namespace Server.SF_ItemsManager
         /// supplier, warehouse, payment type, lines and the document itself, so later syncs pick
         /// them up. It does nothing when there are no changes.
         /// </summary>
-        void trackItemsStocksDependencies(DatabaseEntities dbBackOffice, System.Data.Entity.DbContextTransaction transaction, long docServerSrvId, List<Optional<DocumentLines>> documentChanges)
+        void trackItemsStocksDependencies(DatabaseEntities dbBackOffice, Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction, long docServerSrvId, List<Optional<DocumentLines>> documentChanges)
         {
             if (documentChanges.Count == 0) return;
 
@@ -206,7 +206,7 @@ namespace Server.SF_ItemsManager
         /// This bumps UpdateDate on the customer whose ID equals srvGiftCardId, and only when there
         /// are changes.
         /// </summary>
-        void trackGiftCardsDependencies(DatabaseEntities dbHeadOffice, System.Data.Entity.DbContextTransaction transaction, long srvGiftCardId, List<Optional<DocumentLines>> giftCardChanges)
+        void trackGiftCardsDependencies(DatabaseEntities dbHeadOffice, Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction, long srvGiftCardId, List<Optional<DocumentLines>> giftCardChanges)
         {
             if (giftCardChanges.Count == 0) return;
 

@@ -1,6 +1,7 @@
 using Common.FunctionsHelper;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using Common.Helper;
 using DbManager.DbOperatons;
@@ -9,7 +10,7 @@ namespace Server.SF_ItemsManager
 {
     public partial class ItemsManager : ServerFunction
     {
-        private Action<DbContextTransaction> getDocumentFromHOToBO(DatabaseEntities dbHo, DatabaseEntities dbBo, Coupons coupon)
+        private Action<IDbContextTransaction> getDocumentFromHOToBO(DatabaseEntities dbHo, DatabaseEntities dbBo, Coupons coupon)
         {
             // The body runs only when the caller invokes the returned action. Nothing is read or
             // written when this method is called.

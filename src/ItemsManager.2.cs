@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Common.Enum;
 using Common.Helper;
 using Common.Helper.Extention;
-using DbManager;
 using DbManager.DbOperatons;
-using ServiceStack;
 
 namespace Server.SF_ItemsManager
 {
@@ -242,7 +239,7 @@ namespace Server.SF_ItemsManager
             }
         }
         private bool calcDvDq(ItemValueLeadgerEntry line, ItemValueStocks currItemValueStock,
-            BillOfMaterials billOfMaterial, out double dq, out double dv, bool sellNoStock, double stockFactor=1)
+            BillOfMaterials billOfMaterial, out double dq, out double dv, bool sellNoStock = false, double stockFactor=1)
         {
             dq = line.Quantity;
             dv = 0;

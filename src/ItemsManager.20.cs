@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using Common.FunctionsHelper;
 using Common.Helper;
@@ -48,7 +48,7 @@ namespace Server.SF_ItemsManager
                             // is stored in the query cache.
                             doc.CustomerId = docServer.CustomerId is null ? null : (long?)dbBo.Customers.AsNoTracking().Where(w => w.ServerID == docServer.CustomerId).Select(s => new { s.ID }).FromCache().First().ID;
                         } catch (Exception e) { 
-                            this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                            this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                             // Expires every cached query so that a later call looks the links up
                             // again instead of reading cached results.
                             QueryCacheManager.ExpireAll();
@@ -60,7 +60,7 @@ namespace Server.SF_ItemsManager
                             doc.SupplierId = docServer.SupplierId is null ? null : (long?)dbBo.Suppliers.AsNoTracking().Where(w => w.ServerID == docServer.SupplierId).Select(s => new { s.ID }).FromCache().First().ID;
                         }
                         catch (Exception e) {
-                            this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                            this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                             QueryCacheManager.ExpireAll();
                             Logger.Error($"Supplier with SERVERID {docServer.SupplierId} not found.");
                             throw e;
@@ -70,7 +70,7 @@ namespace Server.SF_ItemsManager
                             doc.WarehouseId = docServer.WarehouseId is null ? null : (long?)dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID == docServer.WarehouseId).Select(s => new { s.ID }).FromCache().First().ID;
                         }
                         catch (Exception e) {
-                            this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                            this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                             QueryCacheManager.ExpireAll();
                             Logger.Error($"Warehouse with SERVERID {docServer.WarehouseId} not found.");
                             throw e;
@@ -80,7 +80,7 @@ namespace Server.SF_ItemsManager
                             doc.OtherLocationID = docServer.OtherLocationID is null ? null : (long?)dbBo.OtherLocations.AsNoTracking().Where(w => w.ServerID == docServer.OtherLocationID).Select(s => new { s.ID }).FromCache().First().ID;
                         }
                         catch (Exception e) {
-                            this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                            this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                             QueryCacheManager.ExpireAll();
                             Logger.Error($"Other Location with SERVERID {docServer.OtherLocationID} not found.");
                             throw e;
@@ -88,7 +88,7 @@ namespace Server.SF_ItemsManager
                         try {
                             doc.PaymentType = docServer.PaymentType is null ? null : (long?)dbBo.PaymentTypes.AsNoTracking().Where(w => w.ServerID == docServer.PaymentType).Select(s => new { s.ID }).FromCache().First().ID;
                         } catch (Exception e) {
-                            this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                            this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                             QueryCacheManager.ExpireAll();
                             Logger.Error($"PaymentType with SERVERID {docServer.PaymentType} not found.");
                             throw e;
@@ -161,7 +161,7 @@ namespace Server.SF_ItemsManager
                                 // catch has no cache to expire.
                                 docLine.ItemId = docLineServer.ItemId is null ? null : (long?)dbBo.Items.AsNoTracking().Where(w => w.ServerID == docLineServer.ItemId).Select(s => s.ID).First();
                             } catch (Exception e) {
-                                this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                                this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                                 Logger.Error($"Item with SERVERID {docLineServer.ItemId} not found.");
                                 throw e;
                             }
@@ -171,7 +171,7 @@ namespace Server.SF_ItemsManager
                             }
                             catch (Exception e)
                             {
-                                this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                                this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                                 Logger.Error($"Supp ref with SERVERID {docLineServer.ReferenceId} not found.");
                                 throw e;
                             }
@@ -181,14 +181,14 @@ namespace Server.SF_ItemsManager
                                 // copied.
                                 docLine.RefDocId = docLineServer.RefDocId is null ? null : (long?)dbBo.Documents.AsNoTracking().Where(w => w.ServerID == docLineServer.RefDocId).Select(s => s.ID).First();
                             } catch (Exception e) {
-                                this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                                this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                                 Logger.Error($"DocLine with SERVERID {docLineServer.RefDocId} not found.");
                                 throw e;
                             }
                             try {
                                 docLine.CashId = docLineServer.CashId is null ? null : (long?)dbBo.CashBarrier.AsNoTracking().Where(w => w.ServerID == docLineServer.CashId).Select(s => new { s.ID }).FromCache().First().ID;
                             } catch (Exception e) {
-                                this.dbHo.ExecuteTransaction(delegate (DbContextTransaction hoTransaction) { });
+                                this.dbHo.ExecuteTransaction(delegate (IDbContextTransaction hoTransaction) { });
                                 QueryCacheManager.ExpireAll();
                                 Logger.Error($"Cash with SERVERID {docLineServer.CashId} not found.");
                                 throw e;

@@ -1,24 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
-using System.Data.SqlClient;
-using System.Data.Entity.SqlServer;
 using System.Linq;
-using System.Data;
-using Common;
 using Common.FunctionsHelper;
 using Common.Helper;
-using Common.Settings;
-using System.Reflection.Emit;
-using Common.Model;
-using System.ComponentModel.DataAnnotations;
 using Z.EntityFramework.Extensions;
 using DbManager.DbOperatons;
-using static Common.Constants.Constants;
-using static Common.Helper.Logger;
+using Helper;
 using static Helper.HelperFunctions;
-using static Helper.WebServicesHelper;
-using static Common.Helper.AppSettings;
 
 namespace Server.SF_ItemsManager
 {
@@ -36,7 +24,7 @@ namespace Server.SF_ItemsManager
                 override_connection_string: GetConnectionString(docBo.LoggedUser.IpV4Address), isBackoffice: false)
 
             {
-                Database = { CommandTimeout = HelperFunctions.GetServerTimeout(docBo.LoggedUser?.IpV4Address) }
+                CommandTimeout = HelperFunctions.GetServerTimeout(docBo.LoggedUser?.IpV4Address)
             })
             {
 
@@ -159,7 +147,7 @@ namespace Server.SF_ItemsManager
                 {
                     using (var dbBo = new DbManager.DbOperatons.DatabaseEntities(dbManager.DatabaseMappingName,
                         override_connection_string: GetConnectionString(docBo.LoggedUser.IpV4Address), isBackoffice: true)
-                    { Database = { CommandTimeout = HelperFunctions.GetServerTimeout(docBo.LoggedUser?.IpV4Address) } })
+                    { CommandTimeout = HelperFunctions.GetServerTimeout(docBo.LoggedUser?.IpV4Address) })
                     {
                         var ret = dbBo.PerformTransactionWithinRepeatableReadAndTimeout(tt =>
                         {

@@ -1,39 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Common.Config;
 using Common.Enum;
 using Common.FunctionsHelper;
 using Common.Helper;
 using Common.Helper.Extention;
-using Common.Model;
-using Common.Model.Documents;
-using Common.Model.Product;
-using Common.Model.Serials;
-using Common.Security;
-using Common.Utils;
 using static DbManager.DbManager;
 using DbManager.DbOperatons;
-using ServiceStack;
 using Z.EntityFramework.Extensions;
 using DocumentLines = DbManager.DbOperatons.DocumentLines;
 using Documents = DbManager.DbOperatons.Documents;
 using ItemLeadgerEntry = DbManager.DbOperatons.ItemLeadgerEntry;
-using ItemMainGroups = DbManager.DbOperatons.ItemMainGroups;
-using ItemSubGroups = DbManager.DbOperatons.ItemSubGroups;
 using ItemValueLeadgerEntry = DbManager.DbOperatons.ItemValueLeadgerEntry;
 using ItemValueStocks = DbManager.DbOperatons.ItemValueStocks;
-using Items = DbManager.DbOperatons.Items;
-using RepositoryGroups = DbManager.DbOperatons.RepositoryGroups;
-using RepositoryItems = DbManager.DbOperatons.RepositoryItems;
-using RepositoryModel = DbManager.DbOperatons.RepositoryModel;
-using SerialNumbers = DbManager.DbOperatons.SerialNumbers;
-using SupplierItemGroups = DbManager.DbOperatons.SupplierItemGroups;
-using Suppliers = DbManager.DbOperatons.Suppliers;
 using SuppliersReference = DbManager.DbOperatons.SuppliersReference;
-using Users = DbManager.DbOperatons.Users;
 
 namespace Server.SF_ItemsManager
 {
@@ -43,16 +24,9 @@ namespace Server.SF_ItemsManager
         {
             try
             {
-                var processed = 0;
-                var listProcessed = new List<ItemValueLeadgerEntry>();
-                var listAccLedgerEntryToAdd = new List<AccountingLeadgerEntry>();
-                var listToAdd = new List<ItemValueLeadgerEntry>();
-                var docLineToUpdate = new List<DocumentLines>();
-                var suppRefToUpdate = new List<SuppliersReference>();
-                var listItemValueStockToUpdate = new List<ItemValueStocks>();
-                var listItemCostToUpdate = new List<ItemsCost>();
+                processed = 0;
                 
-                using (var db = new DatabaseEntities(true, 120))
+                using (db = new DatabaseEntities(true, 120))
                 {
                     // Starts from the smallest unprocessed ID. If nothing is unprocessed,
                     // long.MaxValue makes the first batch empty, so the loop stops at once.
@@ -61,6 +35,13 @@ namespace Server.SF_ItemsManager
                     bool goon = true;
                     while (goon)
                     {
+                        listProcessed = new List<ItemValueLeadgerEntry>();
+                        listAccLedgerEntryToAdd = new List<AccountingLeadgerEntry>();
+                        listToAdd = new List<ItemValueLeadgerEntry>();
+                        docLineToUpdate = new List<DocumentLines>();
+                        suppRefToUpdate = new List<SuppliersReference>();
+                        listItemValueStockToUpdate = new List<ItemValueStocks>();
+                        listItemCostToUpdate = new List<ItemsCost>();
                         var listToProcess = db.ItemValueLeadgerEntry.AsNoTracking()
                             .Include(i => i.DocumentLines)
                             .Include(i => i.Items)
@@ -99,11 +80,11 @@ namespace Server.SF_ItemsManager
                                     // line and that line is not yet confirmed.
                                     if (docLine != null && docLine.Confirmed == false)
                                     {
-                                        // listToAdd is never cleared, so the running value passed
-                                        // here is the sum of every entry created so far in this
-                                        // run, across all batches. processed is incremented before
-                                        // each call, so numbering starts at 1 and continues across
-                                        // batches and across main and parent entries.
+                                        // listToAdd is new for each batch, so the running value
+                                        // passed here is the sum of the entries created so far in
+                                        // this batch. processed is incremented before each call, so
+                                        // numbering starts at 1 and continues across batches and
+                                        // across main and parent entries.
                                         ItemValueLeadgerEntry ivleEntry = leadgerEntry.createItemValueLedgerEntry(++processed, db, listToAdd.Sum(s => s.Value), leadgerEntry.Warehouses, IVLType.Main, i.MainGroups, divider, false, i);
                                         // createItemValueLedgerEntry can return null. Nothing is
                                         // added in that case.
@@ -112,11 +93,11 @@ namespace Server.SF_ItemsManager
                                     }
                                     // A parent entry is created only when the item has a parent
                                     // other than itself. A ParentID of 0 means no parent.
-                                    if ((i.Id != i.ParentID) && (i.ParentID != 0))
+                                    if ((i.ID != i.ParentID) && (i.ParentID != 0))
                                     {
                                         // This runs one query for each entry with a parent, inside
                                         // the batch transaction.
-                                        var parentItem = db.Items.AsNoTracking().Include(f => f.SubGroups.MainGroups).Include(f => f.VAT1).FirstOrDefault(f => f.Id == i.ParentID);
+                                        var parentItem = db.Items.AsNoTracking().Include(f => f.SubGroups.MainGroups).Include(f => f.VAT1).FirstOrDefault(f => f.ID == i.ParentID);
                                         if (parentItem != null)
                                         {
                                             // The parent's own main-group divider replaces the
@@ -129,6 +110,7 @@ namespace Server.SF_ItemsManager
                                         }
                                     }
                                 }
+                                processItemValueLeadgerEntries(listToProcess, stockFactors);
                             });
                         }
                     }

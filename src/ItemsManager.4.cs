@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Common.CrossCutting.ServerHandlerConfiguration;
 using Common.Enum;
 using Common.Helper.Extention;
-using Common.Model.BaseModels.Fields;
-using Common.Model.BaseModels.TypeOfField;
-using Common.Model.Documents;
-using Common.Model.Items;
-using Common.Queries;
-using Common.ResponseHelper;
 using DbManager.DbOperatons;
 
 namespace Server.SF_ItemsManager

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using Common;
 using Common.Enum;
 using Common.FunctionsHelper;
 using Common.Helper;
@@ -18,13 +17,8 @@ namespace Server.SF_ItemsManager
     /// ledgers, and on a slave server imports items and data from HO while tracking the last
     /// exchange ticks.
     /// </summary>
-    public class ItemsManager : ServerFunction
+    public partial class ItemsManager : ServerFunction
     {
-        // server configurations
-        private ServerConfigModel _serverConfig;
-        //server abilitated to get other documents from HO
-        private bool _canImportOtherData;
-
         /// <summary>
         /// Funzione per la conferma delle fatture emesse ad un cliente
         /// </summary>

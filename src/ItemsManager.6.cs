@@ -1,7 +1,6 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Common.Helper.Extention;
-using DbManager.DbOperatons;
 using Z.EntityFramework.Plus;
 
 namespace Server.SF_ItemsManager
@@ -84,20 +83,20 @@ namespace Server.SF_ItemsManager
                              {
                                  dbBo.DocumentLines.Local.Where(d => d.Code == docServer.Code && d.RetailStoreID == docServer.RetailStoreID)
                                      .ToList()
-                                     .ForEach(d => dbBo.Entry(d).State = System.Data.Entity.EntityState.Deleted);
+                                     .ForEach(d => dbBo.Entry(d).State = EntityState.Deleted);
 
                                  dbBo.MeatControl.Local.Where(d => d.Code == docServer.Code && d.RetailStoreID == docServer.RetailStoreID)
                                      .ToList()
-                                     .ForEach(d => dbBo.Entry(d).State = System.Data.Entity.EntityState.Deleted);
+                                     .ForEach(d => dbBo.Entry(d).State = EntityState.Deleted);
 
                                  dbBo.CashOperations.Local.Where(d => d.Code == docServer.Code && d.RetailStoreID == docServer.RetailStoreID)
                                      .ToList()
-                                     .ForEach(d => dbBo.Entry(d).State = System.Data.Entity.EntityState.Deleted);
+                                     .ForEach(d => dbBo.Entry(d).State = EntityState.Deleted);
 
 
                                  dbBo.Documents.Local.Where(d => d.Code == docServer.Code && d.RetailStoreID == docServer.RetailStoreID)
                                      .ToList()
-                                     .ForEach(d => dbBo.Entry(d).State = System.Data.Entity.EntityState.Deleted);
+                                     .ForEach(d => dbBo.Entry(d).State = EntityState.Deleted);
                              }
 
                              if (docServer.Confirmed)
@@ -115,9 +114,9 @@ namespace Server.SF_ItemsManager
                                  // Each warehouse is kept only on the side that belongs to this
                                  // branch, and the other becomes null. Example: a transfer from a
                                  // warehouse of branch A to one of branch B reaches A with only
-                                 // WarehouseID set and B with only WarehouseIDDestination set.
-                                 ds.WarehouseID = (((docServer.Warehouses.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseID : default(int?)));
-                                 ds.WarehouseIDDestination = ((docServer.Warehouses1.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseIDDestination : default(int?));
+                                 // WarehouseId set and B with only WarehouseDestinationID set.
+                                 ds.WarehouseId = (((docServer.Warehouses.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseId : default(long?)));
+                                 ds.WarehouseDestinationID = ((docServer.Warehouses1.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseDestinationID : default(long?));
                                  ds.ClientsTrdrForm = docServer.ClientsTrdrForm;
 
                                  ds.Serie = docServer.Serie;
@@ -146,7 +145,7 @@ namespace Server.SF_ItemsManager
                                              RetailStoreID = dl.RetailStoreID,
                                              LineId = dl.LineId,
                                              Barcode = dl.Barcode,
-                                             ItemID = dl.ItemID,
+                                             ItemId = dl.ItemId,
                                              Qty = (decimal)dl.Qty,
                                              Value = dl.Value,
                                              MUValue = dl.MUValue,

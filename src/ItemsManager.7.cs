@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Entity;
-using System.Data.Entity.Core.Objects;
+using Microsoft.EntityFrameworkCore;
 
 using DbManager.DbOperatons;
 using Common.Helper;
@@ -167,7 +165,7 @@ namespace Server.SF_ItemsManager
                 // Accounts are written before the VATs, warehouses, suppliers and customers, which
                 // were loaded with their AccountingAccounts. Price groups are written before
                 // items, whose price table depends on them below.
-                res = res && dbBo.ExecuteTransaction((System.Data.Entity.DbContextTransaction t) =>
+                res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
                 {
                     tick = mainAccountToSend(dbBo, accountToSend);
                     if (tick > maxTick) maxTick = tick;
@@ -238,14 +236,14 @@ namespace Server.SF_ItemsManager
 
                     // Because of res && ..., this transaction is skipped if the master data
                     // transaction failed.
-                    res = res && dbBo.ExecuteTransaction((System.Data.Entity.DbContextTransaction t) =>
+                    res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
                     {
                         itemsToSends(db, dbBo, items, serverSlave);
                     });
                 }
 
                 //5. Groups ot Promo
-                res = res && dbBo.ExecuteTransaction((System.Data.Entity.DbContextTransaction t) =>
+                res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
                 {
                     // Groups and promotions go last, after the items their lines refer to. The
                     // return values of these two helpers are not used; their stamps are taken from

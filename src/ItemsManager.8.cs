@@ -1,29 +1,10 @@
-using Common.EmailHelper;
-using Common.Encryption;
 using Common.FunctionsHelper;
-using Common.GenericObjects;
-using Common.Helper;
 using DbManager.DbOperatons;
-using DbManager.Global;
-using Newtonsoft.Json;
 using Common.Helper.Extention;
-using StandardHelper.Byte;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data.Entity.Core.Objects;
-using System.Data.SqlClient;
 using System.Linq;
-using System.Transactions;
+using Microsoft.EntityFrameworkCore;
 using Z.EntityFramework.Extensions;
-using Common.CacheManager;
-using DbManager.DbExtentions;
-using DbManager.SqlExecuter;
-using DocumentFormat.OpenXml.Wordprocessing;
-using DocumentFormat.OpenXml.Drawing;
-using DocumentFormat.OpenXml.Spreadsheet;
-using DbManager.UpdateProperties;
-using System.Data;
-using DbManager.JsonClasses;
 
 namespace Server.SF_ItemsManager
 {

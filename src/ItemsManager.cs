@@ -10,7 +10,7 @@ using Common.FunctionsHelper;
 using Common.Helper;
 using Common.Helper.Extention;
 using Common.Model;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace Server.SF_ItemsManager
 {
@@ -72,9 +72,9 @@ namespace Server.SF_ItemsManager
                 // for this run.
                 _serverConfig = _dbServerConfig.GetServerConfig();
 
-                if (_serverConfig.ServerType == ServerType.HO) //Procesos HO
+                if (_serverConfig.ServerType == ServerType.Slave) //Procesos HO
                 {
-                    Task.Run(() =>
+                    _loops.Add(Task.Run(() =>
                     {
                         while (_continue)
                         {
@@ -91,9 +91,9 @@ namespace Server.SF_ItemsManager
                                 Logger.Error(ex, 1000);
                             }
                         }
-                    });
+                    }));
 
-                    Task.Run(() =>
+                    _loops.Add(Task.Run(() =>
                     {
                         while (_continue)
                         {
@@ -110,11 +110,11 @@ namespace Server.SF_ItemsManager
                                 Logger.Error(ex, 1000);
                             }
                         }
-                    });
+                    }));
                 }
                 else //Procesos Sucursal
                 {
-                    Task.Run(() =>
+                    _loops.Add(Task.Run(() =>
                     {
                         // Runs once, before the branch loop starts, not on every pass.
                         voidQuantityToSellNoStock();
@@ -147,7 +147,7 @@ namespace Server.SF_ItemsManager
                                 Logger.Error(ex, 1000);
                             }
                         }
-                    });
+                    }));
                 }
             }
             catch (Exception e)

@@ -1,0 +1,7 @@
+namespace DbManager.Interfaces
+{
+    public interface IDbItems
+    {
+        int ToVoidQuantityOnSalesNoStock(long[] itemIds);
+    }
+}

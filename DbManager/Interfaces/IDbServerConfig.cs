@@ -1,0 +1,9 @@
+using Common.Model;
+
+namespace DbManager.Interfaces
+{
+    public interface IDbServerConfig
+    {
+        ServerConfigModel GetServerConfig();
+    }
+}

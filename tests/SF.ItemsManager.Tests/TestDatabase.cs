@@ -1,0 +1,78 @@
+using System;
+using System.Reflection;
+using Common.Helper;
+using DbManager.DbOperatons;
+
+// The settings are static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SF.ItemsManager.Tests
+{
+    /// <summary>
+    /// Fresh PostgreSQL databases for a test, and the master rows most documents need.
+    /// </summary>
+    public static class TestDatabase
+    {
+        public static string Server => Environment.GetEnvironmentVariable("SF_TEST_PG") ?? "Host=127.0.0.1;Port=5432;Username=sa";
+
+        /// <summary>Drops and recreates the database with the EF model; returns its connection string.</summary>
+        public static string Create(string name)
+        {
+            var cs = $"{Server};Database={name}";
+            using (var db = new DatabaseEntities("tests", cs, true))
+                db.Database.EnsureDeleted();
+            DatabaseEntities.EnsureSchema(cs);
+            return cs;
+        }
+
+        /// <summary>A fresh branch database that DatabaseEntities' default constructors use.</summary>
+        public static DatabaseEntities Branch(string name)
+        {
+            AppSettings.Set("BoConnectionString", Create(name));
+            return new DatabaseEntities(false, 60);
+        }
+
+        /// <summary>A fresh head-office database that DatabaseEntities.HeadOffice() uses.</summary>
+        public static DatabaseEntities HeadOffice(string name)
+        {
+            AppSettings.Set("HoConnectionString", Create(name));
+            return DatabaseEntities.HeadOffice();
+        }
+    }
+
+    /// <summary>Master rows: an account, a VAT, a warehouse, a supplier and goods.</summary>
+    public class Master
+    {
+        public AccountingAccounts Account;
+        public VAT Vat;
+        public Warehouses Warehouse;
+        public Suppliers Supplier;
+
+        public Master(DatabaseEntities db)
+        {
+            Account = db.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "600", Description = "stock" }).Entity;
+            db.SaveChanges();
+            Vat = db.VAT.Add(new VAT { VatCode = "22", VatValue = 22, SubAccountingAccount = Account.ID }).Entity;
+            Warehouse = db.Warehouses.Add(new Warehouses { Warehouse = "main", SubAccountingAccount = Account.ID }).Entity;
+            Supplier = db.Suppliers.Add(new Suppliers { Society = "supplier", SubAccountingAccount = Account.ID }).Entity;
+            db.SaveChanges();
+        }
+
+        public Items Item(DatabaseEntities db, string code, int type = 1)
+        {
+            var item = db.Items.Add(new Items { ItemCode = code, Description = code, Type = type, UM = 1, VAT = Vat.ID }).Entity;
+            db.SaveChanges();
+            return item;
+        }
+
+        public Documents Document(DatabaseEntities db, int type, params DocumentLines[] lines)
+        {
+            var doc = new Documents { Code = "D" + type, Type = type, Confirmed = true, Date = DateTime.Now.Ticks, WarehouseId = Warehouse.ID, SupplierId = Supplier.ID };
+            foreach (var line in lines)
+                doc.DocumentLines.Add(line);
+            db.Documents.Add(doc);
+            db.SaveChanges();
+            return doc;
+        }
+    }
+}
