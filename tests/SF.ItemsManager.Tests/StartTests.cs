@@ -1,5 +1,3 @@
-using System;
-using System.Diagnostics;
 using System.Linq;
 using DbManager.DbOperatons;
 using Microsoft.EntityFrameworkCore;
@@ -8,18 +6,6 @@ namespace SF.ItemsManager.Tests
 {
     public class StartTests
     {
-        /// <summary>Polls until the condition holds or the time runs out.</summary>
-        public static bool Within(int seconds, Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed.TotalSeconds < seconds)
-            {
-                if (condition()) return true;
-                System.Threading.Thread.Sleep(250);
-            }
-            return condition();
-        }
-
         [Fact]
         public void Start_runs_the_branch_loop_and_Stop_ends_it()
         {
@@ -33,7 +19,7 @@ namespace SF.ItemsManager.Tests
             manager.Start();
             try
             {
-                Assert.True(Within(30, () => db.ItemLeadgerEntry.AsNoTracking().Any(w => w.DocumentId == doc.ID)));
+                Assert.True(Jobs.Within(30, () => db.ItemLeadgerEntry.AsNoTracking().Any(w => w.DocumentId == doc.ID)));
                 Assert.True(db.DocumentLines.AsNoTracking().Single(w => w.DocumentId == doc.ID).Confirmed);
             }
             finally

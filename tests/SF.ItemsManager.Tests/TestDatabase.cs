@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using Common.Helper;
+using Common.Model;
 using DbManager.DbOperatons;
 
 // The settings are static, so the tests run one at a time.
@@ -73,6 +75,40 @@ namespace SF.ItemsManager.Tests
             db.Documents.Add(doc);
             db.SaveChanges();
             return doc;
+        }
+    }
+
+    /// <summary>
+    /// Runs one of ItemsManager's jobs once, the way its loop calls it, for the rule tests; the job tests
+    /// go through Start() and the loops instead.
+    /// </summary>
+    public static class Jobs
+    {
+        public static Server.SF_ItemsManager.ItemsManager Manager(ServerConfigModel config)
+        {
+            var manager = new Server.SF_ItemsManager.ItemsManager();
+            typeof(Server.SF_ItemsManager.ItemsManager).GetField("_serverConfig", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, config);
+            return manager;
+        }
+
+        public static object Run(Server.SF_ItemsManager.ItemsManager manager, string job, params object[] args)
+        {
+            var method = typeof(Server.SF_ItemsManager.ItemsManager).GetMethod(job, BindingFlags.Instance | BindingFlags.NonPublic, null,
+                Array.ConvertAll(args, a => a.GetType()), null);
+            try { return method.Invoke(manager, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        /// <summary>Polls until the condition holds or the time runs out.</summary>
+        public static bool Within(int seconds, Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < seconds)
+            {
+                if (condition()) return true;
+                System.Threading.Thread.Sleep(250);
+            }
+            return condition();
         }
     }
 }
