@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 
@@ -34,6 +35,12 @@ namespace Z.BulkOperations
                 }
                 var member = Expression.MakeMemberAccess(p, a.Member);
                 var value = a.Expression.Type == member.Type ? a.Expression : Expression.Convert(a.Expression, member.Type);
+                // A value that does not read the row (e.g. DateTime.Now.Ticks) is computed here and sent as a parameter.
+                if (!Reads(value, p))
+                {
+                    var box = Activator.CreateInstance(typeof(StrongBox<>).MakeGenericType(member.Type), Expression.Lambda(value).Compile().DynamicInvoke());
+                    value = Expression.Field(Expression.Constant(box), "Value");
+                }
                 setters.Add((setProperty.MakeGenericMethod(member.Type), Expression.Lambda(member, p), Expression.Lambda(value, p)));
             }
             if (setters.Count == 0)
@@ -44,6 +51,23 @@ namespace Z.BulkOperations
             {
                 foreach (var s in setters) s.method.Invoke(b, new object[] { s.prop, s.value });
             });
+        }
+
+        private static bool Reads(Expression e, ParameterExpression p)
+        {
+            var finder = new Finder(p);
+            finder.Visit(e);
+            return finder.Found;
+        }
+
+        private sealed class Finder(ParameterExpression p) : ExpressionVisitor
+        {
+            public bool Found;
+            protected override Expression VisitParameter(ParameterExpression node)
+            {
+                Found |= node == p;
+                return node;
+            }
         }
     }
 }
