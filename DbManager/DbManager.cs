@@ -52,18 +52,18 @@ namespace DbManager
             return db.ExecuteTransaction(body);
         }
 
-        // Marks the document confirmed (and stamps UpdateDate so it is sent on). With confirmLines false
-        // its lines stay unconfirmed, so the document manager still posts their ledger entries.
+        // Marks the document confirmed; UpdateDate stays the sender's, so a slave's document confirmed
+        // here is not taken for a new head-office document of that slave. With confirmLines false its
+        // lines stay unconfirmed, so the document manager still posts their ledger entries.
         // Returns false when no such document exists.
         public bool ConfirmDocument(DatabaseEntities db, long documentId, bool confirmLines)
         {
-            var tick = DateTime.Now.Ticks;
             var done = db.Documents.Where(w => w.ID == documentId)
-                .ExecuteUpdate(s => s.SetProperty(p => p.Confirmed, true).SetProperty(p => p.UpdateDate, tick)) > 0;
+                .ExecuteUpdate(s => s.SetProperty(p => p.Confirmed, true)) > 0;
             if (done && confirmLines)
             {
                 db.DocumentLines.Where(w => w.DocumentId == documentId)
-                    .ExecuteUpdate(s => s.SetProperty(p => p.Confirmed, true).SetProperty(p => p.UpdateDate, tick));
+                    .ExecuteUpdate(s => s.SetProperty(p => p.Confirmed, true));
             }
             return done;
         }

@@ -116,7 +116,7 @@ namespace Server.SF_ItemsManager
                                  // warehouse of branch A to one of branch B reaches A with only
                                  // WarehouseId set and B with only WarehouseDestinationID set.
                                  ds.WarehouseId = (((docServer.Warehouses.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseId : default(long?)));
-                                 ds.WarehouseDestinationID = ((docServer.Warehouses1.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseDestinationID : default(long?));
+                                 ds.WarehouseDestinationID = ((docServer.Warehouses1?.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseDestinationID : default(long?));
                                  ds.ClientsTrdrForm = docServer.ClientsTrdrForm;
 
                                  ds.Serie = docServer.Serie;

@@ -1,0 +1,172 @@
+using System;
+using System.Linq;
+using Common.Enum;
+using Common.Model;
+using DbManager.DbOperatons;
+using Microsoft.EntityFrameworkCore;
+using Npgsql;
+
+namespace SF.ItemsManager.Tests
+{
+    /// <summary>manageDataFromHO on a slave: documents, cards and stocks in; master data, cards and documents out.</summary>
+    public class DataFromHeadOfficeJobTests
+    {
+        [Fact]
+        public void Slave_loop_takes_a_document_in_and_sends_customer_and_sale_out()
+        {
+            var (ho, bo, slave, master) = Databases("sf_t9_job");
+            var hoWarehouse = ho.Warehouses.Single().ID;
+            master.Item(ho, "other");
+            var hoItem = master.Item(ho, "A");
+            var tick = DateTime.Now.AddMinutes(-5).Ticks;
+            ho.Documents.Add(new Documents { Code = "T1", RetailStoreID = 7, Type = 6, Confirmed = true, Date = tick, UpdateDate = tick, WarehouseId = hoWarehouse,
+                DocumentLines = { new DocumentLines { Code = "T1", RetailStoreID = 7, LineId = 1, Barcode = "800", Qty = 2 } } });
+            ho.ItemStocks.Add(new ItemStocks { ItemId = hoItem.ID, WarehouseId = hoWarehouse, Quantity = 5, UpdateDate = tick + 1 });
+            var till = ho.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = hoWarehouse, State = 0 }).Entity;
+            ho.SaveChanges();
+
+            var server = new NpgsqlConnectionStringBuilder(TestDatabase.Server);
+            bo.ServerConfig.Add(new ServerConfig { ServerType = 2, AddressHO = $"{server.Host}:{server.Port}", DbNameHO = "sf_t9_job_ho", ServerSlaveID = slave.ID });
+            bo.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = master.Warehouse.ID, ServerID = till.ID, State = 2 });
+            var item = master.Item(bo, "A");
+            item.ServerID = hoItem.ID;
+            var customer = Customer(bo, "Rossi");
+            var sale = master.Document(bo, 7, new DocumentLines { LineType = 8, ItemId = item.ID, Quantity = 1, CustomerID = customer.ID });
+            sale.UpdateDate = tick - 1;
+            bo.SaveChanges();
+
+            var manager = new Server.SF_ItemsManager.ItemsManager();
+            manager.Start();
+            try
+            {
+                Assert.True(Jobs.Within(90, () => ho.ServerSlave.AsNoTracking().Single().LastImport == tick));
+            }
+            finally
+            {
+                manager.Stop();
+            }
+            Assert.True(manager.WaitForLoops(30000));
+
+            var copy = bo.Documents.AsNoTracking().Single(w => w.Code == "T1" && w.RetailStoreID == 7);
+            Assert.Equal(hoWarehouse, copy.WarehouseId);
+            Assert.Equal("800", bo.DocumentLines.AsNoTracking().Single(w => w.Code == "T1").Barcode);
+            Assert.Equal(5, bo.ItemStocks.AsNoTracking().Single(w => w.ItemId == item.ID).Quantity);
+            Assert.Equal(2, ho.CashBarrier.AsNoTracking().Single().State);
+
+            var boCustomer = bo.Customers.AsNoTracking().Single(w => w.ID == customer.ID);
+            var hoCustomer = ho.Customers.AsNoTracking().Single(w => w.Customer == "Rossi");
+            Assert.Equal(hoCustomer.ID, boCustomer.ServerID);
+            Assert.Equal(hoCustomer.AccountingAccountID, bo.AccountingAccounts.AsNoTracking().Single(w => w.ID == customer.AccountingAccountID).ServerID);
+
+            var serverId = bo.Documents.AsNoTracking().Single(w => w.ID == sale.ID).ServerID;
+            var hoSale = ho.Documents.AsNoTracking().Include(i => i.DocumentLines).Single(w => w.Code == "D7");
+            Assert.Equal(hoSale.ID, serverId);
+            // Confirmed there as the branch's change: not a new head-office document for the slave.
+            Assert.Equal((true, tick - 1), (hoSale.Confirmed, hoSale.UpdateDate));
+            Assert.Equal(bo.Suppliers.AsNoTracking().Single().ServerID, hoSale.SupplierId);
+            var line = Assert.Single(hoSale.DocumentLines);
+            Assert.Equal((hoItem.ID, hoCustomer.ID), (line.ItemId.Value, line.CustomerID.Value));
+        }
+
+        /// <summary>
+        /// A line that references another line of its document goes out with the head-office id of that
+        /// line; a document whose line references a line the head office cannot map is not sent at all.
+        /// </summary>
+        [Fact]
+        public void Referencing_lines_are_mapped_to_head_office_lines()
+        {
+            var (ho, bo, slave, master) = Databases("sf_t9_ref");
+            ho.DocumentLines.Add(new DocumentLines { Description = "shift the head-office ids" });
+            ho.SaveChanges();
+            var doc = master.Document(bo, 7, new DocumentLines { LineType = 8, Description = "sale" });
+            var sale = doc.DocumentLines.Single();
+            doc.DocumentLines.Add(new DocumentLines { LineType = 20, Description = "discount", DocLineTicketId = sale.ID });
+            var other = master.Document(bo, 4, new DocumentLines { LineType = 8, Description = "bad", DocLineTicketId = sale.ID });
+
+            Run(slave, "sendDataToHO", ho, slave);
+
+            var serverId = bo.Documents.AsNoTracking().Single(s => s.ID == doc.ID).ServerID;
+            var hoDoc = ho.Documents.AsNoTracking().Include(i => i.DocumentLines).Single(w => w.ID == serverId);
+            var hoSale = hoDoc.DocumentLines.Single(w => w.Description == "sale");
+            Assert.NotEqual(sale.ID, hoSale.ID);
+            Assert.Equal(hoSale.ID, hoDoc.DocumentLines.Single(w => w.Description == "discount").DocLineTicketId);
+
+            Assert.Null(bo.Documents.AsNoTracking().Single(w => w.ID == other.ID).ServerID);
+            Assert.False(ho.Documents.Any(w => w.Code == other.Code));
+            Assert.False(ho.DocumentLines.Any(w => w.Description == "bad"));
+        }
+
+        [Fact]
+        public void A_failed_branch_update_removes_the_head_office_copy()
+        {
+            var (ho, bo, slave, master) = Databases("sf_t9_fail");
+            var doc = master.Document(bo, 7, new DocumentLines { LineType = 8, Description = "sale" });
+            bo.Database.ExecuteSqlRaw(@"CREATE FUNCTION refuse() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'branch down'; END $$ LANGUAGE plpgsql;
+                CREATE TRIGGER refuse BEFORE UPDATE ON ""Documents"" FOR EACH ROW EXECUTE FUNCTION refuse();");
+
+            Assert.False((bool)Run(slave, "sendDataToHO", ho, slave));
+
+            Assert.False(ho.Documents.Any());
+            Assert.False(ho.DocumentLines.Any());
+            Assert.Null(bo.Documents.AsNoTracking().Single(w => w.ID == doc.ID).ServerID);
+        }
+
+        /// <summary>
+        /// Cards and coupons go out when they have no head-office id (inserted there) or changed after
+        /// LastImport (updated under their id); the others are left alone.
+        /// </summary>
+        [Fact]
+        public void Cards_and_coupons_are_resent_when_new_or_changed_after_LastImport()
+        {
+            var (ho, bo, slave, _) = Databases("sf_t9_cards", lastImport: 100);
+            var hoCards = Enumerable.Range(0, 2).Select(s => ho.GiftCards.Add(new GiftCards { CardCode = "old", Value = 1 }).Entity).ToArray();
+            var hoCoupons = Enumerable.Range(0, 2).Select(s => ho.Coupons.Add(new Coupons { Code = "old", Value = 1 }).Entity).ToArray();
+            ho.SaveChanges();
+            var cards = new[] { (ServerID: (long?)null, UpdateDate: 50L), (hoCards[0].ID, 200L), (hoCards[1].ID, 50L) }
+                .Select(s => bo.GiftCards.Add(new GiftCards { CardCode = "bo", Value = 9, ServerID = s.ServerID, UpdateDate = s.UpdateDate }).Entity).ToArray();
+            var coupons = new[] { (ServerID: (long?)null, UpdateDate: 50L), (hoCoupons[0].ID, 200L), (hoCoupons[1].ID, 50L) }
+                .Select(s => bo.Coupons.Add(new Coupons { Code = "bo", Value = 9, ServerID = s.ServerID, UpdateDate = s.UpdateDate }).Entity).ToArray();
+            bo.SaveChanges();
+
+            Assert.True((bool)Run(slave, "sendDataToHO", ho, slave));
+
+            var newCard = ho.GiftCards.Find(bo.GiftCards.AsNoTracking().Single(s => s.ID == cards[0].ID).ServerID);
+            Assert.Equal(("bo", 50L), (newCard.CardCode, newCard.UpdateDate));
+            Assert.Equal(new[] { 9.0, 1.0 }, hoCards.Select(s => ho.GiftCards.AsNoTracking().Single(w => w.ID == s.ID).Value));
+            Assert.Equal(3, ho.GiftCards.Count());
+            var newCoupon = ho.Coupons.Find(bo.Coupons.AsNoTracking().Single(s => s.ID == coupons[0].ID).ServerID);
+            Assert.Equal(("bo", 50L), (newCoupon.Code, newCoupon.UpdateDate));
+            Assert.Equal(new[] { 9.0, 1.0 }, hoCoupons.Select(s => ho.Coupons.AsNoTracking().Single(w => w.ID == s.ID).Value));
+            Assert.Equal(3, ho.Coupons.Count());
+            Assert.Equal(new long?[] { hoCards[0].ID, hoCards[1].ID }, bo.GiftCards.AsNoTracking().Where(w => w.ID != cards[0].ID).OrderBy(o => o.ID).Select(s => s.ServerID));
+        }
+
+        private static object Run(ServerSlave slave, string job, params object[] args) =>
+            Jobs.Run(Jobs.Manager(new ServerConfigModel { ServerType = ServerType.Slave, ServerSlaveID = slave.ID }), job, args);
+
+        // A head office with a ServerConfig row, an enabled slave owning the warehouse, and a branch whose
+        // warehouse is that one (same id on both sides).
+        private static (DatabaseEntities, DatabaseEntities, ServerSlave, Master) Databases(string name, long? lastImport = 1)
+        {
+            var ho = TestDatabase.HeadOffice(name + "_ho");
+            ho.ServerConfig.Add(new ServerConfig { ServerType = 1 });
+            var slave = ho.ServerSlave.Add(new ServerSlave { Name = "shop", Enabled = true, LastImport = lastImport }).Entity;
+            new Master(ho).Warehouse.ServerSlaveID = slave.ID;
+            ho.SaveChanges();
+            var bo = TestDatabase.Branch(name + "_bo");
+            var master = new Master(bo);
+            master.Warehouse.ServerID = ho.Warehouses.Single().ID;
+            bo.SaveChanges();
+            return (ho, bo, slave, master);
+        }
+
+        private static Customers Customer(DatabaseEntities bo, string name)
+        {
+            var account = bo.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "411", Description = name }).Entity;
+            bo.SaveChanges();
+            var customer = bo.Customers.Add(new Customers { Customer = name, AccountingAccountID = account.ID }).Entity;
+            bo.SaveChanges();
+            return customer;
+        }
+    }
+}
