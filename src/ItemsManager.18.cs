@@ -102,7 +102,7 @@ namespace Server.SF_ItemsManager
         {
             if (documentChanges.Count == 0) return;
 
-            foreach (Documents docServer in dbBackOffice.Documents.Where(d1 => d1.ServerSrvID == docServerSrvId))
+            foreach (Documents docServer in dbBackOffice.Documents.Where(d1 => d1.ServerSrvID == docServerSrvId).ToList())
             {
                 // Customer and supplier are optional and only touched when set, while warehouse
                 // and payment type are always touched.

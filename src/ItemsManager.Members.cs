@@ -49,7 +49,10 @@ namespace Server.SF_ItemsManager
 
         /// <summary>
         /// Runs the upload in one transaction of the given isolation level, then hands the changes to the
-        /// track callback in a transaction of the back-office database.
+        /// track callback in a transaction of the back-office database. The upload works on contexts of its
+        /// own, so the transaction is an ambient scope: the branch connection enlists in it, head-office
+        /// connections do not (DatabaseEntities.HeadOffice), so no distributed (prepared) transaction is
+        /// needed. A failing upload is rolled back and its exception reaches the caller, untracked.
         /// </summary>
         private void executeUploadTransaction(string table, long serverId,
             Action<DatabaseEntities, IDbContextTransaction, long, List<Optional<DocumentLines>>> track,

@@ -47,7 +47,10 @@ namespace DbManager.DbOperatons
 
         public static DatabaseEntities BackOffice() => new DatabaseEntities(true, 180);
 
-        public static DatabaseEntities HeadOffice() => new DatabaseEntities(null, AppSettings.Get("HoConnectionString"), false);
+        // The head office's connections never enlist in an ambient System.Transactions transaction: a scope then
+        // covers the branch connection alone and needs no distributed (prepared) transaction.
+        public static DatabaseEntities HeadOffice() =>
+            new DatabaseEntities(null, new NpgsqlConnectionStringBuilder(AppSettings.Get("HoConnectionString")) { Enlist = false }.ConnectionString, false);
 
         // Creates the database and its tables when they are missing.
         public static void EnsureSchema(string connectionString)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 
@@ -33,7 +34,14 @@ namespace Z.BulkOperations
                     throw new ArgumentException("Only member assignments can be used in the update: " + binding, nameof(update));
                 }
                 var member = Expression.MakeMemberAccess(p, a.Member);
-                var value = a.Expression.Type == member.Type ? a.Expression : Expression.Convert(a.Expression, member.Type);
+                Expression value = a.Expression.Type == member.Type ? a.Expression : Expression.Convert(a.Expression, member.Type);
+                if (!Reads(value, p))
+                {
+                    // A value that does not read the row (e.g. DateTime.Now.Ticks, which EF Core cannot translate) is
+                    // computed here once and sent as a parameter.
+                    var box = Activator.CreateInstance(typeof(StrongBox<>).MakeGenericType(member.Type), Expression.Lambda(value).Compile().DynamicInvoke());
+                    value = Expression.Field(Expression.Constant(box), "Value");
+                }
                 setters.Add((setProperty.MakeGenericMethod(member.Type), Expression.Lambda(member, p), Expression.Lambda(value, p)));
             }
             if (setters.Count == 0)
@@ -44,6 +52,25 @@ namespace Z.BulkOperations
             {
                 foreach (var s in setters) s.method.Invoke(b, new object[] { s.prop, s.value });
             });
+        }
+
+        private static bool Reads(Expression e, ParameterExpression p)
+        {
+            var finder = new ParameterFinder { P = p };
+            finder.Visit(e);
+            return finder.Found;
+        }
+
+        private sealed class ParameterFinder : ExpressionVisitor
+        {
+            public ParameterExpression P;
+            public bool Found;
+
+            protected override Expression VisitParameter(ParameterExpression node)
+            {
+                Found |= node == P;
+                return node;
+            }
         }
     }
 }

@@ -188,7 +188,8 @@ namespace Z.BulkOperations
 
         private DbCommand Factory => factory ??= ctx.Database.GetDbConnection().CreateCommand();
 
-        // Runs work once over the materialized rows, in the context's transaction or, when there is none, in an own one.
+        // Runs work once over the materialized rows, in the context's transaction or, when there is none, in an own one;
+        // like SaveChanges, none under an ambient System.Transactions transaction (the connection enlists in it).
         private void Transact(Action<List<T>> work, IEnumerable<T> entities)
         {
             var list = (entities ?? throw new ArgumentNullException(nameof(entities))).ToList();
@@ -196,7 +197,7 @@ namespace Z.BulkOperations
             db.OpenConnection();
             try
             {
-                using var own = db.CurrentTransaction == null ? db.BeginTransaction() : null;
+                using var own = db.CurrentTransaction == null && System.Transactions.Transaction.Current == null ? db.BeginTransaction() : null;
                 work(list);
                 own?.Commit();
             }
