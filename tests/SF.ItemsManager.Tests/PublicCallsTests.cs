@@ -99,7 +99,7 @@ namespace SF.ItemsManager.Tests
         {
             using var ho = TestDatabase.HeadOffice("sf_t10_doc_ho");
             using var bo = TestDatabase.Branch("sf_t10_doc_bo");
-            var (h, b) = (new Links(ho, null), new Links(bo, null));
+            var (h, b) = (new Links(ho), new Links(bo));
             var hoDoc = h.Document(ho);
             b.MapTo(bo, h);
 
@@ -124,7 +124,7 @@ namespace SF.ItemsManager.Tests
         {
             using var ho = TestDatabase.HeadOffice("sf_t10_nolink_ho_" + link);
             using var bo = TestDatabase.Branch("sf_t10_nolink_bo_" + link);
-            var (h, b) = (new Links(ho, null), new Links(bo, null));
+            var (h, b) = (new Links(ho), new Links(bo));
             var hoDoc = h.Document(ho);
             b.MapTo(bo, h);
             var row = bo.Entry<object>(link == "item" ? b.Item : b.Customer).Property("ServerID");
@@ -170,7 +170,7 @@ namespace SF.ItemsManager.Tests
             public SuppliersReference Reference;
             public Documents RefDoc;
 
-            public Links(DatabaseEntities db, object _)
+            public Links(DatabaseEntities db)
             {
                 Master = new Master(db);
                 Item = Master.Item(db, "A");
