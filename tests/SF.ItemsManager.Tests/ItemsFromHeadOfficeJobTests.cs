@@ -1,0 +1,214 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Common.Enum;
+using Common.GlobalProperties;
+using Common.Service.ServiceHelper;
+using DbManager.DbOperatons;
+using Microsoft.EntityFrameworkCore;
+
+namespace SF.ItemsManager.Tests
+{
+    /// <summary>manageItemsFromHO: a slave imports master data, items, groups and promotions from the head office.</summary>
+    public class ItemsFromHeadOfficeJobTests
+    {
+        private const string HoName = "sf_t8_ho";
+
+        /// <summary>Head-office rows mapped to one slave: master data and two items, B made of A.</summary>
+        private sealed class HeadOffice
+        {
+            public readonly long Stamp = DateTime.Now.AddHours(-1).Ticks;
+            public ServerSlave Slave;
+            public AccountingAccounts Account, SubAccount;
+            public VAT Vat;
+            public ItemsCategories Category, Parent;
+            public Departments Department;
+            public Warehouses Warehouse;
+            public Suppliers Supplier;
+            public PriceGroups PriceGroup;
+            public Items A, B;
+
+            public HeadOffice(DatabaseEntities ho, bool mapDepartment = true, bool mapA = true)
+            {
+                Slave = ho.ServerSlave.Add(new ServerSlave { Name = "shop", Enabled = true, LastSentData = 0 }).Entity;
+                Account = ho.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "60", UpdateDate = Stamp }).Entity;
+                // The child category comes before its parent, so the parent is fetched for it.
+                Category = ho.ItemsCategories.Add(new ItemsCategories { Category = "bread", IsSubCategory = true, UpdateDate = Stamp }).Entity;
+                ho.SaveChanges();
+                SubAccount = ho.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "6001", IsSubAccount = true, MainAccountID = Account.ID, UpdateDate = Stamp }).Entity;
+                Parent = ho.ItemsCategories.Add(new ItemsCategories { Category = "food", UpdateDate = Stamp }).Entity;
+                ho.SaveChanges();
+                ho.ServerConfig.Add(new ServerConfig { ServerType = (int)ServerType.HO, VatsAccount = Account.ID });
+                Vat = ho.VAT.Add(new VAT { VatCode = "22", VatValue = 22, SubAccountingAccount = SubAccount.ID, UpdateDate = Stamp }).Entity;
+                Department = ho.Departments.Add(new Departments { Department = "grocery", UpdateDate = Stamp }).Entity;
+                Warehouse = ho.Warehouses.Add(new Warehouses { Warehouse = "shop", SubAccountingAccount = SubAccount.ID, ServerSlaveID = Slave.ID, UpdateDate = Stamp }).Entity;
+                Supplier = ho.Suppliers.Add(new Suppliers { Society = "mill", SubAccountingAccount = SubAccount.ID, UpdateDate = Stamp }).Entity;
+                PriceGroup = ho.PriceGroups.Add(new PriceGroups { PriceGroup = "retail", UpdateDate = Stamp }).Entity;
+                ho.SaveChanges();
+                Category.MainCategory = Parent.ID;
+                ho.VatServerMap.Add(new VatServerMap { VATID = Vat.ID, ServerSlaveID = Slave.ID });
+                if (mapDepartment) ho.DepartmentsServerMap.Add(new DepartmentsServerMap { DepartmentsID = Department.ID, ServerSlaveID = Slave.ID });
+                ho.WarehousesServerMap.Add(new WarehousesServerMap { WarehousesID = Warehouse.ID, ServerSlaveID = Slave.ID });
+                ho.SuppliersServerMap.Add(new SuppliersServerMap { SuppliersID = Supplier.ID, ServerSlaveID = Slave.ID });
+                ho.PriceGroupServerMap.Add(new PriceGroupServerMap { PriceGroupsID = PriceGroup.ID, ServerSlaveID = Slave.ID });
+                A = Item(ho, "A", mapA);
+                B = Item(ho, "B", true);
+                B.ImagePath = "b.png";
+                B.Barcodes.Add(new Barcodes { Barcode = "8001" });
+                B.PriceTable.Add(new PriceTable { PriceGroupID = PriceGroup.ID });
+                B.BillOfMaterials.Add(new BillOfMaterials { ItemIdMaterials = A.ID, MaterialType = 1, Quantity = 2 });
+                ho.SaveChanges();
+            }
+
+            private Items Item(DatabaseEntities ho, string code, bool mapped)
+            {
+                var item = ho.Items.Add(new Items { ItemCode = code, Description = code, Type = 1, UM = 1, VAT = Vat.ID, Category = Category.ID, Department = Department.ID, UpdateDate = Stamp }).Entity;
+                ho.SaveChanges();
+                // 14.cs looks the branch item up by the head-office item's ServerID (its own id at the head office).
+                item.ServerID = item.ID;
+                if (mapped) ho.ItemsServerMap.Add(new ItemsServerMap { ItemsID = item.ID, ServerSlaveID = Slave.ID });
+                ho.SaveChanges();
+                return item;
+            }
+        }
+
+        /// <summary>A fresh branch with rows of its own, so that branch ids differ from the head office's.</summary>
+        private static DatabaseEntities Branch()
+        {
+            var bo = TestDatabase.Branch("sf_t8_bo");
+            var account = bo.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "local" }).Entity;
+            bo.SaveChanges();
+            bo.VAT.Add(new VAT { VatCode = "local", SubAccountingAccount = account.ID });
+            bo.ItemsCategories.Add(new ItemsCategories { Category = "local" });
+            bo.Departments.Add(new Departments { Department = "local" });
+            bo.SaveChanges();
+            return bo;
+        }
+
+        private static Server.SF_ItemsManager.ItemsManager Manager(HeadOffice h)
+        {
+            var manager = Jobs.Manager(new Common.Model.ServerConfigModel { ServerType = ServerType.Slave, AddressHO = "127.0.0.1", DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
+            Field("_dbEvent").SetValue(manager, new DbManager.Interfaces.DbEvents());
+            return manager;
+        }
+
+        private static FieldInfo Field(string name) => typeof(Server.SF_ItemsManager.ItemsManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static long? LastSentData(DatabaseEntities ho) => ho.ServerSlave.AsNoTracking().Single().LastSentData;
+
+        [Fact]
+        public void A_slave_imports_master_data_items_and_images_from_the_head_office()
+        {
+            using var ho = TestDatabase.HeadOffice(HoName);
+            using var bo = Branch();
+            var h = new HeadOffice(ho);
+            bo.ServerConfig.Add(new ServerConfig { ServerType = (int)ServerType.Slave, AddressHO = "127.0.0.1", DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
+            bo.SaveChanges();
+
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sf_t8_" + Guid.NewGuid().ToString("N"))).FullName;
+            var images = Directory.CreateDirectory(Path.Combine(folder, "items")).FullName;
+            File.WriteAllBytes(Path.Combine(folder, "b.png"), new byte[] { 1, 2, 3 });
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+            listener.Stop();
+            using var files = new HeadOfficeFiles.FileServer(url, folder);
+            files.Start();
+            var property = GlobalServerProperty.Instance();
+            property.Client = new HeadOfficeClient(url);
+            property.ItemsImageFolder = images;
+
+            var manager = new Server.SF_ItemsManager.ItemsManager();
+            manager.Start();
+            try
+            {
+                Assert.True(Jobs.Within(120, () => LastSentData(ho) == h.Stamp));
+                Assert.True((bool)Field("_canImportOtherData").GetValue(manager));
+            }
+            finally
+            {
+                manager.Stop();
+                property.Client = null;
+            }
+            Assert.True(manager.WaitForLoops(30000));
+
+            Assert.Single(bo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID == h.Account.ID && !w.IsSubAccount));
+            var account = bo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID == h.SubAccount.ID).Select(s => s.ID).ToList();
+            var vat = bo.VAT.AsNoTracking().Single(w => w.ServerID == h.Vat.ID);
+            Assert.Contains(vat.SubAccountingAccount, account);
+            var parent = bo.ItemsCategories.AsNoTracking().Single(w => w.ServerID == h.Parent.ID);
+            var category = bo.ItemsCategories.AsNoTracking().Single(w => w.ServerID == h.Category.ID);
+            Assert.Equal(parent.ID, category.MainCategory);
+            var department = bo.Departments.AsNoTracking().Single(w => w.ServerID == h.Department.ID);
+            Assert.Contains(bo.Warehouses.AsNoTracking().Single(w => w.ServerID == h.Warehouse.ID).SubAccountingAccount, account);
+            Assert.Contains(bo.Suppliers.AsNoTracking().Single(w => w.ServerID == h.Supplier.ID).SubAccountingAccount, account);
+            Assert.NotEqual(h.Vat.ID, vat.ID);
+            Assert.NotEqual(h.Department.ID, department.ID);
+
+            var a = bo.Items.AsNoTracking().Single(w => w.ServerID == h.A.ID);
+            var b = bo.Items.AsNoTracking().Single(w => w.ServerID == h.B.ID);
+            Assert.Equal((category.ID, department.ID, vat.ID), (b.Category.Value, b.Department.Value, b.VAT));
+            Assert.Equal(Path.Combine(images, "b.png"), b.ImagePath);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(b.ImagePath));
+            var bom = bo.BillOfMaterials.AsNoTracking().Single();
+            Assert.Equal((b.ID, a.ID, 2.0), (bom.ItemId, bom.ItemIdMaterials, bom.Quantity));
+            // 14.cs copies barcodes and prices with the head-office ids; the branch has no items or
+            // price groups of its own, so those ids are the branch's too.
+            Assert.Equal(b.ID, bo.Barcodes.AsNoTracking().Single(w => w.Barcode == "8001").ItemId);
+            Assert.Equal(b.ID, bo.PriceTable.AsNoTracking().Single().ItemID);
+            Directory.Delete(folder, true);
+        }
+
+        [Theory]
+        [InlineData("Department")]
+        [InlineData("Item material")]
+        public void An_unmapped_link_stores_an_event_and_stops_the_items_batch(string missing)
+        {
+            using var ho = TestDatabase.HeadOffice(HoName);
+            using var bo = Branch();
+            var h = new HeadOffice(ho, mapDepartment: missing != "Department", mapA: missing != "Item material");
+            var manager = Manager(h);
+
+            Jobs.Run(manager, "manageItemsFromHO");
+
+            var item = missing == "Department" ? "A" : "B";
+            var ev = bo.Events.AsNoTracking().Single();
+            Assert.Equal(("ImpossibleSendForMissing", $"Item\n{item}\n{missing}", (int)Priority.Danger), (ev.HeaderKey, ev.HeaderParams, ev.Priority));
+            Assert.Equal($"Item\n{item}\n{missing}\nshop", ev.BodyParams);
+            Assert.Empty(bo.Items.AsNoTracking());
+            Assert.True(bo.VAT.AsNoTracking().Any(w => w.ServerID == h.Vat.ID));
+            Assert.Equal(0, LastSentData(ho));
+            Assert.False((bool)Field("_canImportOtherData").GetValue(manager));
+        }
+
+        [Fact]
+        public void A_second_pass_sends_only_what_changed_and_LastSentData_stays_within_the_run()
+        {
+            using var ho = TestDatabase.HeadOffice(HoName);
+            using var bo = Branch();
+            var h = new HeadOffice(ho);
+            var manager = Manager(h);
+            GlobalServerProperty.Instance().Client = null;
+
+            Jobs.Run(manager, "manageItemsFromHO");
+            Assert.Equal(h.Stamp, LastSentData(ho));
+            // Without a head-office url the send goes on and keeps the head office's image path.
+            Assert.Equal("b.png", bo.Items.AsNoTracking().Single(w => w.ServerID == h.B.ID).ImagePath);
+
+            h.A.Description = "A2";
+            h.A.UpdateDate = DateTime.Now.AddDays(1).Ticks;
+            h.B.Description = "B2";
+            ho.SaveChanges();
+            var before = DateTime.Now.Ticks;
+            Jobs.Run(manager, "manageItemsFromHO");
+            var after = DateTime.Now.Ticks;
+
+            Assert.Equal("A2", bo.Items.AsNoTracking().Single(w => w.ServerID == h.A.ID).Description);
+            Assert.Equal("B", bo.Items.AsNoTracking().Single(w => w.ServerID == h.B.ID).Description);
+            Assert.InRange(LastSentData(ho).Value, before, after);
+        }
+    }
+}
