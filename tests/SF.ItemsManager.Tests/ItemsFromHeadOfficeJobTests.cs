@@ -118,6 +118,7 @@ namespace SF.ItemsManager.Tests
             using var files = new HeadOfficeFiles.FileServer(url, folder);
             files.Start();
             var property = GlobalServerProperty.Instance();
+            var (client, itemsFolder) = (property.Client, property.ItemsImageFolder);
             property.Client = new HeadOfficeClient(url);
             property.ItemsImageFolder = images;
 
@@ -131,7 +132,7 @@ namespace SF.ItemsManager.Tests
             finally
             {
                 manager.Stop();
-                property.Client = null;
+                (property.Client, property.ItemsImageFolder) = (client, itemsFolder);
             }
             Assert.True(manager.WaitForLoops(30000));
 
@@ -191,9 +192,12 @@ namespace SF.ItemsManager.Tests
             using var bo = Branch();
             var h = new HeadOffice(ho);
             var manager = Manager(h);
-            GlobalServerProperty.Instance().Client = null;
+            var property = GlobalServerProperty.Instance();
+            var client = property.Client;
+            property.Client = null;
 
-            Jobs.Run(manager, "manageItemsFromHO");
+            try { Jobs.Run(manager, "manageItemsFromHO"); }
+            finally { property.Client = client; }
             Assert.Equal(h.Stamp, LastSentData(ho));
             // Without a head-office url the send goes on and keeps the head office's image path.
             Assert.Equal("b.png", bo.Items.AsNoTracking().Single(w => w.ServerID == h.B.ID).ImagePath);
