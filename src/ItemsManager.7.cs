@@ -49,6 +49,7 @@ namespace Server.SF_ItemsManager
                                         .IncludeOptimized(i => i.SuppliersReference)
                                         .IncludeOptimized(i => i.PLUTable)
                                         .IncludeOptimized(i => i.PLUTable.Select(s => s.Balances))
+                                        .IncludeOptimized(i => i.BillOfMaterials)
                                         .IncludeOptimized(i => i.VAT1)
                                         .IncludeOptimized(i => i.SellPromoDiscount.Where(w => w.SellPromo.Active && w.SellPromo.SellPromoType == (short)Common.SellPromoType.Promotions).OrderBy(o => o.PriceDiscount))
                                         .IncludeOptimized(i => i.SellPromoDiscount.Select(s => s.SellPromo))

@@ -182,9 +182,6 @@ namespace DbManager.DbOperatons
                 e.HasOne(i => i.SubGroups).WithMany().HasForeignKey(i => i.SubGroupsID);
                 e.HasMany(i => i.Barcodes).WithOne().HasForeignKey(b => b.ItemId);
                 e.HasMany(i => i.BillOfMaterials).WithOne(b => b.Items).HasForeignKey(b => b.ItemId);
-                // Loaded with the item: 14.cs first reads them after giving a head-office item its branch
-                // id, and EF Core cannot lazy-load for a tracked entity whose key was changed.
-                e.Navigation(i => i.BillOfMaterials).AutoInclude();
                 e.HasMany(i => i.ItemsServerMap).WithOne().HasForeignKey(s => s.ItemsID);
                 e.HasMany(i => i.PLUTable).WithOne().HasForeignKey(p => p.ItemID);
                 e.HasMany(i => i.PriceTable).WithOne().HasForeignKey(p => p.ItemID);
