@@ -25,8 +25,7 @@ namespace SF.ItemsManager.Tests
             var till = ho.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = hoWarehouse, State = 0 }).Entity;
             ho.SaveChanges();
 
-            var server = new NpgsqlConnectionStringBuilder(TestDatabase.Server);
-            bo.ServerConfig.Add(new ServerConfig { ServerType = 2, AddressHO = $"{server.Host}:{server.Port}", DbNameHO = "sf_t9_job_ho", ServerSlaveID = slave.ID });
+            bo.ServerConfig.Add(new ServerConfig { ServerType = 2, AddressHO = TestDatabase.Address, DbNameHO = "sf_t9_job_ho", ServerSlaveID = slave.ID });
             bo.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = master.Warehouse.ID, ServerID = till.ID, State = 2 });
             var item = master.Item(bo, "A");
             item.ServerID = hoItem.ID;

@@ -90,7 +90,7 @@ namespace SF.ItemsManager.Tests
 
         private static Server.SF_ItemsManager.ItemsManager Manager(HeadOffice h)
         {
-            var manager = Jobs.Manager(new Common.Model.ServerConfigModel { ServerType = ServerType.Slave, AddressHO = "127.0.0.1", DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
+            var manager = Jobs.Manager(new Common.Model.ServerConfigModel { ServerType = ServerType.Slave, AddressHO = TestDatabase.Address, DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
             Field("_dbEvent").SetValue(manager, new DbManager.Interfaces.DbEvents());
             return manager;
         }
@@ -105,7 +105,7 @@ namespace SF.ItemsManager.Tests
             using var ho = TestDatabase.HeadOffice(HoName);
             using var bo = Branch();
             var h = new HeadOffice(ho);
-            bo.ServerConfig.Add(new ServerConfig { ServerType = (int)ServerType.Slave, AddressHO = "127.0.0.1", DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
+            bo.ServerConfig.Add(new ServerConfig { ServerType = (int)ServerType.Slave, AddressHO = TestDatabase.Address, DbNameHO = HoName, ServerSlaveID = h.Slave.ID });
             bo.SaveChanges();
 
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sf_t8_" + Guid.NewGuid().ToString("N"))).FullName;

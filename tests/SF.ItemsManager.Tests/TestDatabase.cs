@@ -17,6 +17,12 @@ namespace SF.ItemsManager.Tests
     {
         public static string Server => Environment.GetEnvironmentVariable("SF_TEST_PG") ?? "Host=127.0.0.1;Port=5432;Username=sa";
 
+        /// <summary>The server as a station's ServerConfig.AddressHO names it (host:port).</summary>
+        public static string Address
+        {
+            get { var b = new Npgsql.NpgsqlConnectionStringBuilder(Server); return $"{b.Host}:{b.Port}"; }
+        }
+
         /// <summary>Drops and recreates the database with the EF model; returns its connection string.</summary>
         public static string Create(string name)
         {
