@@ -4,7 +4,6 @@ using Common.Enum;
 using Common.Model;
 using DbManager.DbOperatons;
 using Microsoft.EntityFrameworkCore;
-using Npgsql;
 
 namespace SF.ItemsManager.Tests
 {
