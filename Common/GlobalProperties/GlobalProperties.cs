@@ -3,8 +3,7 @@ using Common.Service.ServiceHelper;
 
 namespace Common.GlobalProperties
 {
-    // Server-wide state shared by the server functions. The first Instance() takes its defaults from
-    // AppSettings (HeadOfficeUrl, ItemsImageFolder, CashCategoryImageFolder); the host may set them again.
+    // Server-wide state shared by the server functions; the host sets it at start.
     public sealed class GlobalServerProperty
     {
         private static readonly object _lock = new object();
@@ -12,10 +11,6 @@ namespace Common.GlobalProperties
 
         private GlobalServerProperty()
         {
-            var url = AppSettings.Get("HeadOfficeUrl");
-            Client = string.IsNullOrWhiteSpace(url) ? null : new HeadOfficeClient(url);
-            ItemsImageFolder = AppSettings.Get("ItemsImageFolder");
-            CashCategoryImageFolder = AppSettings.Get("CashCategoryImageFolder");
         }
 
         public static GlobalServerProperty Instance()
