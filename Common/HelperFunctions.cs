@@ -37,9 +37,4 @@ namespace Helper
             return string.Join(";", parts.Select(p => p.Key + "=" + p.Value));
         }
     }
-
-    // Named only by a using-static directive in the items manager.
-    public static class WebServicesHelper
-    {
-    }
 }

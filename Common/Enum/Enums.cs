@@ -116,9 +116,6 @@ namespace Common.Enum
     {
         [UMs(IsWeight = false)] Unit = 1,
         [UMs(IsWeight = true)] Kg = 2,
-        [UMs(IsWeight = true)] Gram = 3,
-        [UMs(IsWeight = false)] Liter = 4,
-        [UMs(IsWeight = false)] Meter = 5,
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -44,13 +44,9 @@ namespace DbManager.DbOperatons
         public bool ExecuteTransaction(Action execute) => ExecuteTransaction(_ => execute());
 
         // Runs the body and saves in one repeatable-read transaction; returns the number of rows saved.
-        // Failures roll back and are rethrown. The command timeout falls back to the ServerTimeout setting.
+        // Failures roll back and are rethrown.
         public int PerformTransactionWithinRepeatableReadAndTimeout(Action<IDbContextTransaction> body)
         {
-            if (Database.GetCommandTimeout() == null && int.TryParse(AppSettings.Get("ServerTimeout"), out var seconds))
-            {
-                Database.SetCommandTimeout(seconds);
-            }
             if (Database.CurrentTransaction != null)
             {
                 body(Database.CurrentTransaction);

@@ -95,13 +95,11 @@ namespace DbManager.DbOperatons
         public DbSet<Groups> Groups { get; set; }
         public DbSet<ItemLeadgerEntry> ItemLeadgerEntry { get; set; }
         public DbSet<ItemLotsAndExpirations> ItemLotsAndExpirations { get; set; }
-        public DbSet<ItemMainGroups> ItemMainGroups { get; set; }
         public DbSet<ItemPriceHistory> ItemPriceHistory { get; set; }
         public DbSet<Items> Items { get; set; }
         public DbSet<ItemsCategories> ItemsCategories { get; set; }
         public DbSet<ItemsCost> ItemsCost { get; set; }
         public DbSet<ItemStocks> ItemStocks { get; set; }
-        public DbSet<ItemSubGroups> ItemSubGroups { get; set; }
         public DbSet<ItemValueLeadgerEntry> ItemValueLeadgerEntry { get; set; }
         public DbSet<ItemValueStocks> ItemValueStocks { get; set; }
         public DbSet<ItemVariant> ItemVariant { get; set; }
@@ -130,18 +128,10 @@ namespace DbManager.DbOperatons
         public DbSet<VAT> VAT { get; set; }
         public DbSet<Warehouses> Warehouses { get; set; }
         // Branch maps (which master rows go to which ServerSlave).
-        public DbSet<CashCategoriesServerMap> CashCategoriesServerMap { get; set; }
-        public DbSet<CustomersServerMap> CustomersServerMap { get; set; }
         public DbSet<DepartmentsServerMap> DepartmentsServerMap { get; set; }
-        public DbSet<GroupsServerMap> GroupsServerMap { get; set; }
         public DbSet<ItemsServerMap> ItemsServerMap { get; set; }
-        public DbSet<PaymentMethodsServerMap> PaymentMethodsServerMap { get; set; }
-        public DbSet<PaymentTypesServerMap> PaymentTypesServerMap { get; set; }
         public DbSet<PriceGroupServerMap> PriceGroupServerMap { get; set; }
-        public DbSet<SellPromoServerMap> SellPromoServerMap { get; set; }
         public DbSet<SuppliersServerMap> SuppliersServerMap { get; set; }
-        public DbSet<TicketsTypeServerMap> TicketsTypeServerMap { get; set; }
-        public DbSet<UsersServerMap> UsersServerMap { get; set; }
         public DbSet<VatServerMap> VatServerMap { get; set; }
         public DbSet<WarehousesServerMap> WarehousesServerMap { get; set; }
 
