@@ -1,29 +1,16 @@
 using System;
 using System.Linq;
-using Common.Helper;
 using DbManager.DbOperatons;
 using DbManager.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using Npgsql;
 
 namespace DbManager
 {
     public class DbManager
     {
-        // Name of the back-office database (the Database part of BoConnectionString).
-        public string DatabaseMappingName { get; }
-
-        public DbManager()
-        {
-            var cs = AppSettings.Get("BoConnectionString");
-            string name = null;
-            if (!string.IsNullOrWhiteSpace(cs))
-            {
-                name = new NpgsqlConnectionStringBuilder(cs).Database;
-            }
-            DatabaseMappingName = string.IsNullOrWhiteSpace(name) ? nameof(DatabaseEntities) : name;
-        }
+        // Name of the data model that DatabaseEntities maps.
+        public string DatabaseMappingName { get; } = nameof(DatabaseEntities);
 
         // Creates each data-access object the caller does not hold yet.
         public static void Instance(ref IDbAccountingLeadgerEntry accountingLeadgerEntry, ref IDbServerConfig serverConfig,
