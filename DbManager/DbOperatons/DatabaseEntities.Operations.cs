@@ -17,27 +17,16 @@ namespace DbManager.DbOperatons
         // transaction already open on this context the body just runs in it (failures reach its owner).
         public bool ExecuteTransaction(Action<IDbContextTransaction> body)
         {
-            if (Database.CurrentTransaction != null)
+            var outer = Database.CurrentTransaction != null;
+            try
             {
-                body(Database.CurrentTransaction);
-                SaveChanges();
+                run(body, IsolationLevel.ReadCommitted);
                 return true;
             }
-            using (var transaction = Database.BeginTransaction())
+            catch (Exception ex) when (!outer)
             {
-                try
-                {
-                    body(transaction);
-                    SaveChanges();
-                    transaction.Commit();
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    rollback(transaction);
-                    Logger.Error(ex);
-                    return false;
-                }
+                Logger.Error(ex);
+                return false;
             }
         }
 
@@ -47,12 +36,19 @@ namespace DbManager.DbOperatons
         // Failures roll back and are rethrown.
         public int PerformTransactionWithinRepeatableReadAndTimeout(Action<IDbContextTransaction> body)
         {
+            return run(body, IsolationLevel.RepeatableRead);
+        }
+
+        // The body and SaveChanges in one transaction of the given level (or in the one already open);
+        // failures roll back and are rethrown. Returns the number of rows saved.
+        private int run(Action<IDbContextTransaction> body, IsolationLevel isolationLevel)
+        {
             if (Database.CurrentTransaction != null)
             {
                 body(Database.CurrentTransaction);
                 return SaveChanges();
             }
-            using (var transaction = Database.BeginTransaction(IsolationLevel.RepeatableRead))
+            using (var transaction = Database.BeginTransaction(isolationLevel))
             {
                 try
                 {
