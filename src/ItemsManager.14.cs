@@ -149,8 +149,9 @@ namespace Server.SF_ItemsManager {
                     t.Variant2 = Variant[t.Variant2.Value];
                 }
 
-                // Replaces the head office ID with the branch ID. A new item is inserted at once
-                // so that it has a branch ID before the child rows below use t.ID.
+                // Keeps the head office ID as ServerID and replaces the ID with the branch ID. A new
+                // item is inserted at once so that it has a branch ID before the child rows below use t.ID.
+                t.ServerID = t.ID;
                 t.ID = dbBo.Items.AsNoTracking().Where(w => w.ServerID == t.ServerID.Value).Select(s => s.ID).FirstOrDefault();
                 if (t.ID == 0)
                     dbBo.Items.SingleInsert(t);
@@ -158,6 +159,7 @@ namespace Server.SF_ItemsManager {
                 toUpdates.Add(t);
 
                 var barcodes = t.Barcodes.Select(s => s).ToList();
+                barcodes.ForEach(f => f.ItemId = t.ID);
 
                 var barcodeToCheck = barcodes.Select(s => s.Barcode).ToArray();
                 if (barcodeToCheck.Any())
@@ -173,6 +175,7 @@ namespace Server.SF_ItemsManager {
                 // Only price rows with a price group are sent. Without any, the item's branch
                 // prices are deleted.
                 var priceTable = t.PriceTable.Where(w => w.PriceGroupID != null).Select(s => s).ToList();
+                priceTable.ForEach(f => { f.ItemID = t.ID; f.PriceGroupID = keyPriceGroup[f.PriceGroupID.Value]; });
                 if (priceTable.Any())
                     priceTableItems.AddRange(priceTable);
                 else
@@ -181,6 +184,7 @@ namespace Server.SF_ItemsManager {
                 }
 
                 var suppliersRef = t.SuppliersReference.Where(w => w.SupplierID != null).Select(s => s).ToList();
+                suppliersRef.ForEach(f => { f.Item = t.ID; f.SupplierID = keySupp[f.SupplierID.Value]; f.Supplier = f.Supplier.HasValue ? keySupp[f.Supplier.Value] : null; });
                 if (suppliersRef.Any())
                     suppliersReferenceItems.AddRange(suppliersRef);
                 else
@@ -240,6 +244,8 @@ namespace Server.SF_ItemsManager {
                 var plu = t.PLUTable.Where(w => w.BalanceID != null).Select(s => s).ToList();
                 if (plu.Any()) {
                     foreach (var p in plu) {
+                        p.ItemID = t.ID;
+                        p.BalanceID = keyBalance[p.BalanceID.Value];
                         // Frees this PLU on the same balance from any other branch item before it
                         // is synced to this one.
                         dbBo.PLUTable.Where(w => w.PLU == p.PLU && w.PLU == p.PLU && w.BalanceID == p.BalanceID && w.ItemID != t.ID).DeleteFromQuery();
@@ -300,13 +306,14 @@ namespace Server.SF_ItemsManager {
             }
             // Runs after the image step so that the local ImagePath values are saved.
             dbBo.Items.BulkUpdate(toUpdates);
-            // BulkSynchronize also deletes destination rows absent from the list. The barcode call
-            // is skipped on an empty list so that it does not empty the table.
-            if (barcodesItems.Any()) dbBo.Barcodes.BulkSynchronize(barcodesItems);
-            dbBo.PriceTable.BulkSynchronize(priceTableItems);
-            dbBo.SuppliersReference.BulkSynchronize(suppliersReferenceItems);
-            dbBo.BillOfMaterials.BulkSynchronize(bomItems);
-            dbBo.PLUTable.BulkSynchronize(pluItems);
+            // Rows are matched on the item and their own link, never on the head office ID, and
+            // BulkSynchronize also deletes the branch rows of the listed items that are absent from
+            // the list; the delete-key subset leaves the rows of other items untouched.
+            if (barcodesItems.Any()) dbBo.Barcodes.BulkSynchronize(barcodesItems, operation => { operation.ColumnPrimaryKeyExpression = op => new { op.ItemId, op.Barcode }; operation.ColumnSynchronizeDeleteKeySubsetExpression = op => op.ItemId; });
+            dbBo.PriceTable.BulkSynchronize(priceTableItems, operation => { operation.ColumnPrimaryKeyExpression = op => new { op.ItemID, op.PriceGroupID }; operation.ColumnSynchronizeDeleteKeySubsetExpression = op => op.ItemID; });
+            dbBo.SuppliersReference.BulkSynchronize(suppliersReferenceItems, operation => { operation.ColumnPrimaryKeyExpression = op => new { op.Item, op.SupplierID }; operation.ColumnSynchronizeDeleteKeySubsetExpression = op => op.Item; });
+            dbBo.BillOfMaterials.BulkSynchronize(bomItems, operation => operation.ColumnSynchronizeDeleteKeySubsetExpression = op => op.ItemId);
+            dbBo.PLUTable.BulkSynchronize(pluItems, operation => { operation.ColumnPrimaryKeyExpression = op => new { op.ItemID, op.BalanceID, op.PLU }; operation.ColumnSynchronizeDeleteKeySubsetExpression = op => op.ItemID; });
         }
 
 

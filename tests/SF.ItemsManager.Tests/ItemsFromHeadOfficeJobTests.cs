@@ -17,7 +17,7 @@ namespace SF.ItemsManager.Tests
     {
         private const string HoName = "sf_t8_ho";
 
-        /// <summary>Head-office rows mapped to one slave: master data and two items, B made of A.</summary>
+        /// <summary>Head-office rows mapped to one slave: master data and two items, B made of A; C belongs to another shop.</summary>
         private sealed class HeadOffice
         {
             public readonly long Stamp = DateTime.Now.AddHours(-1).Ticks;
@@ -29,10 +29,12 @@ namespace SF.ItemsManager.Tests
             public Warehouses Warehouse;
             public Suppliers Supplier;
             public PriceGroups PriceGroup;
-            public Items A, B;
+            public Balances Balance;
+            public Items A, B, C;
 
             public HeadOffice(DatabaseEntities ho, bool mapDepartment = true, bool mapA = true)
             {
+                var other = ho.ServerSlave.Add(new ServerSlave { Name = "other", Enabled = true, LastSentData = 0 }).Entity;
                 Slave = ho.ServerSlave.Add(new ServerSlave { Name = "shop", Enabled = true, LastSentData = 0 }).Entity;
                 Account = ho.AccountingAccounts.Add(new AccountingAccounts { AccountingAccount = "60", UpdateDate = Stamp }).Entity;
                 // The child category comes before its parent, so the parent is fetched for it.
@@ -49,27 +51,30 @@ namespace SF.ItemsManager.Tests
                 PriceGroup = ho.PriceGroups.Add(new PriceGroups { PriceGroup = "retail", UpdateDate = Stamp }).Entity;
                 ho.SaveChanges();
                 Category.MainCategory = Parent.ID;
+                Balance = ho.Balances.Add(new Balances { Balance = "scale", WarehouseID = Warehouse.ID, UpdateDate = Stamp }).Entity;
                 ho.VatServerMap.Add(new VatServerMap { VATID = Vat.ID, ServerSlaveID = Slave.ID });
                 if (mapDepartment) ho.DepartmentsServerMap.Add(new DepartmentsServerMap { DepartmentsID = Department.ID, ServerSlaveID = Slave.ID });
                 ho.WarehousesServerMap.Add(new WarehousesServerMap { WarehousesID = Warehouse.ID, ServerSlaveID = Slave.ID });
                 ho.SuppliersServerMap.Add(new SuppliersServerMap { SuppliersID = Supplier.ID, ServerSlaveID = Slave.ID });
                 ho.PriceGroupServerMap.Add(new PriceGroupServerMap { PriceGroupsID = PriceGroup.ID, ServerSlaveID = Slave.ID });
-                A = Item(ho, "A", mapA);
-                B = Item(ho, "B", true);
+                // C comes first, so head-office item ids differ from the branch's.
+                C = Item(ho, "C", other);
+                A = Item(ho, "A", mapA ? Slave : null);
+                B = Item(ho, "B", Slave);
                 B.ImagePath = "b.png";
-                B.Barcodes.Add(new Barcodes { Barcode = "8001" });
-                B.PriceTable.Add(new PriceTable { PriceGroupID = PriceGroup.ID });
+                B.SuppliersReference.Add(new SuppliersReference { Supplier = Supplier.ID, SupplierID = Supplier.ID });
+                B.PLUTable.Add(new PLUTable { BalanceID = Balance.ID, PLU = 7 });
                 B.BillOfMaterials.Add(new BillOfMaterials { ItemIdMaterials = A.ID, MaterialType = 1, Quantity = 2 });
                 ho.SaveChanges();
             }
 
-            private Items Item(DatabaseEntities ho, string code, bool mapped)
+            private Items Item(DatabaseEntities ho, string code, ServerSlave slave)
             {
                 var item = ho.Items.Add(new Items { ItemCode = code, Description = code, Type = 1, UM = 1, VAT = Vat.ID, Category = Category.ID, Department = Department.ID, UpdateDate = Stamp }).Entity;
+                item.Barcodes.Add(new Barcodes { Barcode = "800" + code });
+                item.PriceTable.Add(new PriceTable { PriceGroupID = PriceGroup.ID });
                 ho.SaveChanges();
-                // 14.cs looks the branch item up by the head-office item's ServerID (its own id at the head office).
-                item.ServerID = item.ID;
-                if (mapped) ho.ItemsServerMap.Add(new ItemsServerMap { ItemsID = item.ID, ServerSlaveID = Slave.ID });
+                if (slave != null) ho.ItemsServerMap.Add(new ItemsServerMap { ItemsID = item.ID, ServerSlaveID = slave.ID });
                 ho.SaveChanges();
                 return item;
             }
@@ -84,6 +89,9 @@ namespace SF.ItemsManager.Tests
             bo.VAT.Add(new VAT { VatCode = "local", SubAccountingAccount = account.ID });
             bo.ItemsCategories.Add(new ItemsCategories { Category = "local" });
             bo.Departments.Add(new Departments { Department = "local" });
+            bo.Suppliers.Add(new Suppliers { Society = "local", SubAccountingAccount = account.ID });
+            bo.PriceGroups.Add(new PriceGroups { PriceGroup = "local" });
+            bo.Balances.Add(new Balances { Balance = "local" });
             bo.SaveChanges();
             return bo;
         }
@@ -97,7 +105,7 @@ namespace SF.ItemsManager.Tests
 
         private static FieldInfo Field(string name) => typeof(Server.SF_ItemsManager.ItemsManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
 
-        private static long? LastSentData(DatabaseEntities ho) => ho.ServerSlave.AsNoTracking().Single().LastSentData;
+        private static long? LastSentData(DatabaseEntities ho) => ho.ServerSlave.AsNoTracking().Single(w => w.Name == "shop").LastSentData;
 
         [Fact]
         public void A_slave_imports_master_data_items_and_images_from_the_head_office()
@@ -123,11 +131,18 @@ namespace SF.ItemsManager.Tests
             property.ItemsImageFolder = images;
 
             var manager = new Server.SF_ItemsManager.ItemsManager();
+            string rows = null;
             manager.Start();
             try
             {
                 Assert.True(Jobs.Within(120, () => LastSentData(ho) == h.Stamp));
                 Assert.True((bool)Field("_canImportOtherData").GetValue(manager));
+                rows = Rows(bo);
+                // A later pass carries A alone and leaves B's rows as they were.
+                h.A.Description = "A2";
+                h.A.UpdateDate = DateTime.Now.Ticks;
+                ho.SaveChanges();
+                Assert.True(Jobs.Within(60, () => LastSentData(ho) == h.A.UpdateDate));
             }
             finally
             {
@@ -151,17 +166,28 @@ namespace SF.ItemsManager.Tests
 
             var a = bo.Items.AsNoTracking().Single(w => w.ServerID == h.A.ID);
             var b = bo.Items.AsNoTracking().Single(w => w.ServerID == h.B.ID);
+            Assert.Equal("A2", a.Description);
+            Assert.NotEqual(h.B.ID, b.ID);
+            Assert.False(bo.Items.Any(w => w.ServerID == h.C.ID));
             Assert.Equal((category.ID, department.ID, vat.ID), (b.Category.Value, b.Department.Value, b.VAT));
             Assert.Equal(Path.Combine(images, "b.png"), b.ImagePath);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(b.ImagePath));
             var bom = bo.BillOfMaterials.AsNoTracking().Single();
             Assert.Equal((b.ID, a.ID, 2.0), (bom.ItemId, bom.ItemIdMaterials, bom.Quantity));
-            // 14.cs copies barcodes and prices with the head-office ids; the branch has no items or
-            // price groups of its own, so those ids are the branch's too.
-            Assert.Equal(b.ID, bo.Barcodes.AsNoTracking().Single(w => w.Barcode == "8001").ItemId);
-            Assert.Equal(b.ID, bo.PriceTable.AsNoTracking().Single().ItemID);
+            var supplier = bo.Suppliers.AsNoTracking().Single(w => w.ServerID == h.Supplier.ID).ID;
+            var priceGroup = bo.PriceGroups.AsNoTracking().Single(w => w.ServerID == h.PriceGroup.ID).ID;
+            var balance = bo.Balances.AsNoTracking().Single(w => w.ServerID == h.Balance.ID).ID;
+            Assert.Equal($"{a.ID} 800A {priceGroup}|{b.ID} 800B {priceGroup} {supplier} {supplier} {balance} 7", rows);
+            Assert.Equal(rows, Rows(bo));
             Directory.Delete(folder, true);
         }
+
+        /// <summary>Each branch item with its barcodes, price groups, suppliers and PLUs.</summary>
+        private static string Rows(DatabaseEntities bo) => string.Join("|", bo.Items.AsNoTracking().Where(w => w.ServerID != null).OrderBy(o => o.ServerID).ToList().Select(i => string.Join(" ",
+            new object[] { i.ID }.Concat(bo.Barcodes.AsNoTracking().Where(w => w.ItemId == i.ID).Select(s => s.Barcode).ToList())
+                .Concat(bo.PriceTable.AsNoTracking().Where(w => w.ItemID == i.ID).Select(s => s.PriceGroupID).ToList().Cast<object>())
+                .Concat(bo.SuppliersReference.AsNoTracking().Where(w => w.Item == i.ID).ToList().SelectMany(s => new object[] { s.Supplier, s.SupplierID }))
+                .Concat(bo.PLUTable.AsNoTracking().Where(w => w.ItemID == i.ID).ToList().SelectMany(s => new object[] { s.BalanceID, s.PLU })))));
 
         [Theory]
         [InlineData("Department")]
