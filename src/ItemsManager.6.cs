@@ -101,6 +101,7 @@ namespace Server.SF_ItemsManager
 
                              if (docServer.Confirmed)
                              {
+                                 ds.ServerID = docServer.ID;
                                  ds.Code = docServer.Code;
                                  ds.RetailStoreID = docServer.RetailStoreID;
 
@@ -225,7 +226,7 @@ namespace Server.SF_ItemsManager
                     {
                         notSend = notSend && dbBo.ExecuteTransaction(execute: () =>
                         {
-                            var ds = dbBo.Rates.Local.FirstOrDefault(f => f.Code == rate.Code
+                            var ds = dbBo.Rates.FirstOrDefault(f => f.Code == rate.Code
                                                                           && f.RetailStoreID == rate.RetailStoreID
                                                                           && f.ItemID == rate.ItemID);
                             if (ds == null)
@@ -251,7 +252,7 @@ namespace Server.SF_ItemsManager
                             ds.Date = rate.Date;
                             ds.UserCode = rate.UserCode;
 
-                            dbBo.Rates.Add(ds);
+                            dbBo.Rates.Update(ds);
                         });
                     }
                 }
@@ -283,10 +284,11 @@ namespace Server.SF_ItemsManager
                         notSend = notSend && dbBo.ExecuteTransaction(execute: () =>
                         {
                             // Gift cards are matched on GiftCardsTypeID alone.
-                            var gc = dbBo.GiftCards.Local.FirstOrDefault(f => f.GiftCardsTypeID == giftCard.GiftCardsTypeID);
+                            var gc = dbBo.GiftCards.FirstOrDefault(f => f.GiftCardsTypeID == giftCard.GiftCardsTypeID);
                             if (gc == null)
                                 gc = new DbManager.DbOperatons.GiftCards();
 
+                            gc.ServerID = giftCard.ID;
                             gc.GiftCardsTypeID = giftCard.GiftCardsTypeID;
                             gc.UpdateDate = giftCard.UpdateDate;
                             gc.ItemID = giftCard.ItemID;
@@ -294,7 +296,7 @@ namespace Server.SF_ItemsManager
                             gc.RedeemMonths = giftCard.RedeemMonths;
                             gc.UsageType = giftCard.UsageType;
 
-                            dbBo.GiftCards.Add(gc);
+                            dbBo.GiftCards.Update(gc);
                         });
                     }
                 }
@@ -325,10 +327,11 @@ namespace Server.SF_ItemsManager
                         notSend = notSend && dbBo.ExecuteTransaction(execute: () =>
                         {
                             // Coupons are matched on Code alone.
-                            var cp = dbBo.Coupons.Local.FirstOrDefault(f => f.Code == coupon.Code);
+                            var cp = dbBo.Coupons.FirstOrDefault(f => f.Code == coupon.Code);
                             if (cp == null)
                                 cp = new DbManager.DbOperatons.Coupons();
 
+                            cp.ServerID = coupon.ID;
                             cp.Code = coupon.Code;
                             cp.UpdateDate = coupon.UpdateDate;
                             cp.Description = coupon.Description;
@@ -340,7 +343,7 @@ namespace Server.SF_ItemsManager
                             cp.ValidTo = coupon.ValidTo;
                             cp.UsageType = coupon.UsageType;
 
-                            dbBo.Coupons.Add(cp);
+                            dbBo.Coupons.Update(cp);
                         });
                     }
                 }

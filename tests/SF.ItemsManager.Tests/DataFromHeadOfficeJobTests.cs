@@ -18,8 +18,19 @@ namespace SF.ItemsManager.Tests
             master.Item(ho, "other");
             var hoItem = master.Item(ho, "A");
             var tick = DateTime.Now.AddMinutes(-5).Ticks;
-            ho.Documents.Add(new Documents { Code = "T1", RetailStoreID = 7, Type = 6, Confirmed = true, Date = tick, UpdateDate = tick, WarehouseId = hoWarehouse,
-                DocumentLines = { new DocumentLines { Code = "T1", RetailStoreID = 7, LineId = 1, Barcode = "800", Qty = 2 } } });
+            var other = ho.Warehouses.Add(new Warehouses { Warehouse = "other", SubAccountingAccount = ho.AccountingAccounts.Single().ID }).Entity;
+            ho.SaveChanges();
+            // T1 and T2 come in on two passes, T3 (another warehouse) stays out; rates, cards and coupons come on every pass.
+            foreach (var (code, at) in new[] { ("T1", 0), ("T2", 1), ("T3", 0) })
+            {
+                var doc = ho.Documents.Add(new Documents { Code = code, RetailStoreID = 7, Type = 6, Confirmed = true, Date = tick, UpdateDate = tick + at, WarehouseId = code == "T3" ? other.ID : hoWarehouse,
+                    DocumentLines = { new DocumentLines { Code = code, RetailStoreID = 7, LineId = 1, Barcode = "800", Qty = 2 },
+                        new DocumentLines { Code = code, RetailStoreID = 7, LineId = 2, Barcode = "801" } } }).Entity;
+                if (code == "T3") continue;
+                ho.Rates.Add(new Rates { Documents = doc, Code = code, RetailStoreID = 7, UpdateDate = tick + 2 });
+                ho.GiftCards.Add(new GiftCards { GiftCardsTypeID = at + 1, UpdateDate = tick + 3 });
+                ho.Coupons.Add(new Coupons { Code = "H" + code, UpdateDate = tick + 3 });
+            }
             ho.ItemStocks.Add(new ItemStocks { ItemId = hoItem.ID, WarehouseId = hoWarehouse, Quantity = 5, UpdateDate = tick + 1 });
             var till = ho.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = hoWarehouse, State = 0 }).Entity;
             ho.SaveChanges();
@@ -31,13 +42,17 @@ namespace SF.ItemsManager.Tests
             var customer = Customer(bo, "Rossi");
             var sale = master.Document(bo, 7, new DocumentLines { LineType = 8, ItemId = item.ID, Quantity = 1, CustomerID = customer.ID });
             sale.UpdateDate = tick - 1;
+            master.Document(bo, 4, new DocumentLines { LineType = 8, ItemId = item.ID, Quantity = 1 });
+            bo.GiftCards.AddRange(new GiftCards { CardCode = "B1" }, new GiftCards { CardCode = "B2" });
+            bo.Coupons.AddRange(new Coupons { Code = "B1" }, new Coupons { Code = "B2" });
             bo.SaveChanges();
 
             var manager = new Server.SF_ItemsManager.ItemsManager();
             manager.Start();
             try
             {
-                Assert.True(Jobs.Within(90, () => ho.ServerSlave.AsNoTracking().Single().LastImport == tick));
+                // Three passes: T1, T2, then the rates, cards and coupons' tick.
+                Assert.True(Jobs.Within(90, () => ho.ServerSlave.AsNoTracking().Single().LastImport == tick + 3));
             }
             finally
             {
@@ -47,7 +62,13 @@ namespace SF.ItemsManager.Tests
 
             var copy = bo.Documents.AsNoTracking().Single(w => w.Code == "T1" && w.RetailStoreID == 7);
             Assert.Equal(hoWarehouse, copy.WarehouseId);
-            Assert.Equal("800", bo.DocumentLines.AsNoTracking().Single(w => w.Code == "T1").Barcode);
+            Assert.Equal(new[] { "800", "801", "800", "801" }, bo.DocumentLines.AsNoTracking().Where(w => w.Code.StartsWith("T")).OrderBy(o => o.Code).ThenBy(o => o.LineId).Select(s => s.Barcode));
+            // One branch row per head-office row and back: the head office's own plus the branch's new ones, no echoes.
+            Assert.Equal((5, 4, 4), (ho.Documents.Count(), ho.GiftCards.Count(), ho.Coupons.Count()));
+            Assert.Equal(ho.Documents.Where(w => w.Code != "T3").Select(s => (long?)s.ID).OrderBy(o => o), bo.Documents.Select(s => s.ServerID).OrderBy(o => o));
+            Assert.Equal(ho.GiftCards.Select(s => (long?)s.ID).OrderBy(o => o), bo.GiftCards.Select(s => s.ServerID).OrderBy(o => o));
+            Assert.Equal(ho.Coupons.Select(s => (long?)s.ID).OrderBy(o => o), bo.Coupons.Select(s => s.ServerID).OrderBy(o => o));
+            Assert.Equal(new[] { "T1", "T2" }, bo.Rates.Select(s => s.Code).OrderBy(o => o));
             Assert.Equal(5, bo.ItemStocks.AsNoTracking().Single(w => w.ItemId == item.ID).Quantity);
             Assert.Equal(2, ho.CashBarrier.AsNoTracking().Single().State);
 
