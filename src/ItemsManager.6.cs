@@ -227,8 +227,8 @@ namespace Server.SF_ItemsManager
                         notSend = notSend && dbBo.ExecuteTransaction(execute: () =>
                         {
                             var ds = dbBo.Rates.FirstOrDefault(f => f.Code == rate.Code
-                                                                          && f.RetailStoreID == rate.RetailStoreID
-                                                                          && f.ItemID == rate.ItemID);
+                                                                    && f.RetailStoreID == rate.RetailStoreID
+                                                                    && f.ItemID == rate.ItemID);
                             if (ds == null)
                                 ds = new DbManager.DbOperatons.Rates();
 
