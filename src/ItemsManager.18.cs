@@ -67,27 +67,42 @@ namespace Server.SF_ItemsManager
                 // write.
                 if (itemStockBO.Count == 0 && itemValueStocksBO.Count == 0 && itemPriceHistoryBO.Count == 0 && itemsCostBO.Count == 0 && itemLotsAndExpirationsBO.Count == 0) return;
 
+                // At the head office the rows carry its item, warehouse and variant ids (the branch rows'
+                // ServerID). They are detached first, so the branch never saves them with these ids.
+                var items = dbBo.Items.AsNoTracking().Where(w => w.ServerID != null).ToDictionary(k => k.ID, v => v.ServerID.Value);
+                var warehouses = dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID != null).ToDictionary(k => k.ID, v => v.ServerID.Value);
+                var variants = dbBo.ItemVariantLine.AsNoTracking().Where(w => w.ServerID != null).ToDictionary(k => k.ID, v => v.ServerID.Value);
+                long? variant(long? id) => id.HasValue ? variants[id.Value] : null;
+                dbBo.ChangeTracker.Clear();
+                itemStockBO.ForEach(s => (s.ItemId, s.WarehouseId, s.Variant1, s.Variant2) = (items[s.ItemId], warehouses[s.WarehouseId], variant(s.Variant1), variant(s.Variant2)));
+                itemValueStocksBO.ForEach(s => (s.ItemId, s.WarehouseId) = (items[s.ItemId], warehouses[s.WarehouseId]));
+                itemsCostBO.ForEach(s => (s.ItemId, s.WarehouseId) = (items[s.ItemId], warehouses[s.WarehouseId]));
+                itemLotsAndExpirationsBO.ForEach(s => (s.ItemId, s.WarehouseId) = (items[s.ItemId], warehouses[s.WarehouseId]));
+
                 #endregion
                 #region Massive write
 
                 Logger.Debug(GetCurrentMethod() + ": *** Writing Items stocks to HeadOffice database ***");
 
-                // All merges run in one RepeatableRead transaction, so the tables are written
-                // together.
-                executeUploadTransaction("ItemStocks", MasterServerId, trackItemsStocksDependencies, (transaction) =>
+                // All merges run in one RepeatableRead transaction of the head office, so the tables are
+                // written together. Stocks, value stocks and costs update the head-office row of their item
+                // and warehouse (and variants), else are inserted; a stock takes that row's ID (0 for none)
+                // instead of a key of columns, as a null variant would match no row.
+                executeUploadTransaction("ItemStocks", MasterServerId, trackItemsStocksDependencies, (transaction) => dbHo.PerformTransactionWithinRepeatableReadAndTimeout(hoTransaction =>
                 {
-                    if (itemStockBO.Any()) dbBo.ItemStocks.BulkMerge(itemStockBO);
-                    if (itemValueStocksBO.Any()) dbBo.ItemValueStocks.BulkMerge(itemValueStocksBO);
-                    if (itemPriceHistoryBO.Any()) dbBo.ItemPriceHistory.BulkMerge(itemPriceHistoryBO);
-                    if (itemsCostBO.Any()) dbBo.ItemsCost.BulkMerge(itemsCostBO);
+                    itemStockBO.ForEach(s => s.ID = dbHo.ItemStocks.Where(w => w.ItemId == s.ItemId && w.WarehouseId == s.WarehouseId && w.Variant1 == s.Variant1 && w.Variant2 == s.Variant2).Select(x => x.ID).FirstOrDefault());
+                    if (itemStockBO.Any()) dbHo.ItemStocks.BulkMerge(itemStockBO);
+                    if (itemValueStocksBO.Any()) dbHo.ItemValueStocks.BulkMerge(itemValueStocksBO, operation => operation.ColumnPrimaryKeyExpression = op => new { op.ItemId, op.WarehouseId });
+                    if (itemPriceHistoryBO.Any()) dbHo.ItemPriceHistory.BulkMerge(itemPriceHistoryBO);
+                    if (itemsCostBO.Any()) dbHo.ItemsCost.BulkMerge(itemsCostBO, operation => operation.ColumnPrimaryKeyExpression = op => new { op.ItemId, op.WarehouseId });
                     if (itemLotsAndExpirationsBO.Any())
                     {
                         // Rows with ID 0 are inserted as new, and rows with a positive ID are
                         // updated. Rows with a negative ID are neither inserted nor updated.
-                        dbBo.ItemLotsAndExpirations.BulkInsert(itemLotsAndExpirationsBO.Where(w => w.ID == 0));
-                        dbBo.ItemLotsAndExpirations.BulkUpdate(itemLotsAndExpirationsBO.Where(w => w.ID > 0));
+                        dbHo.ItemLotsAndExpirations.BulkInsert(itemLotsAndExpirationsBO.Where(w => w.ID == 0));
+                        dbHo.ItemLotsAndExpirations.BulkUpdate(itemLotsAndExpirationsBO.Where(w => w.ID > 0));
                     }
-                }, serverSlave?.ServerId ?? 0, isolationLevel: System.Data.IsolationLevel.RepeatableRead);
+                }), serverSlave?.ServerId ?? 0, isolationLevel: System.Data.IsolationLevel.RepeatableRead);
 
                 #endregion
             }

@@ -280,10 +280,11 @@ namespace Server.SF_ItemsManager
                         var meatControl = dbBo.MeatControl.AsNoTracking().Where(w => w.ServerID == meatControlServer.ID).FirstOrDefault();
                         if (meatControl is null)
                         {
-                            // A new record gets only the document link. All other values come from
-                            // the assignments below.
+                            // A new record gets the document link and the head-office key it is
+                            // found by. All other values come from the assignments below.
                             meatControl = new MeatControl
                             {
+                                ServerID = meatControlServer.ID,
                                 DocumentId = doc.ID,
                             };
                         }
@@ -319,6 +320,7 @@ namespace Server.SF_ItemsManager
                                 var cashId = dbBo.CashBarrier.AsNoTracking().Where(w => w.ServerID == cashOperationsServer.CashID).Select(s => new { s.ID }).FromCache().First().ID;
                                 cashOperations = new CashOperations
                                 {
+                                    ServerID = cashOperationsServer.ID,
                                     DocumentID = doc.ID,
                                     CashID = cashId
                                 };

@@ -12,17 +12,33 @@ namespace SF.ItemsManager.Tests
         [Fact]
         public void getItemsStocksFromBOToHO_merges_the_newer_rows_and_bumps_the_documents_of_the_slave()
         {
+            using var ho = TestDatabase.HeadOffice("sf_t10_stocks_ho");
             using var bo = TestDatabase.Branch("sf_t10_stocks");
             var doc = SeedStocks(bo, serverSrvId: 7);
+            // Head-office ids differ from the branch's: item 2 in warehouse 2; the unrelated stock row has the branch row's ID.
+            new Master(ho);
+            var hm = new Master(ho);
+            var (other, item) = (hm.Item(ho, "X"), hm.Item(ho, "A"));
+            ho.ItemStocks.AddRange(new ItemStocks { ItemId = other.ID, WarehouseId = hm.Warehouse.ID, Quantity = 9 }, new ItemStocks { ItemId = item.ID, WarehouseId = hm.Warehouse.ID, Quantity = 1 });
+            ho.ItemsCost.Add(new ItemsCost { ItemId = item.ID, WarehouseId = hm.Warehouse.ID, AvgCost = 1 });
+            ho.SaveChanges();
+            (bo.Items.Single().ServerID, bo.Warehouses.Single().ServerID) = (item.ID, hm.Warehouse.ID);
+            bo.SaveChanges();
 
             new Server.SF_ItemsManager.ItemsManager().getItemsStocksFromBOToHO(Slave(7, 100));
+
+            Assert.Equal(new[] { (other.ID, hm.Warehouse.ID, 9.0), (item.ID, hm.Warehouse.ID, 4.0) },
+                ho.ItemStocks.AsNoTracking().OrderBy(o => o.ID).AsEnumerable().Select(s => (s.ItemId, s.WarehouseId, s.Quantity)));
+            var (value, cost) = (ho.ItemValueStocks.AsNoTracking().Single(), ho.ItemsCost.AsNoTracking().Single());
+            Assert.Equal((item.ID, hm.Warehouse.ID, 4.0, 8.0, item.ID, hm.Warehouse.ID, 2.0),
+                (value.ItemId, value.WarehouseId, value.Quantity, value.Value, cost.ItemId, cost.WarehouseId, cost.AvgCost));
 
             Assert.True(bo.Documents.AsNoTracking().Single(w => w.ID == doc.ID).UpdateDate > 0);
             Assert.True(bo.DocumentLines.AsNoTracking().Single(w => w.DocumentId == doc.ID).UpdateDate > 0);
             Assert.True(bo.Warehouses.AsNoTracking().Single().UpdateDate > 0);
             Assert.True(bo.Suppliers.AsNoTracking().Single().UpdateDate > 0);
             Assert.True(bo.Customers.AsNoTracking().Single().UpdateDate > 0);
-            Assert.Equal(4, bo.ItemStocks.AsNoTracking().Single().Quantity);
+            Assert.Equal((bo.Items.Single().ID, 4.0), bo.ItemStocks.AsNoTracking().AsEnumerable().Select(s => (s.ItemId, s.Quantity)).Single());
             Assert.Equal("L1", bo.ItemLotsAndExpirations.AsNoTracking().Single().Lot);
         }
 
@@ -103,7 +119,10 @@ namespace SF.ItemsManager.Tests
             var hoDoc = h.Document(ho);
             b.MapTo(bo, h);
 
-            new Server.SF_ItemsManager.ItemsManager().getDocumentFromHOToBO(hoDoc);
+            var manager = new Server.SF_ItemsManager.ItemsManager();
+
+            manager.getDocumentFromHOToBO(hoDoc);
+            manager.getDocumentFromHOToBO(hoDoc);
 
             var doc = bo.Documents.AsNoTracking().Single(w => w.ServerID == hoDoc.ID);
             Assert.Equal(("DOC", 30.0, b.Customer.ID, b.Master.Supplier.ID, b.Master.Warehouse.ID, b.Location.ID, b.Payment.ID),
