@@ -97,8 +97,10 @@ namespace Server.SF_ItemsManager
                     if (itemsCostBO.Any()) dbHo.ItemsCost.BulkMerge(itemsCostBO, operation => operation.ColumnPrimaryKeyExpression = op => new { op.ItemId, op.WarehouseId });
                     if (itemLotsAndExpirationsBO.Any())
                     {
-                        // Rows with ID 0 are inserted as new, and rows with a positive ID are
+                        // A branch lot takes the ID of the head-office lot of its item, warehouse and lot
+                        // (0 for none). Rows with ID 0 are inserted as new, and rows with a positive ID are
                         // updated. Rows with a negative ID are neither inserted nor updated.
+                        itemLotsAndExpirationsBO.Where(w => w.ID > 0).ToList().ForEach(s => s.ID = dbHo.ItemLotsAndExpirations.Where(w => w.ItemId == s.ItemId && w.WarehouseId == s.WarehouseId && w.Lot == s.Lot).Select(x => x.ID).FirstOrDefault());
                         dbHo.ItemLotsAndExpirations.BulkInsert(itemLotsAndExpirationsBO.Where(w => w.ID == 0));
                         dbHo.ItemLotsAndExpirations.BulkUpdate(itemLotsAndExpirationsBO.Where(w => w.ID > 0));
                     }

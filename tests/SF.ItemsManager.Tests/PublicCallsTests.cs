@@ -32,6 +32,7 @@ namespace SF.ItemsManager.Tests
             var (value, cost) = (ho.ItemValueStocks.AsNoTracking().Single(), ho.ItemsCost.AsNoTracking().Single());
             Assert.Equal((item.ID, hm.Warehouse.ID, 4.0, 8.0, item.ID, hm.Warehouse.ID, 2.0),
                 (value.ItemId, value.WarehouseId, value.Quantity, value.Value, cost.ItemId, cost.WarehouseId, cost.AvgCost));
+            Assert.Equal((item.ID, "L1"), ho.ItemLotsAndExpirations.AsNoTracking().AsEnumerable().Select(s => (s.ItemId, s.Lot)).Single());
 
             Assert.True(bo.Documents.AsNoTracking().Single(w => w.ID == doc.ID).UpdateDate > 0);
             Assert.True(bo.DocumentLines.AsNoTracking().Single(w => w.DocumentId == doc.ID).UpdateDate > 0);
