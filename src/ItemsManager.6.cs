@@ -113,11 +113,11 @@ namespace Server.SF_ItemsManager
 
                                  ds.UpdateDate = docServer.UpdateDate;
                                  // Each warehouse is kept only on the side that belongs to this
-                                 // branch, and the other becomes null. Example: a transfer from a
+                                 // branch, as the branch's own id, and the other becomes null. Example: a transfer from a
                                  // warehouse of branch A to one of branch B reaches A with only
                                  // WarehouseId set and B with only WarehouseDestinationID set.
-                                 ds.WarehouseId = (((docServer.Warehouses.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseId : default(long?)));
-                                 ds.WarehouseDestinationID = ((docServer.Warehouses1?.ServerSlaveID == serverSlave.ID) ? docServer.WarehouseDestinationID : default(long?));
+                                 ds.WarehouseId = (((docServer.Warehouses.ServerSlaveID == serverSlave.ID) ? dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID == docServer.WarehouseId).Select(s => (long?)s.ID).First() : default(long?)));
+                                 ds.WarehouseDestinationID = ((docServer.Warehouses1?.ServerSlaveID == serverSlave.ID) ? dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID == docServer.WarehouseDestinationID).Select(s => (long?)s.ID).First() : default(long?));
                                  ds.ClientsTrdrForm = docServer.ClientsTrdrForm;
 
                                  ds.Serie = docServer.Serie;
@@ -146,7 +146,7 @@ namespace Server.SF_ItemsManager
                                              RetailStoreID = dl.RetailStoreID,
                                              LineId = dl.LineId,
                                              Barcode = dl.Barcode,
-                                             ItemId = dl.ItemId,
+                                             ItemId = dl.ItemId is null ? null : (long?)dbBo.Items.AsNoTracking().Where(w => w.ServerID == dl.ItemId).Select(s => s.ID).First(),
                                              Qty = (decimal)dl.Qty,
                                              Value = dl.Value,
                                              MUValue = dl.MUValue,

@@ -14,25 +14,28 @@ namespace SF.ItemsManager.Tests
         public void Slave_loop_takes_a_document_in_and_sends_customer_and_sale_out()
         {
             var (ho, bo, slave, master) = Databases("sf_t9_job");
-            var hoWarehouse = ho.Warehouses.Single().ID;
+            // The slave's head-office warehouse and item have other ids than the branch's; the first warehouse goes to no slave.
+            var other = ho.Warehouses.Single();
+            other.ServerSlaveID = null;
             master.Item(ho, "other");
             var hoItem = master.Item(ho, "A");
             var tick = DateTime.Now.AddMinutes(-5).Ticks;
-            var other = ho.Warehouses.Add(new Warehouses { Warehouse = "other", SubAccountingAccount = ho.AccountingAccounts.Single().ID }).Entity;
+            var hoWarehouse = ho.Warehouses.Add(new Warehouses { Warehouse = "shop", SubAccountingAccount = other.SubAccountingAccount, ServerSlaveID = slave.ID }).Entity;
             ho.SaveChanges();
+            master.Warehouse.ServerID = hoWarehouse.ID;
             // T1 and T2 come in on two passes, T3 (another warehouse) stays out; rates, cards and coupons come on every pass.
             foreach (var (code, at) in new[] { ("T1", 0), ("T2", 1), ("T3", 0) })
             {
-                var doc = ho.Documents.Add(new Documents { Code = code, RetailStoreID = 7, Type = 6, Confirmed = true, Date = tick, UpdateDate = tick + at, WarehouseId = code == "T3" ? other.ID : hoWarehouse,
-                    DocumentLines = { new DocumentLines { Code = code, RetailStoreID = 7, LineId = 1, Barcode = "800", Qty = 2 },
-                        new DocumentLines { Code = code, RetailStoreID = 7, LineId = 2, Barcode = "801" } } }).Entity;
+                var doc = ho.Documents.Add(new Documents { Code = code, RetailStoreID = 7, Type = 6, Confirmed = true, Date = tick, UpdateDate = tick + at, WarehouseId = code == "T3" ? other.ID : hoWarehouse.ID,
+                    DocumentLines = { new DocumentLines { Code = code, RetailStoreID = 7, LineId = 1, Barcode = "800", Qty = 2, ItemId = hoItem.ID },
+                        new DocumentLines { Code = code, RetailStoreID = 7, LineId = 2, Barcode = "801", ItemId = hoItem.ID } } }).Entity;
                 if (code == "T3") continue;
                 ho.Rates.Add(new Rates { Documents = doc, Code = code, RetailStoreID = 7, UpdateDate = tick + 2 });
                 ho.GiftCards.Add(new GiftCards { GiftCardsTypeID = at + 1, UpdateDate = tick + 3 });
                 ho.Coupons.Add(new Coupons { Code = "H" + code, UpdateDate = tick + 3 });
             }
-            ho.ItemStocks.Add(new ItemStocks { ItemId = hoItem.ID, WarehouseId = hoWarehouse, Quantity = 5, UpdateDate = tick + 1 });
-            var till = ho.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = hoWarehouse, State = 0 }).Entity;
+            ho.ItemStocks.Add(new ItemStocks { ItemId = hoItem.ID, WarehouseId = hoWarehouse.ID, Quantity = 5, UpdateDate = tick + 1 });
+            var till = ho.CashBarrier.Add(new CashBarrier { CashCode = "1", Warehouse = hoWarehouse.ID, State = 0 }).Entity;
             ho.SaveChanges();
 
             bo.ServerConfig.Add(new ServerConfig { ServerType = 2, AddressHO = TestDatabase.Address, DbNameHO = "sf_t9_job_ho", ServerSlaveID = slave.ID });
@@ -61,8 +64,8 @@ namespace SF.ItemsManager.Tests
             Assert.True(manager.WaitForLoops(30000));
 
             var copy = bo.Documents.AsNoTracking().Single(w => w.Code == "T1" && w.RetailStoreID == 7);
-            Assert.Equal(hoWarehouse, copy.WarehouseId);
-            Assert.Equal(new[] { "800", "801", "800", "801" }, bo.DocumentLines.AsNoTracking().Where(w => w.Code.StartsWith("T")).OrderBy(o => o.Code).ThenBy(o => o.LineId).Select(s => s.Barcode));
+            Assert.Equal(master.Warehouse.ID, copy.WarehouseId);
+            Assert.Equal(new[] { "800", "801", "800", "801" }, bo.DocumentLines.AsNoTracking().Where(w => w.Code.StartsWith("T") && w.ItemId == item.ID).OrderBy(o => o.Code).ThenBy(o => o.LineId).Select(s => s.Barcode));
             // One branch row per head-office row and back: the head office's own plus the branch's new ones, no echoes.
             Assert.Equal((5, 4, 4), (ho.Documents.Count(), ho.GiftCards.Count(), ho.Coupons.Count()));
             Assert.Equal(ho.Documents.Where(w => w.Code != "T3").Select(s => (long?)s.ID).OrderBy(o => o), bo.Documents.Select(s => s.ServerID).OrderBy(o => o));
