@@ -51,8 +51,8 @@ namespace Server.SF_ItemsManager
                 }
             }
             // The merge also covers rows that were just inserted, which rewrites them with the
-            // same values.
-            dbBo.AccountingAccounts.BulkMerge(warehousesAccountingAccounts , operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
+            // same values. An account shared by several warehouses is merged once.
+            dbBo.AccountingAccounts.BulkMerge(warehousesAccountingAccounts.DistinctBy(d => d.ID), operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
             
             
             // This is read after the account merge and holds server warehouse ID to local ID.
@@ -216,12 +216,14 @@ namespace Server.SF_ItemsManager
 
                     //Sincronizza liste di testo valide
                     List<BalancesTextList> currentBalancesTextList = new List<BalancesTextList>();
-                    foreach (var balancesTextList in balance.BalancesTextList)
+                    // The head-office scale's lists; one the branch does not hold yet gets ID 0 and is inserted.
+                    foreach (var balancesTextList in balancesToSend.First(f => f.ID == balance.ServerID).BalancesTextList)
                     {
                         currentBalancesTextList.Add(new BalancesTextList
                         {
-                            ID = balancesTextListKeys != null ? balancesTextListKeys[balancesTextList.ID] : 0,
-                            BalancesID = balancesTextList.BalancesID,
+                            ID = balancesTextListKeys.TryGetValue(balancesTextList.ID, out var textListId) ? textListId : 0,
+                            ServerID = balancesTextList.ID,
+                            BalancesID = balance.ID,
                             TextList = balancesTextList.TextList,
                             TextListID = balancesTextList.TextListID,
                             TextListDescription = balancesTextList.TextListDescription

@@ -59,8 +59,8 @@ namespace Server.SF_ItemsManager
                 }
             }
             // Every account now has a local ID, so merging on ID updates the rows with the server
-            // values.
-            dbBo.AccountingAccounts.BulkMerge(sfAccountingAccounts, operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
+            // values. An account shared by several suppliers is merged once.
+            dbBo.AccountingAccounts.BulkMerge(sfAccountingAccounts.DistinctBy(d => d.ID), operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
             var sfSuppliers = suppliersToSend.AsEnumerable().Select(s => new Suppliers
             {
                 ServerID = s.ID,
@@ -99,8 +99,10 @@ namespace Server.SF_ItemsManager
             // before those that have one.
             foreach (var curr in sfSuppliers.OrderBy(o => o.RebillingFor))//to set rebilling first
             {
-                // RebillingFor is a server id. It is remapped only when its target already has a
-                // local id, because the dictionary indexer below throws when the key is missing.
+                // RebillingFor is a server id. A target without a local id yet is cleared, so the
+                // supplier itself is still mapped below; the dictionary indexer would throw on it.
+                if (curr.RebillingFor != null && !suppliersKeys.ContainsKey(curr.RebillingFor.Value))
+                    curr.RebillingFor = null;
                 if (curr.RebillingFor == null || suppliersKeys.Keys.Contains(curr.RebillingFor.Value))
                 {
                     curr.RebillingFor = curr.RebillingFor == null || suppliersKeys == null ? null : suppliersKeys[curr.RebillingFor.Value];
@@ -205,7 +207,7 @@ namespace Server.SF_ItemsManager
                     sfAccountingAccount.ID = accountingKeys[sfAccountingAccount.ServerID.Value];
                 }
             }
-            dbBo.AccountingAccounts.BulkMerge(sfAccountingAccounts, operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
+            dbBo.AccountingAccounts.BulkMerge(sfAccountingAccounts.DistinctBy(d => d.ID), operation => operation.ColumnPrimaryKeyExpression = op => op.ID);
             // Server id to local id maps. A null PaymentTypeID or PriceGroupID stays null. Any
             // non-null id must already exist locally, or the indexer throws while the array is
             // built.
@@ -215,7 +217,7 @@ namespace Server.SF_ItemsManager
             var sfCustomers = customersToSend.AsEnumerable().Select(customer => new Customers
             {
                 ServerID = customer.ID,
-                AccountingAccountID = customer.AccountingAccounts.ID,
+                AccountingAccountID = accountingKeys[customer.AccountingAccounts.ID],
                 AccountingAccounts = customer.AccountingAccounts,
                 AreaMarketing = customer.AreaMarketing,
                 City = customer.City,

@@ -98,13 +98,16 @@ namespace Server.SF_ItemsManager
                                                 listItemQuantity.Add(bom.ItemIdMaterials, dqi.Value);
                                         }
 
+                                        // When one component lacks the stock, the kit line moves
+                                        // nothing and stays unprocessed, like a good's line.
+                                        if (_canNegativeQuantity == false && listItemQuantity.Any(iqu =>
+                                                checkAndCreateItemStock(listItemStock, iqu.Key, line.WarehouseId, null, null).Quantity + iqu.Value < 0))
+                                            continue;
                                         foreach (var iqu in listItemQuantity)
                                         {
                                             var itemStock = checkAndCreateItemStock(listItemStock, iqu.Key,
                                                 line.WarehouseId,
                                                 null, null);
-                                            // A single component can be skipped here while the kit
-                                            // line itself is still flagged processed.
                                             if (_canNegativeQuantity == false && itemStock.Quantity + iqu.Value < 0)
                                                 continue;
                                             // This runs before the quantity below changes, so

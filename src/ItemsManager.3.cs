@@ -31,6 +31,9 @@ namespace Server.SF_ItemsManager
                     // Starts from the smallest unprocessed ID. If nothing is unprocessed,
                     // long.MaxValue makes the first batch empty, so the loop stops at once.
                     long? minID = (db.ItemValueLeadgerEntry.AsNoTracking().Where(w => w.Processed == false).Select(s=>(long?)s.ID).Min() ?? long.MaxValue);
+                    // A batch is taken in date order, so its IDs are no range: the entries read in
+                    // this run are left out of the later batches instead.
+                    var readIDs = new List<long>();
 
                     bool goon = true;
                     while (goon)
@@ -47,7 +50,7 @@ namespace Server.SF_ItemsManager
                             .Include(i => i.Items)
                             .Include(i => i.Items.VAT1)
                             .Include(i => i.Warehouses)
-                            .Where(w => w.Processed == false && w.ID >= minID)
+                            .Where(w => w.Processed == false && w.ID >= minID && !readIDs.Contains(w.ID))
                             .OrderBy(o => o.EntryDate)
                             .ThenBy(o => o.EntryValueType)
                             .Take(10000)
@@ -56,15 +59,13 @@ namespace Server.SF_ItemsManager
 
                         var maxID = listToProcess.Select(s => (long?)s.ID).Max();
 
-                        if (maxID == null || maxID == minID)
+                        if (maxID == null)
                         {
                             goon = false;
                         }
-                        // The filter is ID >= minID, so the entry with the highest ID is read
-                        // again in the next batch. For example, if a batch ends at ID 9, the next
-                        // batch starts at 9. The loop stops when a batch is empty or its highest
-                        // ID equals the previous minID.
-                        minID = (maxID ?? long.MaxValue);
+                        // No entry is read twice in a run, so none gets its entries created twice.
+                        // The loop stops when a batch is empty.
+                        readIDs.AddRange(listToProcess.Select(s => s.ID));
 
                         if (listToProcess.Count > 0)
                         {

@@ -90,11 +90,11 @@ namespace Server.SF_ItemsManager
                     .Select(s => s.Quantity)
                     .FirstOrDefault();
 
-                // These are later movements for the item in every warehouse. Undoing them rolls
-                // the current stock back to the count date. For example, stock 10 with a later
-                // BuyInvoice of 4 and a later SellInvoice of 1 gives vex 3, so 7 on the count
-                // date.
-                var currItemLeadgers = db.ItemLeadgerEntry.AsNoTracking().Where(w=> w.ItemId==itemId && w.EntryDate>documents.Date).ToArray();
+                // These are later movements for the item in the count's warehouse. Undoing them
+                // rolls the current stock back to the count date. For example, stock 10 with a
+                // later BuyInvoice of 4 and a later SellInvoice of 1 gives vex 3, so 7 on the
+                // count date.
+                var currItemLeadgers = db.ItemLeadgerEntry.AsNoTracking().Where(w=> w.ItemId==itemId && w.WarehouseId==documents.WarehouseId && w.EntryDate>documents.Date).ToArray();
 
                 double vex = 0;
                 foreach (var currItemLeadger in currItemLeadgers)

@@ -65,7 +65,7 @@ namespace Server.SF_ItemsManager
             long mainAccID = 0;
             if (bk.ContainsKey(vatMainAccountId))
             {
-                vatMainAccountId = bk[vatMainAccountId];
+                mainAccID = bk[vatMainAccountId];
             }
 
             // Accounts are copied for every VAT in the batch, including VATs not mapped to this

@@ -189,6 +189,8 @@ namespace Server.SF_ItemsManager
                             Timestamp = DateTime.Now,
                         });
                         Logger.Warning(string.Format(LR_Message.ImpossibleSendForMissing, "CashCategories", cc.Name, "VAT"));
+                        // The category is left out of this send; the others go on.
+                        continue;
                     }
                     cc.VatID = vats[cc.VatID];
                     if (keys.ContainsKey(cc.ServerID.Value))
@@ -253,8 +255,8 @@ namespace Server.SF_ItemsManager
                     Logger.Error("Cannnot get image from HO");
                 }
                 // The merge runs after the image step so the stored ImagePath is the local one
-                // wherever a download succeeded.
-                dbBo.CashCategories.BulkMerge(ccs, operation =>
+                // wherever a download succeeded. Categories left out above have no branch ID.
+                dbBo.CashCategories.BulkMerge(ccs.Where(w => w.ID != 0), operation =>
                                                    {
                                                        operation.ColumnPrimaryKeyExpression = op => op.ID;
                                                    });
@@ -365,6 +367,8 @@ namespace Server.SF_ItemsManager
                             Timestamp = DateTime.Now,
                         });
                         Logger.Warning(string.Format(LR_Message.ImpossibleSendForMissing, LR_Properties.PaymentType, cc.PaymentType, LR_Properties.PaymentMethods));
+                        // The payment type is left out of this send; the others go on.
+                        continue;
                     }
                     cc.PaymentMethods = pms[cc.PaymentMethods];
                     if (keys.ContainsKey(cc.ServerID.Value))
@@ -381,7 +385,7 @@ namespace Server.SF_ItemsManager
                 #endregion
                
 
-                dbBo.PaymentTypes.BulkMerge(ccs,
+                dbBo.PaymentTypes.BulkMerge(ccs.Where(w => w.ID != 0),
                                                operation =>
                                                {
                                                    operation.ColumnPrimaryKeyExpression = op => op.ID;

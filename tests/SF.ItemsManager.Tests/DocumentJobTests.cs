@@ -57,6 +57,10 @@ namespace SF.ItemsManager.Tests
             var date = new DateTime(2024, 1, 1).Ticks;
             foreach (var (type, qty, when) in new[] { (3, 4.0, date + 1), (1, 1.0, date + 1), (3, 100.0, date - 1) })
                 db.ItemLeadgerEntry.Add(new ItemLeadgerEntry { DocumentId = 999, ItemId = a.ID, WarehouseId = m.Warehouse.ID, EntryType = type, Quantity = qty, EntryDate = when });
+            // A later purchase in another warehouse leaves this count alone.
+            var other = db.Warehouses.Add(new Warehouses { Warehouse = "other", SubAccountingAccount = m.Account.ID }).Entity;
+            db.SaveChanges();
+            db.ItemLeadgerEntry.Add(new ItemLeadgerEntry { DocumentId = 999, ItemId = a.ID, WarehouseId = other.ID, EntryType = 3, Quantity = 50, EntryDate = date + 1 });
             var lineA = L(1, a, 5.5, price: 2);
             var lineC = L(2, c, 3);
             var doc = m.Document(db, 1, lineA, L(1, b, 2, price: 3), lineC);

@@ -81,11 +81,9 @@ namespace SF.ItemsManager.Tests
             Assert.Equal(("L1", 500L, 10d, 6d, false), (lot.Lot, lot.Expiration, lot.Quantity, lot.QuantityRemains, lot.Closed));
         }
 
-        [Fact]
-        public void A_kit_posts_its_static_and_dinamic_materials_times_the_format_multiplier()
+        // A kit of flour (static, 0.5) and eggs (dinamic, 0.3), sold twice on a format of 3.
+        private static (Items kit, Items flour, Items egg, DocumentLines line, ItemLeadgerEntry sale) KitSale(DatabaseEntities db, Master master)
         {
-            using var db = TestDatabase.Branch("sf_t5_kit");
-            var master = new Master(db);
             var kit = master.Item(db, "K", 4);
             var flour = master.Item(db, "F");
             var egg = master.Item(db, "E");
@@ -96,7 +94,15 @@ namespace SF.ItemsManager.Tests
             db.SaveChanges();
             var line = new DocumentLines { LineType = 1, ItemId = kit.ID, Quantity = 2, FormatId = format.ID };
             master.Document(db, 7, line);
-            var sale = Entry(db, master, kit, 1, 2, documentLineId: line.ID);
+            return (kit, flour, egg, line, Entry(db, master, kit, 1, 2, documentLineId: line.ID));
+        }
+
+        [Fact]
+        public void A_kit_posts_its_static_and_dinamic_materials_times_the_format_multiplier()
+        {
+            using var db = TestDatabase.Branch("sf_t5_kit");
+            var master = new Master(db);
+            var (kit, flour, egg, line, sale) = KitSale(db, master);
 
             RunJob();
 
@@ -108,6 +114,25 @@ namespace SF.ItemsManager.Tests
             var boms = db.ItemLeadgerEntry.AsNoTracking().Where(w => w.BillOfMaterial).OrderBy(o => o.ItemId).ToArray();
             Assert.Equal(new[] { (flour.ID, 3d), (egg.ID, 2d) }, boms.Select(s => (s.ItemId, s.Quantity)));
             Assert.All(boms, b => Assert.True(b.Processed && b.EntryType == 1 && b.DocumentLineId == line.ID));
+        }
+
+        [Fact]
+        public void Without_negative_stock_a_kit_short_of_one_material_moves_nothing_and_stays_pending()
+        {
+            using var db = TestDatabase.Branch("sf_t5_kit_short");
+            var master = new Master(db);
+            var (_, flour, egg, _, sale) = KitSale(db, master);
+            Stock(db, master, flour, 10);
+            Stock(db, master, egg, 1);
+            var manager = Jobs.Manager(new ServerConfigModel { ServerType = Common.Enum.ServerType.HO });
+            typeof(Server.SF_ItemsManager.ItemsManager).GetField("_canNegativeQuantity", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, false);
+
+            Jobs.Run(manager, "processItemLeadgerEntries");
+
+            Assert.False(Processed(db, sale));
+            Assert.Equal((10d, 1d), (Stocks(db, flour).Single(), Stocks(db, egg).Single()));
+            Assert.False(db.ItemLeadgerEntry.Any(w => w.BillOfMaterial));
         }
 
         [Fact]

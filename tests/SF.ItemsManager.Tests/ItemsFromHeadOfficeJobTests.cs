@@ -189,6 +189,52 @@ namespace SF.ItemsManager.Tests
                 .Concat(bo.SuppliersReference.AsNoTracking().Where(w => w.Item == i.ID).ToList().SelectMany(s => new object[] { s.Supplier, s.SupplierID }))
                 .Concat(bo.PLUTable.AsNoTracking().Where(w => w.ItemID == i.ID).ToList().SelectMany(s => new object[] { s.BalanceID, s.PLU })))));
 
+        [Fact]
+        public void Master_data_links_take_branch_ids_and_an_unmapped_link_leaves_only_its_row_out()
+        {
+            using var ho = TestDatabase.HeadOffice(HoName);
+            using var bo = Branch();
+            var h = new HeadOffice(ho);
+            var s = h.Stamp;
+            var textList = ho.BalancesTextList.Add(new BalancesTextList { BalancesID = h.Balance.ID, TextListID = 1, TextList = "t" }).Entity;
+            var variant = ho.ItemVariant.Add(new ItemVariant { Code = "size", UpdateDate = s, ItemVariantLine = { new ItemVariantLine { VariantCode = "L" } } }).Entity;
+            var otherSupplier = ho.Suppliers.Add(new Suppliers { Society = "other", SubAccountingAccount = h.SubAccount.ID }).Entity;
+            var otherVat = ho.VAT.Add(new VAT { VatCode = "4", SubAccountingAccount = h.SubAccount.ID }).Entity;
+            var method = ho.PaymentMethods.Add(new PaymentMethods { PaymentMethod = "card" }).Entity;
+            ho.SaveChanges();
+            var rebilling = ho.Suppliers.Add(new Suppliers { Society = "rebilled", SubAccountingAccount = h.SubAccount.ID, RebillingFor = otherSupplier.ID, UpdateDate = s }).Entity;
+            var customer = ho.Customers.Add(new Customers { Customer = "Rossi", AccountingAccountID = h.SubAccount.ID, CustomerAccount = h.SubAccount.ID, UpdateDate = s }).Entity;
+            var categories = new[] { h.Vat.ID, otherVat.ID }.Select(v => ho.CashCategories.Add(new CashCategories { Name = "c" + v, VatID = v, UpdateDate = s }).Entity).ToArray();
+            var payment = ho.PaymentTypes.Add(new PaymentTypes { PaymentType = "card", PaymentMethods = method.ID, UpdateDate = s }).Entity;
+            ho.SaveChanges();
+            ho.SuppliersServerMap.Add(new SuppliersServerMap { SuppliersID = rebilling.ID, ServerSlaveID = h.Slave.ID });
+            customer.CustomersServerMap.Add(new CustomersServerMap { ServerSlaveID = h.Slave.ID });
+            foreach (var c in categories) c.CashCategoriesServerMap.Add(new CashCategoriesServerMap { ServerSlaveID = h.Slave.ID });
+            payment.PaymentTypesServerMap.Add(new PaymentTypesServerMap { ServerSlaveID = h.Slave.ID });
+            ho.SaveChanges();
+            var manager = Manager(h);
+
+            Jobs.Run(manager, "manageItemsFromHO");
+            variant.UpdateDate = DateTime.Now.Ticks;
+            ho.SaveChanges();
+            Jobs.Run(manager, "manageItemsFromHO");
+
+            Assert.Equal(variant.UpdateDate, LastSentData(ho));
+            var subAccounts = bo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID == h.SubAccount.ID).ToList();
+            var vat = bo.VAT.AsNoTracking().Single(w => w.ServerID == h.Vat.ID);
+            Assert.Equal(bo.AccountingAccounts.AsNoTracking().Single(w => w.ServerID == h.Account.ID).ID, subAccounts.Single(w => w.ID == vat.SubAccountingAccount).MainAccountID);
+            var textLine = bo.BalancesTextList.AsNoTracking().Single();
+            Assert.Equal((bo.Balances.AsNoTracking().Single(w => w.ServerID == h.Balance.ID).ID, (long?)textList.ID), (textLine.BalancesID, textLine.ServerID));
+            var line = bo.ItemVariantLine.AsNoTracking().Single();
+            Assert.Equal((bo.ItemVariant.AsNoTracking().Single().ID, (long?)variant.ItemVariantLine.Single().ID), (line.ItemVariantID, line.ServerID));
+            var supplier = bo.Suppliers.AsNoTracking().Single(w => w.ServerID == rebilling.ID);
+            Assert.Null(supplier.RebillingFor);
+            Assert.Contains(subAccounts, a => a.ID == supplier.SubAccountingAccount);
+            Assert.Contains(subAccounts, a => a.ID == bo.Customers.AsNoTracking().Single(w => w.ServerID == customer.ID).AccountingAccountID);
+            Assert.Equal(vat.ID, bo.CashCategories.AsNoTracking().Single().VatID);
+            Assert.Empty(bo.PaymentTypes.AsNoTracking());
+        }
+
         [Theory]
         [InlineData("Department")]
         [InlineData("Item material")]

@@ -165,6 +165,29 @@ namespace SF.ItemsManager.Tests
                 new { ItemId = child.ID, entry.DocumentLineId, Quantity = 4.0, Value = 20.0, EntryValueType = purchase, Processed = true } }, added);
         }
 
+        // The job reads 10000 entries a batch in date order and posts 2000 a run, then one a batch; the entry with
+        // the lowest ID is dated last, so it falls outside the first batch. The one with the highest ID, on an
+        // unconfirmed line, is read (and gets its main entry) in the first batch only.
+        [Fact]
+        public void Each_pending_entry_is_read_in_one_batch_of_a_run()
+        {
+            using var db = TestDatabase.Branch("sf_t6_batches");
+            var master = new Master(db);
+            var item = Good(db, master, "G");
+            var line = master.Document(db, 7, new DocumentLines { LineType = 8, ItemId = item.ID, Quantity = 1 }).DocumentLines.Single();
+            var date = DateTime.Now.Ticks;
+            db.ItemValueLeadgerEntry.AddRange(Enumerable.Range(0, 10001).Select(i => new ItemValueLeadgerEntry { ItemId = item.ID, DocumentId = 1,
+                WarehouseId = master.Warehouse.ID, EntryValueType = (int)EntryType.NonConsumable, EntryDate = date + (i == 0 ? 20000 : i), Quantity = 1, Value = 1,
+                DocumentLineId = i == 10000 ? line.ID : null }));
+            db.SaveChanges();
+
+            Run();
+
+            var entries = db.ItemValueLeadgerEntry.AsNoTracking().OrderBy(o => o.ID).Select(s => s.Processed).ToList();
+            Assert.True(entries[0]);
+            Assert.Equal(2, db.ItemValueLeadgerEntry.Count(w => w.DocumentLineId == line.ID));
+        }
+
         private static void Run()
         {
             var manager = Jobs.Manager(new ServerConfigModel { ServerType = ServerType.HO });
