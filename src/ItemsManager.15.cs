@@ -437,7 +437,7 @@ namespace Server.SF_ItemsManager
                                 DateTimeTicket = docLn.DateTimeTicket,
                                 Description = docLn.Description,
                                 DocLineTicketId = docLn.DocLineTicketId,
-                                RefDocId = docLn.RefDocId,
+                                RefDocId = docLn.Documents1?.ServerID,
                                 Expiration = docLn.Expiration,
                                 Info = docLn.Info,
                                 IsVoid = docLn.IsVoid,

@@ -21,11 +21,12 @@ namespace Server.SF_ItemsManager
             long update1 = dbBo.ItemValueStocks.Max(i1 => (long?)i1.UpdateDate) ?? 0;
             long update2 = dbBo.ItemPriceHistory.Max(i1 => (long?)i1.UpdateDate) ?? 0;
             long update3 = dbBo.ItemsCost.Max(i1 => (long?)i1.UpdateDate) ?? 0;
+            long update4 = dbBo.ItemLotsAndExpirations.Max(i1 => (long?)i1.UpdateDate) ?? 0;
 
             // The combined stamp is the newest UpdateDate across stocks, value stocks, price
-            // history and cost, so a change in any one of them counts. When all are empty the
-            // result is 0.
-            update = Math.Max(Math.Max(Math.Max(Math.Max(update, update1), update2), update3), update3);
+            // history, cost and lots, so a change in any one of them counts. When all are empty
+            // the result is 0.
+            update = Math.Max(Math.Max(Math.Max(Math.Max(update, update1), update2), update3), update4);
 
             return update;
         }
@@ -61,7 +62,7 @@ namespace Server.SF_ItemsManager
                 itemsCostBO = serverSlave == null ? dbBo.ItemsCost.ToList() :
                     dbBo.ItemsCost.Where(i1 => i1.UpdateDate > serverSlave.ItemsCostUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
                 itemLotsAndExpirationsBO = serverSlave == null ? dbBo.ItemLotsAndExpirations.ToList() :
-                    dbBo.ItemLotsAndExpirations.Where(i1 => i1.UpdateDate > serverSlave.ItemsCostUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
+                    dbBo.ItemLotsAndExpirations.Where(i1 => i1.UpdateDate > serverSlave.ItemLotsAndExpirationsUpdateTime).OrderBy(i1 => i1.UpdateDate).ToList();
 
                 // Returning here avoids opening an upload transaction when there is nothing to
                 // write.

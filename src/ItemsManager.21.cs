@@ -28,14 +28,16 @@ namespace Server.SF_ItemsManager
             })
             {
 
-                List<CashOperations> cashOpList = docBo.CashOperations.ToList();
-                List<MeatControl> meatControlList = docBo.MeatControl.ToList();
-                // Unreferenced lines go in first, ordered by SortOrder. The write-back loop uses
-                // the same filter and order, so index i names the same line on both sides.
+                // Every list is ordered by SortOrder, as the write-back loops below are, so index i
+                // names the same row on both sides.
+                List<CashOperations> cashOpList = docBo.CashOperations.OrderBy(u => u.SortOrder).ToList();
+                List<MeatControl> meatControlList = docBo.MeatControl.OrderBy(u => u.SortOrder).ToList();
+                // Unreferenced lines go in first. The write-back loop uses the same filter.
                 List<DocumentLines> docLineNoRef = docBo.DocumentLines.Where(w => w.DocLineTicketId == 0 || w.DocLineTicketId == null)
                                                .OrderBy(u => u.SortOrder).ToList();
                 //lines that reference another line of the document, inserted after their references
-                List<DocumentLines> docLineWithRef = docBo.DocumentLines.Where(w => w.DocLineTicketId != 0 && w.DocLineTicketId != null).ToList();
+                List<DocumentLines> docLineWithRef = docBo.DocumentLines.Where(w => w.DocLineTicketId != 0 && w.DocLineTicketId != null)
+                                               .OrderBy(u => u.SortOrder).ToList();
                 // Stays 0 until the head-office document is inserted, and the cleanup below
                 // deletes by this ID.
                 long documentIDHO = 0;

@@ -467,7 +467,7 @@ namespace Server.SF_ItemsManager
                 return;
 
             var initTime = DateTime.Now;
-            using (var db = new DatabaseEntities(true, 1800, _serverConfig.DbAddressHO.DbAddressOrDefault(_serverConfig.AddressHO), _serverConfig.DbNameHO.DbNameOrDefault(), "sa", "<db-password>"))
+            using (var db = new DatabaseEntities(true, 1800, _serverConfig.DbAddressHO.DbAddressOrDefault(_serverConfig.AddressHO), _serverConfig.DbNameHO.DbNameOrDefault(), AppSettings.Get("HoDbUser"), AppSettings.Get("HoDbPassword")))
             {
                 var serverSlave = db.ServerSlave.AsNoTracking().Where(w => w.Enabled && w.ID == _serverConfig.ServerSlaveID).FirstOrDefault();
                 // These reads run outside the try block, so an empty ServerConfig table makes
@@ -524,7 +524,7 @@ namespace Server.SF_ItemsManager
                 return;
 
             var initTime = DateTime.Now;
-            using (var db = new DatabaseEntities(true, 1800, _serverConfig.DbAddressHO.DbAddressOrDefault(_serverConfig.AddressHO), _serverConfig.DbNameHO.DbNameOrDefault(), "sa", "<db-password>"))
+            using (var db = new DatabaseEntities(true, 1800, _serverConfig.DbAddressHO.DbAddressOrDefault(_serverConfig.AddressHO), _serverConfig.DbNameHO.DbNameOrDefault(), AppSettings.Get("HoDbUser"), AppSettings.Get("HoDbPassword")))
             {
                 var serverSlave = db.ServerSlave.AsNoTracking().Where(w => w.Enabled && w.ID == _serverConfig.ServerSlaveID).FirstOrDefault();
                 var stationConfig = db.ServerConfig.First();

@@ -337,6 +337,7 @@ namespace DbManager.DbOperatons
         public long? ItemValueStocksUpdateTime { get; set; }
         public long? ItemPriceHistoryUpdateTime { get; set; }
         public long? ItemsCostUpdateTime { get; set; }
+        public long? ItemLotsAndExpirationsUpdateTime { get; set; }
     }
 
     // The server's own settings row (read by DbManager.GetServerConfig into ServerConfigModel).

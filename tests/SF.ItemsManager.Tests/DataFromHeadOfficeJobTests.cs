@@ -99,10 +99,12 @@ namespace SF.ItemsManager.Tests
         {
             var (ho, bo, slave, master) = Databases("sf_t9_ref");
             ho.DocumentLines.Add(new DocumentLines { Description = "shift the head-office ids" });
+            var hoReferred = ho.Documents.Add(new Documents { Code = "R" }).Entity;
             ho.SaveChanges();
             var doc = master.Document(bo, 7, new DocumentLines { LineType = 8, Description = "sale" });
             var sale = doc.DocumentLines.Single();
-            doc.DocumentLines.Add(new DocumentLines { LineType = 20, Description = "discount", DocLineTicketId = sale.ID });
+            var referred = bo.Documents.Add(new Documents { Code = "R", ServerID = hoReferred.ID, Confirmed = true }).Entity;
+            doc.DocumentLines.Add(new DocumentLines { LineType = 20, Description = "discount", DocLineTicketId = sale.ID, Documents1 = referred });
             var other = master.Document(bo, 4, new DocumentLines { LineType = 8, Description = "bad", DocLineTicketId = sale.ID });
 
             Run(slave, "sendDataToHO", ho, slave);
@@ -111,7 +113,8 @@ namespace SF.ItemsManager.Tests
             var hoDoc = ho.Documents.AsNoTracking().Include(i => i.DocumentLines).Single(w => w.ID == serverId);
             var hoSale = hoDoc.DocumentLines.Single(w => w.Description == "sale");
             Assert.NotEqual(sale.ID, hoSale.ID);
-            Assert.Equal(hoSale.ID, hoDoc.DocumentLines.Single(w => w.Description == "discount").DocLineTicketId);
+            var discount = hoDoc.DocumentLines.Single(w => w.Description == "discount");
+            Assert.Equal((hoSale.ID, hoReferred.ID), (discount.DocLineTicketId.Value, discount.RefDocId.Value));
 
             Assert.Null(bo.Documents.AsNoTracking().Single(w => w.ID == other.ID).ServerID);
             Assert.False(ho.Documents.Any(w => w.Code == other.Code));

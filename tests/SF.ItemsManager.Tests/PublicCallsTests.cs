@@ -58,6 +58,24 @@ namespace SF.ItemsManager.Tests
         }
 
         [Fact]
+        public void getItemsStocksFromBOToHO_sends_lots_changed_after_their_own_stamp()
+        {
+            using var ho = TestDatabase.HeadOffice("sf_t10_lots_ho");
+            using var bo = TestDatabase.Branch("sf_t10_lots");
+            SeedStocks(bo, serverSrvId: 7);
+            var hm = new Master(ho);
+            (bo.Items.Single().ServerID, bo.Warehouses.Single().ServerID) = (hm.Item(ho, "A").ID, hm.Warehouse.ID);
+            bo.ItemLotsAndExpirations.Single().UpdateDate = 300;
+            bo.SaveChanges();
+            var slave = Slave(7, 200);
+            (slave.ItemsCostUpdateTime, slave.ItemLotsAndExpirationsUpdateTime) = (400, 250);
+
+            new Server.SF_ItemsManager.ItemsManager().getItemsStocksFromBOToHO(slave);
+
+            Assert.Equal("L1", ho.ItemLotsAndExpirations.AsNoTracking().Single().Lot);
+        }
+
+        [Fact]
         public void uploadGiftCardFromHOtoBO_inserts_then_updates_the_branch_card_with_its_customer_mapped()
         {
             using var ho = TestDatabase.HeadOffice("sf_t10_card_ho");
@@ -229,7 +247,7 @@ namespace SF.ItemsManager.Tests
         private static ServerSlave Slave(long serverId, long? stamp, long? valueStamp = 100) => new ServerSlave
         {
             ServerId = serverId, ItemStocksUpdateTime = stamp, ItemValueStocksUpdateTime = valueStamp,
-            ItemPriceHistoryUpdateTime = 100, ItemsCostUpdateTime = 100
+            ItemPriceHistoryUpdateTime = 100, ItemsCostUpdateTime = 100, ItemLotsAndExpirationsUpdateTime = 100
         };
     }
 }

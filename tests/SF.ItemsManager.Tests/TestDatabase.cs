@@ -44,6 +44,9 @@ namespace SF.ItemsManager.Tests
         public static DatabaseEntities HeadOffice(string name)
         {
             AppSettings.Set("HoConnectionString", Create(name));
+            var login = new Npgsql.NpgsqlConnectionStringBuilder(Server);
+            AppSettings.Set("HoDbUser", login.Username);
+            AppSettings.Set("HoDbPassword", login.Password);
             return DatabaseEntities.HeadOffice();
         }
     }
