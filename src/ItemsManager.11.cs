@@ -217,6 +217,7 @@ namespace Server.SF_ItemsManager
             var sfCustomers = customersToSend.AsEnumerable().Select(customer => new Customers
             {
                 ServerID = customer.ID,
+                Customer = customer.Customer,
                 AccountingAccountID = accountingKeys[customer.AccountingAccounts.ID],
                 AccountingAccounts = customer.AccountingAccounts,
                 AreaMarketing = customer.AreaMarketing,

@@ -230,7 +230,9 @@ namespace SF.ItemsManager.Tests
             var supplier = bo.Suppliers.AsNoTracking().Single(w => w.ServerID == rebilling.ID);
             Assert.Null(supplier.RebillingFor);
             Assert.Contains(subAccounts, a => a.ID == supplier.SubAccountingAccount);
-            Assert.Contains(subAccounts, a => a.ID == bo.Customers.AsNoTracking().Single(w => w.ServerID == customer.ID).AccountingAccountID);
+            var boCustomer = bo.Customers.AsNoTracking().Single(w => w.ServerID == customer.ID);
+            Assert.Equal("Rossi", boCustomer.Customer);
+            Assert.Contains(subAccounts, a => a.ID == boCustomer.AccountingAccountID);
             Assert.Equal(vat.ID, bo.CashCategories.AsNoTracking().Single().VatID);
             Assert.Empty(bo.PaymentTypes.AsNoTracking());
         }
