@@ -49,9 +49,9 @@ namespace Server.SF_ItemsManager {
                 currIter++;
                 Logger.Info($"Prepare item ({currIter}/{totCurr}) ID:{t.ID}, {t.ItemCode}-{t.Description}");
                 // Unlike the other links, a main item not yet at the branch does not stop the
-                // send. FirstOrDefault gives 0 in that case.
+                // send. The link is then left empty.
                 if (t.MainItem != null)
-                    t.MainItem = dbBo.Items.AsNoTracking().Where(w => w.ServerID == t.MainItem.Value).Select(s => s.ID).FirstOrDefault();
+                    t.MainItem = dbBo.Items.AsNoTracking().Where(w => w.ServerID == t.MainItem.Value).Select(s => (long?)s.ID).FirstOrDefault();
 
                 // A missing cash category is cleared rather than raising an alert.
                 if (t.CashCategory != null) {

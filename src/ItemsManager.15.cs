@@ -564,10 +564,11 @@ namespace Server.SF_ItemsManager
                             {
                                 //if success confirm document on ho
                                 var counter = 3;
+                                var confirmed = false;
                                 // The confirmation is tried up to three times, and each failure is
-                                // only logged. If all three fail, the head-office copy stays
-                                // unconfirmed while the back office already holds its ServerID, so
-                                // the document is not selected again.
+                                // logged. If all three fail, the head-office copy is removed and the
+                                // back office's ServerID cleared, so the document is sent again on a
+                                // later run, and this run ends with false.
                                 while (counter > 0)
                                 {
                                     try
@@ -577,6 +578,7 @@ namespace Server.SF_ItemsManager
                                         // Setting the counter to 0 ends the retry loop after a
                                         // successful confirm.
                                         counter = 0;
+                                        confirmed = true;
                                     }
                                     catch (Exception)
                                     {
@@ -584,6 +586,18 @@ namespace Server.SF_ItemsManager
                                             $"Confirm on HO failed for doc {docHo.Code} of {docHo.Date} "));
                                         --counter;
                                     }
+                                }
+                                if (!confirmed)
+                                {
+                                    dbHo.ExecuteTransaction(con =>
+                                    {
+                                        dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO).Delete();
+                                        dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO).Delete();
+                                        dbHo.MeatControl.Where(w => w.DocumentId == documentIDHO).Delete();
+                                        dbHo.Documents.Where(w => w.ID == documentIDHO).Delete();
+                                    });
+                                    dbBo.Documents.Where(w => w.ID == docBo.ID).Update(u => new Documents() { ServerID = null });
+                                    throw new Exception("Confirm on HO failed");
                                 }
                             }
                             else
@@ -610,6 +624,12 @@ namespace Server.SF_ItemsManager
                                 // this run.
                                 throw new Exception("Update on BO failed");
                             }
+                        }
+                        else
+                        {
+                            // The head-office insert was rolled back: the run stops here and ends
+                            // with false, as for a failed back-office update.
+                            throw new Exception("Insert on HO failed");
                         }
                     }
 

@@ -328,11 +328,11 @@ namespace Server.SF_ItemsManager
                                         if (calcDvDq(line, itemValueStocks, bom, out afterMov, out valueAfterMov, true, toMult))
                                         {
                                             totVal += valueAfterMov;
-                                            // A material listed twice in the same bill throws
-                                            // here. The handler below logs the line and rethrows,
-                                            // which aborts the whole call before anything is
-                                            // saved.
-                                            updateMovements.Add(bom.ItemIdMaterials, new Tuple<double, double>(afterMov, valueAfterMov));
+                                            // A material listed twice in the same bill adds up
+                                            // into one movement.
+                                            updateMovements[bom.ItemIdMaterials] = updateMovements.TryGetValue(bom.ItemIdMaterials, out var moved)
+                                                ? new Tuple<double, double>(moved.Item1 + afterMov, moved.Item2 + valueAfterMov)
+                                                : new Tuple<double, double>(afterMov, valueAfterMov);
                                         }
                                     }
 
@@ -348,7 +348,7 @@ namespace Server.SF_ItemsManager
                                     foreach (var m in updateMovements)
                                     {
                                         itemValueStocks = checkAndCreateItemValueStock(db, listItemValueStockToUpdate, m.Key, line.WarehouseId);
-                                        itemValueStocks.Quantity = Math.Round(itemValueStocks.Quantity + m.Value.Item1, 2);
+                                        itemValueStocks.Quantity = Math.Round(itemValueStocks.Quantity + m.Value.Item1, 3);
                                         itemValueStocks.Value = Math.Round(itemValueStocks.Value + m.Value.Item2, 3);
                                         // Only the value is clamped at zero. The quantity may
                                         // still go negative.

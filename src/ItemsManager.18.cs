@@ -165,8 +165,8 @@ namespace Server.SF_ItemsManager
         public void uploadGiftCardFromHOtoBO(DbManager.DbOperatons.GiftCards giftCard, ServerSlave serverSlave)
         {
             #region Db operations
-            var dbHo = DatabaseEntities.HeadOffice();
-            var dbBo = DatabaseEntities.BackOffice();
+            using var dbHo = DatabaseEntities.HeadOffice();
+            using var dbBo = DatabaseEntities.BackOffice();
             executeUploadTransaction("GiftCards", 0, trackGiftCardsDependencies, (transaction) =>
                 {
                     try
@@ -243,7 +243,7 @@ namespace Server.SF_ItemsManager
         public void uploadCouponFromHOtoBO(Coupons coupon, ServerSlave serverSlave)
         {
             #region Db operations
-            var dbBo = DatabaseEntities.BackOffice();
+            using var dbBo = DatabaseEntities.BackOffice();
             executeUploadTransaction("Coupon", 0, trackCouponDependencies, (transaction) =>
                 {
                     var coupon1 = dbBo.Coupons.AsNoTracking().Where(w => w.ServerID == coupon.ID).FirstOrDefault();

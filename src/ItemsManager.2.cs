@@ -94,8 +94,9 @@ namespace Server.SF_ItemsManager
                                                     break;
                                             }
 
+                                            // A material listed twice in the bill adds up.
                                             if (dqi != null)
-                                                listItemQuantity.Add(bom.ItemIdMaterials, dqi.Value);
+                                                listItemQuantity[bom.ItemIdMaterials] = listItemQuantity.GetValueOrDefault(bom.ItemIdMaterials) + dqi.Value;
                                         }
 
                                         // When one component lacks the stock, the kit line moves

@@ -327,6 +327,8 @@ namespace Server.SF_ItemsManager
                             } 
                             catch (Exception e) 
                             {
+                                // The miss is not kept: a later copy finds the register once it is there.
+                                QueryCacheManager.ExpireAll();
                                 Logger.Error($"Cash Barrier with SERVERID {cashOperationsServer.CashID} not found.");
                                 throw e;
                             }

@@ -28,16 +28,16 @@ namespace Server.SF_ItemsManager
             })
             {
 
-                // Every list is ordered by SortOrder, as the write-back loops below are, so index i
-                // names the same row on both sides.
-                List<CashOperations> cashOpList = docBo.CashOperations.OrderBy(u => u.SortOrder).ToList();
-                List<MeatControl> meatControlList = docBo.MeatControl.OrderBy(u => u.SortOrder).ToList();
+                // Every list holds copies of the branch rows, which keep their own IDs, ordered by
+                // SortOrder as the write-back loops below are, so index i names the same row on both sides.
+                List<CashOperations> cashOpList = docBo.CashOperations.OrderBy(u => u.SortOrder).Select(s => CopyHelper.CopyRow(s)).ToList();
+                List<MeatControl> meatControlList = docBo.MeatControl.OrderBy(u => u.SortOrder).Select(s => CopyHelper.CopyRow(s)).ToList();
                 // Unreferenced lines go in first. The write-back loop uses the same filter.
                 List<DocumentLines> docLineNoRef = docBo.DocumentLines.Where(w => w.DocLineTicketId == 0 || w.DocLineTicketId == null)
-                                               .OrderBy(u => u.SortOrder).ToList();
+                                               .OrderBy(u => u.SortOrder).Select(s => CopyHelper.CopyRow(s)).ToList();
                 //lines that reference another line of the document, inserted after their references
                 List<DocumentLines> docLineWithRef = docBo.DocumentLines.Where(w => w.DocLineTicketId != 0 && w.DocLineTicketId != null)
-                                               .OrderBy(u => u.SortOrder).ToList();
+                                               .OrderBy(u => u.SortOrder).Select(s => CopyHelper.CopyRow(s)).ToList();
                 // Stays 0 until the head-office document is inserted, and the cleanup below
                 // deletes by this ID.
                 long documentIDHO = 0;
@@ -178,7 +178,9 @@ namespace Server.SF_ItemsManager
                     {
                         //remove all HO data
                         dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO).DeleteFromQuery();
-                        // Lines are deleted before their parent document.
+                        dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO).DeleteFromQuery();
+                        dbHo.MeatControl.Where(w => w.DocumentId == documentIDHO).DeleteFromQuery();
+                        // Lines, cash operations and meat records are deleted before their parent document.
                         dbHo.Documents.Where(w => w.ID == documentIDHO).DeleteFromQuery();
                     });
                     // Rethrown so the caller sees the send as failed.

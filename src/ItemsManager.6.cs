@@ -209,13 +209,13 @@ namespace Server.SF_ItemsManager
             // ******************************************************************************
             var rates = dbHo.Rates
                 .AsNoTracking()
-                .Where(w => w.UpdateDate > serverSlave.LastImport && (w.Documents.Warehouses.ServerSlaveID == serverSlave.ID 
+                .Where(w => (serverSlave.LastImport == null || w.UpdateDate > serverSlave.LastImport) && (w.Documents.Warehouses.ServerSlaveID == serverSlave.ID 
                                                                       || w.Documents.Warehouses1.ServerSlaveID == serverSlave.ID))
                 .OrderBy(o => o.UpdateDate).ToArray();
 
-            // Unlike the document query, the rate filter has no case for a null LastImport;
-            // comparing with null is never true, so no rates are picked then. All rates newer than
-            // LastImport go, not only those of the document batch just sent.
+            // As in the document query, a null LastImport (a branch that never imported) takes
+            // every rate. All rates newer than LastImport go, not only those of the document batch
+            // just sent.
             long? maxRate = null;
             if (rates.Any())
             {
@@ -268,7 +268,7 @@ namespace Server.SF_ItemsManager
             // ΔΩΡΟΕΠΙΤΑΓΕΣ
             // ******************************************************************************
             var giftCards = dbHo.GiftCards.AsNoTracking()
-                .Where(w => w.UpdateDate > serverSlave.LastImport).OrderBy(o => o.UpdateDate).ToArray();
+                .Where(w => serverSlave.LastImport == null || w.UpdateDate > serverSlave.LastImport).OrderBy(o => o.UpdateDate).ToArray();
 
             // minTick takes the newest gift card tick. Gift cards and coupons are not filtered by
             // branch, so every branch receives all of them changed since LastImport.
@@ -315,7 +315,7 @@ namespace Server.SF_ItemsManager
             // Coupons
             // ******************************************************************************
             var coupons = dbHo.Coupons.AsNoTracking()
-                .Where(w => w.UpdateDate > serverSlave.LastImport).OrderBy(o => o.UpdateDate).ToArray();
+                .Where(w => serverSlave.LastImport == null || w.UpdateDate > serverSlave.LastImport).OrderBy(o => o.UpdateDate).ToArray();
             // Coupon ticks never feed maxTick; the two checks below only reapply the rate and gift
             // card ticks.
             if (coupons.Length > 0)

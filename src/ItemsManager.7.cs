@@ -45,7 +45,7 @@ namespace Server.SF_ItemsManager
             // This query is deferred. It runs only at ToArray below, after the PriceTable include
             // is added, so it can see the price groups written by the first transaction. The
             // filtered includes keep only active promotion lines of type Promotions.
-            var itemsInSend = db.Items.IncludeOptimized(i => i.Barcodes)
+            IQueryable<Items> itemsInSend = db.Items.IncludeOptimized(i => i.Barcodes)
                                         .IncludeOptimized(i => i.SuppliersReference)
                                         .IncludeOptimized(i => i.PLUTable)
                                         .IncludeOptimized(i => i.PLUTable.Select(s => s.Balances))

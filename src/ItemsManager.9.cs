@@ -121,7 +121,9 @@ namespace Server.SF_ItemsManager
                         ImportAlias = mainCat.ImportAlias,
                         IsSubCategory = mainCat.IsSubCategory,
                         UpdateBy = mainCat.UpdateBy,
-                        UpdateDate = mainCat.UpdateDate
+                        UpdateDate = mainCat.UpdateDate,
+                        // The parent's own parent is in keys by now, added above when missing.
+                        MainCategory = mainCat.MainCategory.HasValue ? keys[mainCat.MainCategory.Value] : null
                     };
                     if (cat.ID == 0 && cat.Category.IsNullOrEmpties() && cat.Description.IsNullOrEmpties() && cat.ImportAlias == null)
                     {

@@ -22,11 +22,9 @@ namespace Z.EntityFramework.Plus
 
         // Includes a navigation path given as `x => x.Nav`, `x => x.Coll.Where(...).OrderBy(...)` (EF Core filtered
         // include) or `x => x.Coll.Select(y => y.Nav)` (Include(x => x.Coll).ThenInclude(y => y.Nav)); each
-        // included collection is loaded by its own SQL query (split query).
-        // The result is IOrderedQueryable<T> so that an ordered query can be reassigned with it: the Include call is only
-        // appended to the query's expression (after any OrderBy, whose order stays in force), and the provider's own
-        // CreateQuery returns EF Core's query object, which is an IOrderedQueryable<T>; no ordering is added.
-        public static IOrderedQueryable<T> IncludeOptimized<T, TProperty>(this IQueryable<T> query, Expression<Func<T, TProperty>> path) where T : class
+        // included collection is loaded by its own SQL query (split query). The Include call is appended to the query's
+        // expression, so an OrderBy before it stays in force.
+        public static IQueryable<T> IncludeOptimized<T, TProperty>(this IQueryable<T> query, Expression<Func<T, TProperty>> path) where T : class
         {
             var segments = new List<LambdaExpression>();
             Split(path.Body, path.Parameters[0], segments);
@@ -40,10 +38,7 @@ namespace Z.EntityFramework.Plus
                 var method = ThenIncludeMethods.Single(m => (element != null) == m.GetParameters()[0].ParameterType.GetGenericArguments()[1].IsGenericType);
                 current = method.MakeGenericMethod(typeof(T), element ?? previous, segments[i].ReturnType).Invoke(null, new[] { current, segments[i] });
             }
-            var result = (IQueryable<T>)current;
-            return result as IOrderedQueryable<T>
-                   ?? result.Provider.CreateQuery<T>(result.Expression) as IOrderedQueryable<T>
-                   ?? throw new NotSupportedException("The query provider does not return ordered queries: " + result.Provider.GetType());
+            return (IQueryable<T>)current;
         }
 
         private static void Split(Expression body, ParameterExpression parameter, List<LambdaExpression> segments)

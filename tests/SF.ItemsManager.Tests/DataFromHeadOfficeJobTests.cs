@@ -92,7 +92,8 @@ namespace SF.ItemsManager.Tests
 
         /// <summary>
         /// A line that references another line of its document goes out with the head-office id of that
-        /// line; a document whose line references a line the head office cannot map is not sent at all.
+        /// line; a document whose line references a line the head office cannot map is not sent at all,
+        /// and the run ends with false.
         /// </summary>
         [Fact]
         public void Referencing_lines_are_mapped_to_head_office_lines()
@@ -107,7 +108,7 @@ namespace SF.ItemsManager.Tests
             doc.DocumentLines.Add(new DocumentLines { LineType = 20, Description = "discount", DocLineTicketId = sale.ID, Documents1 = referred });
             var other = master.Document(bo, 4, new DocumentLines { LineType = 8, Description = "bad", DocLineTicketId = sale.ID });
 
-            Run(slave, "sendDataToHO", ho, slave);
+            Assert.False((bool)Run(slave, "sendDataToHO", ho, slave));
 
             var serverId = bo.Documents.AsNoTracking().Single(s => s.ID == doc.ID).ServerID;
             var hoDoc = ho.Documents.AsNoTracking().Include(i => i.DocumentLines).Single(w => w.ID == serverId);
@@ -121,12 +122,15 @@ namespace SF.ItemsManager.Tests
             Assert.False(ho.DocumentLines.Any(w => w.Description == "bad"));
         }
 
-        [Fact]
-        public void A_failed_branch_update_removes_the_head_office_copy()
+        // The branch refuses to store the head-office id, or the head office to confirm its copy.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void A_failed_branch_update_or_head_office_confirm_removes_the_head_office_copy(bool headOffice)
         {
             var (ho, bo, slave, master) = Databases("sf_t9_fail");
             var doc = master.Document(bo, 7, new DocumentLines { LineType = 8, Description = "sale" });
-            bo.Database.ExecuteSqlRaw(@"CREATE FUNCTION refuse() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'branch down'; END $$ LANGUAGE plpgsql;
+            (headOffice ? ho : bo).Database.ExecuteSqlRaw(@"CREATE FUNCTION refuse() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'branch down'; END $$ LANGUAGE plpgsql;
                 CREATE TRIGGER refuse BEFORE UPDATE ON ""Documents"" FOR EACH ROW EXECUTE FUNCTION refuse();");
 
             Assert.False((bool)Run(slave, "sendDataToHO", ho, slave));
@@ -164,6 +168,55 @@ namespace SF.ItemsManager.Tests
             Assert.Equal(new[] { 9.0, 1.0 }, hoCoupons.Select(s => ho.Coupons.AsNoTracking().Single(w => w.ID == s.ID).Value));
             Assert.Equal(3, ho.Coupons.Count());
             Assert.Equal(new long?[] { hoCards[0].ID, hoCards[1].ID }, bo.GiftCards.AsNoTracking().Where(w => w.ID != cards[0].ID).OrderBy(o => o.ID).Select(s => s.ServerID));
+        }
+
+        [Fact]
+        public void A_branch_that_never_imported_takes_every_rate_card_and_coupon()
+        {
+            var (ho, bo, slave, _) = Databases("sf_t9_first", lastImport: null);
+            var doc = ho.Documents.Add(new Documents { Code = "T", RetailStoreID = 7, Confirmed = true, WarehouseId = ho.Warehouses.Single().ID, UpdateDate = 5 }).Entity;
+            ho.Rates.Add(new Rates { Documents = doc, Code = "T", RetailStoreID = 7, UpdateDate = 5 });
+            ho.GiftCards.Add(new GiftCards { GiftCardsTypeID = 1, UpdateDate = 5 });
+            ho.Coupons.Add(new Coupons { Code = "C", UpdateDate = 5 });
+            ho.SaveChanges();
+
+            var manager = Jobs.Manager(new ServerConfigModel { ServerType = ServerType.Slave, ServerSlaveID = slave.ID });
+            typeof(Server.SF_ItemsManager.ItemsManager).GetMethod("getDocumentFromHOToBO", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                new[] { typeof(DatabaseEntities), typeof(ServerSlave), typeof(long?).MakeByRefType() }).Invoke(manager, new object[] { ho, slave, null });
+
+            Assert.Equal((1, 1, 1, 1), (bo.Documents.Count(w => w.Code == "T"), bo.Rates.Count(), bo.GiftCards.Count(), bo.Coupons.Count()));
+        }
+
+        /// <summary>
+        /// sendDataToHO(document) copies a document to the head office at its user's address, which here is the
+        /// branch database itself: each branch row gets its copy's id as ServerID, a referencing line's copy
+        /// refers to the copy of its line, and rows stored in another order than SortOrder are matched right.
+        /// </summary>
+        [Fact]
+        public void A_document_sent_at_its_users_address_links_each_row_to_its_copy()
+        {
+            using var bo = TestDatabase.Branch("sf_t9_doc");
+            var doc = new Master(bo).Document(bo, 7, new DocumentLines { Description = "b", SortOrder = 2 }, new DocumentLines { Description = "a", SortOrder = 1 });
+            doc.LoggedUser = new Users { Username = "u", IpV4Address = "127.0.0.1" };
+            foreach (var line in doc.DocumentLines.ToList())
+                doc.DocumentLines.Add(new DocumentLines { Description = "ref " + line.Description, DocLineTicketId = line.ID, SortOrder = 2 + line.SortOrder });
+            foreach (var order in new[] { 2, 1 })
+            {
+                doc.CashOperations.Add(new CashOperations { CashVariation = order, SortOrder = order });
+                doc.MeatControl.Add(new MeatControl { EarTag = "E" + order, SortOrder = order });
+            }
+            bo.SaveChanges();
+            using var db = new DatabaseEntities(true, 60);
+
+            Run(new ServerSlave(), "sendDataToHO", db.Documents.Single(w => w.ID == doc.ID));
+
+            var lines = bo.DocumentLines.AsNoTracking().ToList();
+            Assert.All(lines.Where(w => w.DocumentId == doc.ID), l => Assert.Equal((l.Description, lines.SingleOrDefault(w => w.ID == l.DocLineTicketId)?.ServerID),
+                lines.Where(w => w.ID == l.ServerID).Select(s => (s.Description, s.DocLineTicketId)).Single()));
+            var cash = bo.CashOperations.AsNoTracking().ToList();
+            Assert.All(cash.Where(w => w.DocumentID == doc.ID), c => Assert.Equal(c.CashVariation, cash.Single(w => w.ID == c.ServerID).CashVariation));
+            var meat = bo.MeatControl.AsNoTracking().ToList();
+            Assert.All(meat.Where(w => w.DocumentId == doc.ID), m => Assert.Equal(m.EarTag, meat.Single(w => w.ID == m.ServerID).EarTag));
         }
 
         private static object Run(ServerSlave slave, string job, params object[] args) =>

@@ -81,14 +81,15 @@ namespace SF.ItemsManager.Tests
             Assert.Equal(("L1", 500L, 10d, 6d, false), (lot.Lot, lot.Expiration, lot.Quantity, lot.QuantityRemains, lot.Closed));
         }
 
-        // A kit of flour (static, 0.5) and eggs (dinamic, 0.3), sold twice on a format of 3.
+        // A kit of flour (static, 0.5 on two rows) and eggs (dinamic, 0.3), sold twice on a format of 3.
         private static (Items kit, Items flour, Items egg, DocumentLines line, ItemLeadgerEntry sale) KitSale(DatabaseEntities db, Master master)
         {
             var kit = master.Item(db, "K", 4);
             var flour = master.Item(db, "F");
             var egg = master.Item(db, "E");
             db.BillOfMaterials.AddRange(
-                new BillOfMaterials { ItemId = kit.ID, ItemIdMaterials = flour.ID, MaterialType = 1, Quantity = 0.5 },
+                new BillOfMaterials { ItemId = kit.ID, ItemIdMaterials = flour.ID, MaterialType = 1, Quantity = 0.25 },
+                new BillOfMaterials { ItemId = kit.ID, ItemIdMaterials = flour.ID, MaterialType = 1, Quantity = 0.25 },
                 new BillOfMaterials { ItemId = kit.ID, ItemIdMaterials = egg.ID, MaterialType = 2, Quantity = 0.3 });
             var format = db.RestaurantFormats.Add(new RestaurantFormats { StockMultiplier = 3 }).Entity;
             db.SaveChanges();

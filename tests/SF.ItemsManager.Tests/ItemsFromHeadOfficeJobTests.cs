@@ -201,7 +201,10 @@ namespace SF.ItemsManager.Tests
             var otherSupplier = ho.Suppliers.Add(new Suppliers { Society = "other", SubAccountingAccount = h.SubAccount.ID }).Entity;
             var otherVat = ho.VAT.Add(new VAT { VatCode = "4", SubAccountingAccount = h.SubAccount.ID }).Entity;
             var method = ho.PaymentMethods.Add(new PaymentMethods { PaymentMethod = "card" }).Entity;
+            // The child category's parent and its own parent are older than the send: they are fetched for it.
+            var grand = ho.ItemsCategories.Add(new ItemsCategories { Category = "all" }).Entity;
             ho.SaveChanges();
+            (h.Parent.MainCategory, h.Parent.UpdateDate) = (grand.ID, 0);
             var rebilling = ho.Suppliers.Add(new Suppliers { Society = "rebilled", SubAccountingAccount = h.SubAccount.ID, RebillingFor = otherSupplier.ID, UpdateDate = s }).Entity;
             var customer = ho.Customers.Add(new Customers { Customer = "Rossi", AccountingAccountID = h.SubAccount.ID, CustomerAccount = h.SubAccount.ID, UpdateDate = s }).Entity;
             var categories = new[] { h.Vat.ID, otherVat.ID }.Select(v => ho.CashCategories.Add(new CashCategories { Name = "c" + v, VatID = v, UpdateDate = s }).Entity).ToArray();
@@ -221,6 +224,7 @@ namespace SF.ItemsManager.Tests
 
             Assert.Equal(variant.UpdateDate, LastSentData(ho));
             var subAccounts = bo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID == h.SubAccount.ID).ToList();
+            Assert.Equal(bo.ItemsCategories.AsNoTracking().Single(w => w.ServerID == grand.ID).ID, bo.ItemsCategories.AsNoTracking().Single(w => w.ServerID == h.Parent.ID).MainCategory);
             var vat = bo.VAT.AsNoTracking().Single(w => w.ServerID == h.Vat.ID);
             Assert.Equal(bo.AccountingAccounts.AsNoTracking().Single(w => w.ServerID == h.Account.ID).ID, subAccounts.Single(w => w.ID == vat.SubAccountingAccount).MainAccountID);
             var textLine = bo.BalancesTextList.AsNoTracking().Single();

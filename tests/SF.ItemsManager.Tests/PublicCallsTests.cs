@@ -158,14 +158,17 @@ namespace SF.ItemsManager.Tests
         [Theory]
         [InlineData("customer")]
         [InlineData("item")]
+        [InlineData("cash")]
         public void getDocumentFromHOToBO_with_a_link_that_cannot_be_mapped_rolls_back_until_the_link_arrives(string link)
         {
             using var ho = TestDatabase.HeadOffice("sf_t10_nolink_ho_" + link);
             using var bo = TestDatabase.Branch("sf_t10_nolink_bo_" + link);
             var (h, b) = (new Links(ho), new Links(bo));
             var hoDoc = h.Document(ho);
+            // The till is then needed by the cash operation alone.
+            if (link == "cash") hoDoc.DocumentLines.First(w => w.CashId != null).CashId = null;
             b.MapTo(bo, h);
-            var row = bo.Entry<object>(link == "item" ? b.Item : b.Customer).Property("ServerID");
+            var row = bo.Entry<object>(link == "item" ? b.Item : link == "cash" ? b.Cash : b.Customer).Property("ServerID");
             row.CurrentValue = null;
             bo.SaveChanges();
             var manager = new Server.SF_ItemsManager.ItemsManager();
@@ -175,7 +178,7 @@ namespace SF.ItemsManager.Tests
             Assert.False(bo.Documents.AsNoTracking().Any(w => w.ServerID == hoDoc.ID));
             Assert.False(bo.DocumentLines.AsNoTracking().Any(w => w.ServerID != null));
             // The miss was not kept: once the row is there the next copy maps it.
-            row.CurrentValue = link == "item" ? h.Item.ID : h.Customer.ID;
+            row.CurrentValue = link == "item" ? h.Item.ID : link == "cash" ? h.Cash.ID : h.Customer.ID;
             bo.SaveChanges();
             manager.getDocumentFromHOToBO(hoDoc);
             Assert.Equal(b.Customer.ID, bo.Documents.AsNoTracking().Single(w => w.ServerID == hoDoc.ID).CustomerId);

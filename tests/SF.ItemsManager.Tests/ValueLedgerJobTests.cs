@@ -119,7 +119,9 @@ namespace SF.ItemsManager.Tests
             var dish = Good(db, master, "P", (int)ItemsType.Production);
             var flour = Good(db, master, "F");
             var eggs = Good(db, master, "E");
-            db.BillOfMaterials.Add(new BillOfMaterials { ItemId = dish.ID, ItemIdMaterials = flour.ID, MaterialType = (int)MaterialType.Static, Quantity = 2 });
+            // Flour is listed on two rows of 1.
+            db.BillOfMaterials.Add(new BillOfMaterials { ItemId = dish.ID, ItemIdMaterials = flour.ID, MaterialType = (int)MaterialType.Static, Quantity = 1 });
+            db.BillOfMaterials.Add(new BillOfMaterials { ItemId = dish.ID, ItemIdMaterials = flour.ID, MaterialType = (int)MaterialType.Static, Quantity = 1 });
             db.BillOfMaterials.Add(new BillOfMaterials { ItemId = dish.ID, ItemIdMaterials = eggs.ID, MaterialType = (int)MaterialType.Dinamic, Quantity = 0.5 });
             db.ItemValueStocks.Add(new ItemValueStocks { ItemId = flour.ID, WarehouseId = master.Warehouse.ID, Quantity = 10, Value = 100 });
             db.ItemValueStocks.Add(new ItemValueStocks { ItemId = eggs.ID, WarehouseId = master.Warehouse.ID, Quantity = 10, Value = 50 });
