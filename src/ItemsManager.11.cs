@@ -100,25 +100,20 @@ namespace Server.SF_ItemsManager
             foreach (var curr in sfSuppliers.OrderBy(o => o.RebillingFor))//to set rebilling first
             {
                 // RebillingFor is a server id. A target without a local id yet is cleared, so the
-                // supplier itself is still mapped below; the dictionary indexer would throw on it.
-                if (curr.RebillingFor != null && !suppliersKeys.ContainsKey(curr.RebillingFor.Value))
-                    curr.RebillingFor = null;
-                if (curr.RebillingFor == null || suppliersKeys.Keys.Contains(curr.RebillingFor.Value))
+                // supplier itself is still mapped.
+                curr.RebillingFor = curr.RebillingFor == null || !suppliersKeys.ContainsKey(curr.RebillingFor.Value) ? null : suppliersKeys[curr.RebillingFor.Value];
+                // The supplier's server account must be among the accounts merged above, or
+                // this lookup throws.
+                curr.SubAccountingAccount = accountingKeys[curr.SubAccountingAccount];
+                if (suppliersKeys.ContainsKey(curr.ServerID.Value))
                 {
-                    curr.RebillingFor = curr.RebillingFor == null || suppliersKeys == null ? null : suppliersKeys[curr.RebillingFor.Value];
-                    // The supplier's server account must be among the accounts merged above, or
-                    // this lookup throws.
-                    curr.SubAccountingAccount = accountingKeys[curr.SubAccountingAccount];
-                    if (suppliersKeys.ContainsKey(curr.ServerID.Value))
-                    {
-                        curr.ID = suppliersKeys[curr.ServerID.Value];
-                    }
-                    else
-                    {
-                        dbBo.Suppliers.SingleInsert(curr);
-                        suppliersKeys.Add(curr.ServerID.Value, curr.ID);
-                        curr.ID = suppliersKeys[curr.ServerID.Value];
-                    }
+                    curr.ID = suppliersKeys[curr.ServerID.Value];
+                }
+                else
+                {
+                    dbBo.Suppliers.SingleInsert(curr);
+                    suppliersKeys.Add(curr.ServerID.Value, curr.ID);
+                    curr.ID = suppliersKeys[curr.ServerID.Value];
                 }
                 var otherLocations = new List<OtherLocations>();
                 foreach (var o in curr.OtherLocations)

@@ -478,6 +478,18 @@ namespace Server.SF_ItemsManager
                         // This stays 0 if the transaction fails before the first save, and in that
                         // case there is nothing to delete at head office.
                         long documentIDHO = 0;
+                        // This removes the head-office copy so the document can be sent again on a
+                        // later run. The child rows are deleted before the document row they refer to.
+                        void removeHoCopy() => dbHo.ExecuteTransaction(con =>
+                            {
+                                //update do ho database for delete imported row 
+                                dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO)
+                                    .Delete();
+                                dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO)
+                                    .Delete();
+                                dbHo.MeatControl.Where(w => w.DocumentId == documentIDHO).Delete();
+                                dbHo.Documents.Where(w => w.ID == documentIDHO).Delete();
+                            });
                         if (dbHo.ExecuteTransaction(con =>
                         {
                             //first insert document on ho and then doclines without references
@@ -589,13 +601,7 @@ namespace Server.SF_ItemsManager
                                 }
                                 if (!confirmed)
                                 {
-                                    dbHo.ExecuteTransaction(con =>
-                                    {
-                                        dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO).Delete();
-                                        dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO).Delete();
-                                        dbHo.MeatControl.Where(w => w.DocumentId == documentIDHO).Delete();
-                                        dbHo.Documents.Where(w => w.ID == documentIDHO).Delete();
-                                    });
+                                    removeHoCopy();
                                     dbBo.Documents.Where(w => w.ID == docBo.ID).Update(u => new Documents() { ServerID = null });
                                     throw new Exception("Confirm on HO failed");
                                 }
@@ -605,19 +611,7 @@ namespace Server.SF_ItemsManager
                                 //if not success to update on offline rollback transaction
                                 if (documentIDHO > 0)
                                 {
-                                    // This removes the head-office copy so the document can be
-                                    // sent again on a later run. The child rows are deleted before
-                                    // the document row they refer to.
-                                    dbHo.ExecuteTransaction(con =>
-                                        {
-                                            //update do ho database for delete imported row 
-                                            dbHo.DocumentLines.Where(w => w.DocumentId == documentIDHO)
-                                                .Delete();
-                                            dbHo.CashOperations.Where(w => w.DocumentID == documentIDHO)
-                                                .Delete();
-                                            dbHo.MeatControl.Where(w => w.DocumentId == documentIDHO).Delete();
-                                            dbHo.Documents.Where(w => w.ID == documentIDHO).Delete();
-                                        });
+                                    removeHoCopy();
                                 }
 
                                 // Stops the remaining documents and the till and scale updates for

@@ -109,8 +109,6 @@ namespace Server.SF_ItemsManager
                                             var itemStock = checkAndCreateItemStock(listItemStock, iqu.Key,
                                                 line.WarehouseId,
                                                 null, null);
-                                            if (_canNegativeQuantity == false && itemStock.Quantity + iqu.Value < 0)
-                                                continue;
                                             // This runs before the quantity below changes, so
                                             // updateLotAndExp sees the stock as it was before this
                                             // component.
