@@ -29,7 +29,7 @@ namespace Server.SF_ItemsManager
         private DatabaseEntities dbBo => _dbBo ??= DatabaseEntities.BackOffice();
         private DatabaseEntities dbHo => _dbHo ??= DatabaseEntities.HeadOffice();
 
-        // The value ledger run (3.cs) and its valuation (17.cs) share these; the lists are new for each batch.
+        // The value ledger run (ValueLedgerRunAndDocuments.cs) and its posting (ValueLedger.cs) share these; the lists are new for each batch.
         private DatabaseEntities db;
         private int processed;
         private List<ItemValueLeadgerEntry> listProcessed;

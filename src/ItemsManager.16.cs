@@ -1,8 +1,0 @@
-using Common.FunctionsHelper;
-
-namespace Server.SF_ItemsManager
-{
-    public partial class ItemsManager : ServerFunction
-    {
-    }
-}
