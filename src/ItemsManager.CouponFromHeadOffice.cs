@@ -10,7 +10,7 @@ namespace Server.SF_ItemsManager
 {
     public partial class ItemsManager : ServerFunction
     {
-        private Action<IDbContextTransaction> getDocumentFromHOToBO(DatabaseEntities dbHo, DatabaseEntities dbBo, Coupons coupon)
+        private Action<IDbContextTransaction> getCouponFromHOToBO(DatabaseEntities dbHo, DatabaseEntities dbBo, Coupons coupon)
         {
             // The body runs only when the caller invokes the returned action. Nothing is read or
             // written when this method is called.

@@ -124,10 +124,10 @@ namespace Server.SF_ItemsManager
                     var coupons = dbBo.Coupons.Where(w =>
                             w.UpdateDate > lastImport || !w.ServerID.HasValue)
                         .ToArray();
-                    foreach (var gcts in coupons)
+                    foreach (var cpts in coupons)
                     {
                         DbManager.DbManager.Instance(ref dbCoupons);
-                        CouponModel coup_BO = dbCoupons.GetCoupon(gcts.ID);
+                        CouponModel coup_BO = dbCoupons.GetCoupon(cpts.ID);
                         coup_BO.ID = coup_BO.ServerID ?? 0;
 
                         //fix object and save on ho database
@@ -135,7 +135,7 @@ namespace Server.SF_ItemsManager
                         //save serverid on bo database
 
                         dbBo.Coupons
-                            .Where(w => w.ID == gcts.ID)
+                            .Where(w => w.ID == cpts.ID)
                             .UpdateFromQuery(u => new Coupons()
                             {
                                 ServerID = coup_ho.ID

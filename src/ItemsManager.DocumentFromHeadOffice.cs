@@ -237,22 +237,21 @@ namespace Server.SF_ItemsManager
                         // branch key after the lines without a reference are saved.
                         if (docLineServer.DocLineTicketId != null) {
                             docLine.DocLineTicketId = docLineServer.DocLineTicketId;
-                            docLines.Add(docLine);
-                        } else {
-                            // Lines without a ticket reference go in this list, despite its name.
                             docLinesTicket.Add(docLine);
+                        } else {
+                            docLines.Add(docLine);
                         }
                     }
                     // These are merged first so the lookups below can find the lines that the
                     // remaining lines reference.
-                    if (docLinesTicket.Any())
-                    {
-                        dbBo.DocumentLines.BulkMerge(docLinesTicket);
-                    }
-
                     if (docLines.Any())
                     {
-                        foreach (var documentLine in docLines)
+                        dbBo.DocumentLines.BulkMerge(docLines);
+                    }
+
+                    if (docLinesTicket.Any())
+                    {
+                        foreach (var documentLine in docLinesTicket)
                         {
                             try 
                             {
@@ -269,7 +268,7 @@ namespace Server.SF_ItemsManager
                         }
                         // Lines whose DocLineTicketId could not be mapped never reach this merge,
                         // because the loop above throws first.
-                        dbBo.DocumentLines.BulkMerge(docLines);
+                        dbBo.DocumentLines.BulkMerge(docLinesTicket);
                     }
 
                     var MeatControlModel = new List<MeatControl>();

@@ -62,7 +62,7 @@ namespace Server.SF_ItemsManager
                                         case ItemsType.Labor:
                                         case ItemsType.GoodAuto:
                                         case ItemsType.Fixed:
-                                            if (!processITemLeadgerEntry(listItemStock,
+                                            if (!processItemLeadgerEntry(listItemStock,
                                                 listLotsAndExp,
                                                 line,
                                                 dq
@@ -138,7 +138,7 @@ namespace Server.SF_ItemsManager
                                         // Only entry types 1 and 2 move stock for a service. Any
                                         // other service line is flagged without touching stock.
                                         if ((line.EntryType == 1 || line.EntryType == 2) &&
-                                            !processITemLeadgerEntry(listItemStock,
+                                            !processItemLeadgerEntry(listItemStock,
                                                 listLotsAndExp,
                                                 line,
                                                 dq

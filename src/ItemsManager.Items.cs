@@ -20,7 +20,7 @@ namespace Server.SF_ItemsManager {
         /// place to carry branch IDs, and then all items and child rows are bulk-written at the
         /// end. Any missing required link stores an alert and throws, which stops the whole batch.
         /// </summary>
-        private void itemsToSends(DatabaseEntities dbHo, DatabaseEntities dbBo, IEnumerable<Items> itemsToSend, ServerSlave serverSlave)
+        private void itemToSend(DatabaseEntities dbHo, DatabaseEntities dbBo, IEnumerable<Items> itemsToSend, ServerSlave serverSlave)
         {
             // Each dictionary maps a head office ID (stored on the branch row as ServerID) to the
             // branch ID. ToDictionary throws if two branch rows share a ServerID.
@@ -207,9 +207,9 @@ namespace Server.SF_ItemsManager {
                 // are inserted immediately.
                 if (t.BillOfMaterials.Any())
                 {
-                    foreach (var itemIdMaterial in t.BillOfMaterials) // ItemId = Articolo principale della distinta ecc.
+                    foreach (var billOfMaterial in t.BillOfMaterials) // ItemId = Articolo principale della distinta ecc.
                     {
-                        var itemIdMaterials = dbBo.Items.AsNoTracking().Where(w => w.ServerID == itemIdMaterial.ItemIdMaterials).Select(s => s.ID).FirstOrDefault();
+                        var itemIdMaterials = dbBo.Items.AsNoTracking().Where(w => w.ServerID == billOfMaterial.ItemIdMaterials).Select(s => s.ID).FirstOrDefault();
                         if (itemIdMaterials == 0)
                         {
                             _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
@@ -231,8 +231,8 @@ namespace Server.SF_ItemsManager {
                         {
                             ItemId = t.ID,
                             ItemIdMaterials = itemIdMaterials,
-                            MaterialType = itemIdMaterial.MaterialType,
-                            Quantity = itemIdMaterial.Quantity
+                            MaterialType = billOfMaterial.MaterialType,
+                            Quantity = billOfMaterial.Quantity
                         });
                     }
                 }

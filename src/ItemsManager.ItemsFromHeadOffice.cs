@@ -239,7 +239,7 @@ namespace Server.SF_ItemsManager
                     // transaction failed.
                     res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
                     {
-                        itemsToSends(db, dbBo, items, serverSlave);
+                        itemToSend(db, dbBo, items, serverSlave);
                     });
                 }
 

@@ -14,7 +14,7 @@ namespace Server.SF_ItemsManager
         {
             // Maps each local promo's ServerID to its local ID, for example {42 → 7}. Entries
             // added in the loop below are seen by later input rows that carry the same server ID.
-            var groupByServer = dbBo.SellPromo.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, v => v.ID);
+            var promoByServer = dbBo.SellPromo.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, v => v.ID);
             // Maps supplier ServerID to local supplier ID. It is used to rewrite SupplierId and to
             // refuse promos whose supplier has no local copy.
             var supplierByServer = dbBo.Suppliers.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, v => v.ID);
@@ -73,8 +73,8 @@ namespace Server.SF_ItemsManager
                     // discounts relies on.
                     curr.SupplierId = supplierByServer[curr.SupplierId.Value];
                 }
-                if (groupByServer.ContainsKey(curr.ServerID.Value))
-                    curr.ID = groupByServer[curr.ServerID.Value];
+                if (promoByServer.ContainsKey(curr.ServerID.Value))
+                    curr.ID = promoByServer[curr.ServerID.Value];
                 else
                 {
                     // The insert assigns curr.ID, which the child rows below need as their
@@ -82,8 +82,8 @@ namespace Server.SF_ItemsManager
                     dbBo.SellPromo.SingleInsert(curr);
                     // Recording the new ID means a later input row with the same ServerID updates
                     // this row rather than inserting again.
-                    groupByServer.Add(curr.ServerID.Value, curr.ID);
-                    curr.ID = groupByServer[curr.ServerID.Value];
+                    promoByServer.Add(curr.ServerID.Value, curr.ID);
+                    curr.ID = promoByServer[curr.ServerID.Value];
                 }
                 var discount = new List<SellPromoDiscount>();
                 foreach (var o in curr.SellPromoDiscount)

@@ -247,10 +247,10 @@ namespace Server.SF_ItemsManager
         /// </summary>
         /// <param name="leadgerEntries">Registro degli inceppature prodotti</param>
         /// <param name="leadgerValueEntries">Registro dei valori dei prodotti</param>
-        /// <param name="pointFidelityLeadgerEnties">Registro dei movimenti punti fedeltà</param>
+        /// <param name="pointFidelityLeadgerEntries">Registro dei movimenti punti fedeltà</param>
         /// <param name="currLine">Riga del documento</param>
         /// <param name="doc">Documento</param>
-        private void confirmDocLineSellCash(List<ItemLeadgerEntry> leadgerEntries, List<ItemValueLeadgerEntry> leadgerValueEntries, List<PointFidelityLeadgerEntry> pointFidelityLeadgerEnties, DocumentLines currLine, Documents doc)
+        private void confirmDocLineSellCash(List<ItemLeadgerEntry> leadgerEntries, List<ItemValueLeadgerEntry> leadgerValueEntries, List<PointFidelityLeadgerEntry> pointFidelityLeadgerEntries, DocumentLines currLine, Documents doc)
         {
             switch (currLine.LineType.ToEnum<DocumentLineType>())
             {
@@ -282,7 +282,7 @@ namespace Server.SF_ItemsManager
                 // there is a customer and a non-zero number of points.
                 case DocumentLineType.LineFidelity:
                     if (currLine.CustomerID.HasValue && currLine.Points.HasValue && currLine.Points.Value != 0)
-                        pointFidelityLeadgerEnties.Add(initPointFidelityLeadgerEntry(doc, currLine));
+                        pointFidelityLeadgerEntries.Add(initPointFidelityLeadgerEntry(doc, currLine));
                     break;
                 default:
                     currLine.TotalCost = 0;

@@ -171,15 +171,15 @@ namespace Server.SF_ItemsManager
                 {
                     try
                     {
-                        var giftCard1 = dbBo.GiftCards.AsNoTracking().Where(w => w.ServerID == giftCard.ID).FirstOrDefault();
-                        if (giftCard1 == null)
+                        var boGiftCard = dbBo.GiftCards.AsNoTracking().Where(w => w.ServerID == giftCard.ID).FirstOrDefault();
+                        if (boGiftCard == null)
                         {
-                            giftCard1 = new DbManager.DbOperatons.GiftCards() { ServerID = giftCard.ID };
+                            boGiftCard = new DbManager.DbOperatons.GiftCards() { ServerID = giftCard.ID };
                             try
                             {
                                 // First throws when no back-office customer has that ServerID. The
                                 // error is logged and rethrown into the outer catch.
-                                giftCard1.CustomerID = dbBo.Customers.AsNoTracking().Where(w => w.ServerID == giftCard.CustomerID).Select(s => s.ID).First();
+                                boGiftCard.CustomerID = dbBo.Customers.AsNoTracking().Where(w => w.ServerID == giftCard.CustomerID).Select(s => s.ID).First();
                             }
                             catch (Exception exc)
                             {
@@ -189,18 +189,18 @@ namespace Server.SF_ItemsManager
                             }
 
                         }
-                        giftCard1.Closed = giftCard.Closed;
-                        giftCard1.Expired = giftCard.Expired;
-                        giftCard1.CardCode = giftCard.CardCode;
-                        giftCard1.Amount = giftCard.Amount;
-                        giftCard1.Expired = giftCard.Expired;
-                        giftCard1.Info = giftCard.Info;
-                        giftCard1.Spent = giftCard.Spent;
-                        giftCard1.UpdateDate = giftCard.UpdateDate;
-                        giftCard1.ValidityFrom = giftCard.ValidityFrom;
-                        giftCard1.ValidityTo = giftCard.ValidityTo;
+                        boGiftCard.Closed = giftCard.Closed;
+                        boGiftCard.Expired = giftCard.Expired;
+                        boGiftCard.CardCode = giftCard.CardCode;
+                        boGiftCard.Amount = giftCard.Amount;
+                        boGiftCard.Expired = giftCard.Expired;
+                        boGiftCard.Info = giftCard.Info;
+                        boGiftCard.Spent = giftCard.Spent;
+                        boGiftCard.UpdateDate = giftCard.UpdateDate;
+                        boGiftCard.ValidityFrom = giftCard.ValidityFrom;
+                        boGiftCard.ValidityTo = giftCard.ValidityTo;
                         // SingleMerge inserts the card when it is new and updates it otherwise.
-                        dbBo.GiftCards.SingleMerge(giftCard1);
+                        dbBo.GiftCards.SingleMerge(boGiftCard);
                     }
                     catch (Exception)
                     {
@@ -246,23 +246,23 @@ namespace Server.SF_ItemsManager
             using var dbBo = DatabaseEntities.BackOffice();
             executeUploadTransaction("Coupon", 0, trackCouponDependencies, (transaction) =>
                 {
-                    var coupon1 = dbBo.Coupons.AsNoTracking().Where(w => w.ServerID == coupon.ID).FirstOrDefault();
-                    if (coupon1 == null)
+                    var boCoupon = dbBo.Coupons.AsNoTracking().Where(w => w.ServerID == coupon.ID).FirstOrDefault();
+                    if (boCoupon == null)
                     {
-                        coupon1 = new Coupons()
+                        boCoupon = new Coupons()
                         {
                             ServerID = coupon.ID
                         };
                     }
 
-                    coupon1.Value = coupon.Amount;
-                    coupon1.Active = coupon.Active;
-                    coupon1.VoucherCode = coupon.VoucherCode;
-                    coupon1.UpdateDate = coupon.UpdateDate;
-                    coupon1.ValidityFrom = coupon.ValidityFrom;
-                    coupon1.ValidityTo = coupon.ValidityTo;
+                    boCoupon.Value = coupon.Amount;
+                    boCoupon.Active = coupon.Active;
+                    boCoupon.VoucherCode = coupon.VoucherCode;
+                    boCoupon.UpdateDate = coupon.UpdateDate;
+                    boCoupon.ValidityFrom = coupon.ValidityFrom;
+                    boCoupon.ValidityTo = coupon.ValidityTo;
 
-                    dbBo.Coupons.SingleMerge(coupon1);
+                    dbBo.Coupons.SingleMerge(boCoupon);
                     // The merged coupon is committed inside the upload transaction callback.
                     dbBo.Commit();
                 });

@@ -13,7 +13,7 @@ namespace Server.SF_ItemsManager
         private Int64 warehouseToSend(DbManager.DbOperatons.DatabaseEntities dbBo, IEnumerable<Warehouses> warehousesToSend, ServerSlave serverSlave)
         {
             //Carica magazzini
-            var currServerWrsIds = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID.HasValue && w.Warehouses.Any()).ToDictionary(k => k.ServerID.Value, v => v.ID);
+            var currServerAccountIds = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID.HasValue && w.Warehouses.Any()).ToDictionary(k => k.ServerID.Value, v => v.ID);
             
             // One account row per warehouse. Two warehouses sharing an account give duplicate
             // ServerIDs, and these resolve to the same local ID. UpdateDate comes from the
@@ -36,9 +36,9 @@ namespace Server.SF_ItemsManager
             
             foreach (var warehousesAccountingAccount in warehousesAccountingAccounts)
             {
-                if (currServerWrsIds.ContainsKey(warehousesAccountingAccount.ServerID.Value))
+                if (currServerAccountIds.ContainsKey(warehousesAccountingAccount.ServerID.Value))
                 {
-                    warehousesAccountingAccount.ID = (Int64)currServerWrsIds[warehousesAccountingAccount.ServerID.Value];
+                    warehousesAccountingAccount.ID = (Int64)currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
                 }
                 else
                 {
@@ -46,8 +46,8 @@ namespace Server.SF_ItemsManager
                     // a repeated ServerID later in the same batch reuses that row instead of
                     // inserting again.
                     dbBo.AccountingAccounts.SingleInsert(warehousesAccountingAccount);
-                    currServerWrsIds.Add(warehousesAccountingAccount.ServerID.Value, warehousesAccountingAccount.ID);
-                    warehousesAccountingAccount.ID = (Int64)currServerWrsIds[warehousesAccountingAccount.ServerID.Value];
+                    currServerAccountIds.Add(warehousesAccountingAccount.ServerID.Value, warehousesAccountingAccount.ID);
+                    warehousesAccountingAccount.ID = (Int64)currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
                 }
             }
             // The merge also covers rows that were just inserted, which rewrites them with the
@@ -75,7 +75,7 @@ namespace Server.SF_ItemsManager
                 // Replaces the server account ID with the local one, so the accounting account
                 // merge above must run first. A warehouse whose account is not in the map throws
                 // KeyNotFoundException.
-                warehouse.SubAccountingAccount = currServerWrsIds[warehouse.SubAccountingAccount];
+                warehouse.SubAccountingAccount = currServerAccountIds[warehouse.SubAccountingAccount];
                 
                 if (currServerWhsIds.ContainsKey(warehouse.ServerID.Value))
                 {

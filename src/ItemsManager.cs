@@ -233,7 +233,7 @@ namespace Server.SF_ItemsManager
         /// <summary>
         /// Sales and consumption lower stock; the other listed types apply their stored quantity
         /// with its own sign. Movement changes nothing. Unlisted types return null, and callers
-        /// must skip them because processITemLeadgerEntry reads dq.Value.
+        /// must skip them because processItemLeadgerEntry reads dq.Value.
         /// </summary>
         private double? calculateDq(ItemLeadgerEntry line)
         {
@@ -356,7 +356,7 @@ namespace Server.SF_ItemsManager
             }
         }
 
-        private bool processITemLeadgerEntry(List<ItemStocks> listItemStock, List<ItemLotsAndExpirations> listLotsAndExp, ItemLeadgerEntry line, double? dq)
+        private bool processItemLeadgerEntry(List<ItemStocks> listItemStock, List<ItemLotsAndExpirations> listLotsAndExp, ItemLeadgerEntry line, double? dq)
         {
             var itemStock = checkAndCreateItemStock(listItemStock, line.ItemId, line.WarehouseId, line.Variant1, line.Variant2);
 
