@@ -14,7 +14,7 @@ namespace Server.SF_ItemsManager
         {
             // Maps head-office IDs to local IDs for main accounts only (MainAccountID 0). A
             // ServerID that appears twice locally makes ToDictionary throw.
-            var bk = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID != null && w.MainAccountID == (long)0).ToDictionary(k => (long)k.ServerID, v => v.ID);
+            var bk = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID != null && w.MainAccountID == 0).ToDictionary(k => (long)k.ServerID, v => v.ID);
 
             var s = accountToSend.AsEnumerable().Select(s => new AccountingAccounts
             {
@@ -60,7 +60,7 @@ namespace Server.SF_ItemsManager
         {
             // Includes accounts already linked to a VAT as well as main accounts. This lets VAT
             // sub-accounts and the VAT main account resolve to their local IDs.
-            var bk = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID != null && (w.VAT.Any() || w.MainAccountID == (long)0)).ToDictionary(k => (long)k.ServerID, v => v.ID);
+            var bk = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID != null && (w.VAT.Any() || w.MainAccountID == 0)).ToDictionary(k => (long)k.ServerID, v => v.ID);
 
             long mainAccID = 0;
             if (bk.ContainsKey(vatMainAccountId))
@@ -177,13 +177,13 @@ namespace Server.SF_ItemsManager
         {
 
             // Only local top-level categories are keyed here.
-            var bk = dbBo.ItemsCategories.AsNoTracking().Where(w => w.ServerID != null && w.MainCategory == (long)0).ToDictionary(k => (long)k.ServerID, v => v.ID);
+            var bk = dbBo.ItemsCategories.AsNoTracking().Where(w => w.ServerID != null && w.MainCategory == 0).ToDictionary(k => (long)k.ServerID, v => v.ID);
             // Seeding 0→0 lets top-level rows (MainCategory 0) pass the parent check without
             // calling addMainCategory. It also keeps their parent at 0 after remapping.
             bk.Add(0, 0);
             // ID starts as the head-office ID. It is replaced below by the local ID, whether that
             // ID is found or newly inserted.
-            var s = itemCategoriesToSend.AsEnumerable().Where(w => w.MainCategory == (long)0).Select(s => new ItemsCategories
+            var s = itemCategoriesToSend.AsEnumerable().Where(w => w.MainCategory == 0).Select(s => new ItemsCategories
             {
                 ID = s.ID,
                 ServerID = s.ID,

@@ -131,10 +131,10 @@ namespace Server.SF_ItemsManager
                                              Code = dl.Code,
                                              RetailStoreID = dl.RetailStoreID,
                                              LineId = dl.LineId,
-                                             Width = (decimal)dl.Width,
-                                             Height = (decimal)dl.Height,
+                                             Width = dl.Width,
+                                             Height = dl.Height,
                                              BoxesNumber = dl.BoxesNumber,
-                                             Quantity = (decimal)dl.Quantity,
+                                             Quantity = dl.Quantity,
                                              Weight = dl.Weight
                                          });
 
@@ -147,7 +147,7 @@ namespace Server.SF_ItemsManager
                                              LineId = dl.LineId,
                                              Barcode = dl.Barcode,
                                              ItemId = dl.ItemId is null ? null : (long?)dbBo.Items.AsNoTracking().Where(w => w.ServerID == dl.ItemId).Select(s => s.ID).First(),
-                                             Qty = (decimal)dl.Qty,
+                                             Qty = dl.Qty,
                                              Value = dl.Value,
                                              MUValue = dl.MUValue,
                                              PriceType = dl.PriceType,
@@ -163,7 +163,7 @@ namespace Server.SF_ItemsManager
                                              IsCanceled = dl.IsCanceled,
                                              SupItemID = dl.SupItemID,
                                              SupMUID = dl.SupMUID,
-                                             SupQuantity = (decimal?)dl.SupQuantity,
+                                             SupQuantity = dl.SupQuantity,
                                              SupValue = dl.SupValue,
                                              SupPercentage = dl.SupPercentage,
                                              SupDay = dl.SupDay,
@@ -172,11 +172,11 @@ namespace Server.SF_ItemsManager
                                              PaymentMethodID = dl.PaymentMethodID,
                                              MU = dl.MU,
                                              MainMU = dl.MainMU,
-                                             MainQty = (decimal)dl.MainQty,
+                                             MainQty = dl.MainQty,
                                              MainBarcode = dl.MainBarcode,
                                              MainSupMU = dl.MainSupMU,
-                                             MainSupQty = (decimal?)dl.MainSupQty,
-                                             BonusQty = (decimal)dl.BonusQty,
+                                             MainSupQty = dl.MainSupQty,
+                                             BonusQty = dl.BonusQty,
                                              DscValue = dl.DscValue,
                                              DscPerc = dl.DscPerc,
                                              CouponCode = dl.CouponCode,
@@ -192,10 +192,10 @@ namespace Server.SF_ItemsManager
                                              RetailStoreID = co.RetailStoreID,
                                              LineId = co.LineId,
                                              PaymentMethodID = co.PaymentMethodID,
-                                             NetValue = (decimal)co.NetValue,
-                                             TaxesValue = (decimal)co.TaxesValue,
-                                             FinalValue = (decimal)co.FinalValue,
-                                             PaidValue = (decimal)co.PaidValue
+                                             NetValue = co.NetValue,
+                                             TaxesValue = co.TaxesValue,
+                                             FinalValue = co.FinalValue,
+                                             PaidValue = co.PaidValue
                                          });
 
                              }

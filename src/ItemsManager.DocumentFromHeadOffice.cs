@@ -25,7 +25,6 @@ namespace Server.SF_ItemsManager
             {
                 try
                 {
-                    bool isnew = false;
                     // The branch copy is read untracked, together with its lines, so the merges
                     // below decide between insert and update by key.
                     var doc = dbBo.Documents.AsNoTracking().Include(i => i.DocumentLines).FirstOrDefault(w => w.ServerID == docServer.ID);
@@ -34,7 +33,6 @@ namespace Server.SF_ItemsManager
                     // it already has.
                     if (doc is null)
                     {
-                        isnew = true;
                         doc = new Documents
                         {
                             Type = docServer.Type,

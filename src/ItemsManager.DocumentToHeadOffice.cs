@@ -47,7 +47,7 @@ namespace Server.SF_ItemsManager
 
                 // All head-office inserts run in this one transaction, so any exception thrown
                 // inside abandons the whole copy.
-                int sendRet = dbHo.PerformTransactionWithinRepeatableReadAndTimeout(t =>
+                dbHo.PerformTransactionWithinRepeatableReadAndTimeout(t =>
                 {
                     try
                     {
@@ -151,12 +151,12 @@ namespace Server.SF_ItemsManager
                         override_connection_string: GetConnectionString(docBo.LoggedUser.IpV4Address), isBackoffice: true)
                     { CommandTimeout = HelperFunctions.GetServerTimeout(docBo.LoggedUser?.IpV4Address) })
                     {
-                        var ret = dbBo.PerformTransactionWithinRepeatableReadAndTimeout(tt =>
+                        dbBo.PerformTransactionWithinRepeatableReadAndTimeout(tt =>
                         {
                             try
                             {
                                 //update local BO docs, at this stage all links are valid
-                                dbBo.Documents.Where(w => w.ID == docBo.ID).UpdateFromQuery(u => new Documents { ServerID = (long?)docHo.ID });
+                                dbBo.Documents.Where(w => w.ID == docBo.ID).UpdateFromQuery(u => new Documents { ServerID = docHo.ID });
                                 // These merges write back the ServerID values set during the
                                 // head-office transaction.
                                 dbBo.CashOperations.BulkMerge(docBo.CashOperations);

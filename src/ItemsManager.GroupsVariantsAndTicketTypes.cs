@@ -149,7 +149,7 @@ namespace Server.SF_ItemsManager
                         lineDest.UpdateDate = line.UpdateDate;
                         lineDest.VariantCode = line.VariantCode;
                         currLines.Add(lineDest);
-                    };
+                    }
                 }
 
                 if (currLines.Any())

@@ -24,14 +24,14 @@ namespace Server.SF_ItemsManager {
         {
             // Each dictionary maps a head office ID (stored on the branch row as ServerID) to the
             // branch ID. ToDictionary throws if two branch rows share a ServerID.
-            var itemsCashCategory = dbBo.CashCategories.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var itemsCategories = dbBo.ItemsCategories.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var departments = dbBo.Departments.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var Vat = dbBo.VAT.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var keyPriceGroup = dbBo.PriceGroups.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var keySupp = dbBo.Suppliers.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var keyBalance = dbBo.Balances.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
-            var Variant = dbBo.ItemVariant.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => Convert.ToInt64(k.ServerID), k => Convert.ToInt64(k.ID));
+            var itemsCashCategory = dbBo.CashCategories.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var itemsCategories = dbBo.ItemsCategories.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var departments = dbBo.Departments.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var Vat = dbBo.VAT.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var keyPriceGroup = dbBo.PriceGroups.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var keySupp = dbBo.Suppliers.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var keyBalance = dbBo.Balances.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
+            var Variant = dbBo.ItemVariant.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, k => k.ID);
 
             var toUpdates = new List<Items>();
             var barcodesItems = new List<Barcodes>();
@@ -41,7 +41,7 @@ namespace Server.SF_ItemsManager {
             var pluItems = new List<PLUTable>();
 
             // Materialized once, so the count in the log and the loop work on the same set.
-            var curr = itemsToSend.Select(s => s).ToArray();
+            var curr = itemsToSend.ToArray();
 
             var totCurr = curr.Count();
             var currIter = 0;
@@ -87,9 +87,9 @@ namespace Server.SF_ItemsManager {
                         _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
                         {
                             HeaderKey = "ImpossibleSendForMissing",
-                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Department },
+                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Department },
                             BodyKey = "ImpossibleSendForMissingWithServer",
-                            BodyParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Department, serverSlave.Name },
+                            BodyParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Department, serverSlave.Name },
                             Priority = Common.Enum.Priority.Danger,
                             Checked = false,
                             Timestamp = DateTime.Now
@@ -104,10 +104,10 @@ namespace Server.SF_ItemsManager {
                     _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
                     {
                         HeaderKey = "ImpossibleSendForMissing",
-                        HeaderParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Vat },
+                        HeaderParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Vat },
                         BodyKey = "ImpossibleSendForMissingWithServer",
                         Timestamp = DateTime.Now,
-                        BodyParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Vat, serverSlave.Name },
+                        BodyParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Vat, serverSlave.Name },
                         Priority = Common.Enum.Priority.Danger,
                         Checked = false
                     });
@@ -120,9 +120,9 @@ namespace Server.SF_ItemsManager {
                         _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
                         {
                             HeaderKey = "ImpossibleSendForMissing",
-                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Variant },
+                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Variant },
                             BodyKey = "ImpossibleSendForMissingWithServer",
-                            BodyParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Variant, serverSlave.Name },
+                            BodyParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Variant, serverSlave.Name },
                             Priority = Common.Enum.Priority.Danger,
                             Checked = false,
                             Timestamp = DateTime.Now
@@ -137,9 +137,9 @@ namespace Server.SF_ItemsManager {
                         _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
                         {
                             HeaderKey = "ImpossibleSendForMissing",
-                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Variant },
+                            HeaderParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Variant },
                             BodyKey = "ImpossibleSendForMissingWithServer",
-                            BodyParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.Variant, serverSlave.Name },
+                            BodyParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.Variant, serverSlave.Name },
                             Priority = Common.Enum.Priority.Danger,
                             Checked = false,
                             Timestamp = DateTime.Now
@@ -158,7 +158,7 @@ namespace Server.SF_ItemsManager {
 
                 toUpdates.Add(t);
 
-                var barcodes = t.Barcodes.Select(s => s).ToList();
+                var barcodes = t.Barcodes.ToList();
                 barcodes.ForEach(f => f.ItemId = t.ID);
 
                 var barcodeToCheck = barcodes.Select(s => s.Barcode).ToArray();
@@ -174,7 +174,7 @@ namespace Server.SF_ItemsManager {
 
                 // Only price rows with a price group are sent. Without any, the item's branch
                 // prices are deleted.
-                var priceTable = t.PriceTable.Where(w => w.PriceGroupID != null).Select(s => s).ToList();
+                var priceTable = t.PriceTable.Where(w => w.PriceGroupID != null).ToList();
                 priceTable.ForEach(f => { f.ItemID = t.ID; f.PriceGroupID = keyPriceGroup[f.PriceGroupID.Value]; });
                 if (priceTable.Any())
                     priceTableItems.AddRange(priceTable);
@@ -183,7 +183,7 @@ namespace Server.SF_ItemsManager {
                     dbBo.PriceTable.Where(w => w.ItemID == t.ID).DeleteFromQuery();
                 }
 
-                var suppliersRef = t.SuppliersReference.Where(w => w.SupplierID != null).Select(s => s).ToList();
+                var suppliersRef = t.SuppliersReference.Where(w => w.SupplierID != null).ToList();
                 suppliersRef.ForEach(f => { f.Item = t.ID; f.SupplierID = keySupp[f.SupplierID.Value]; f.Supplier = f.Supplier.HasValue ? keySupp[f.Supplier.Value] : null; });
                 if (suppliersRef.Any())
                     suppliersReferenceItems.AddRange(suppliersRef);
@@ -215,9 +215,9 @@ namespace Server.SF_ItemsManager {
                             _dbEvent.AddOrUpdateEvent(new Common.Model.EventModel()
                             {
                                 HeaderKey = "ImpossibleSendForMissing",
-                                HeaderParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.ItemMaterial },
+                                HeaderParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.ItemMaterial },
                                 BodyKey = "ImpossibleSendForMissingWithServer",
-                                BodyParams = new[] { LR_Properties.Item, t.ItemCode.ToString(), LR_Properties.ItemMaterial, serverSlave.Name },
+                                BodyParams = new[] { LR_Properties.Item, t.ItemCode, LR_Properties.ItemMaterial, serverSlave.Name },
                                 Priority = Common.Enum.Priority.Danger,
                                 Checked = false,
                                 Timestamp = DateTime.Now
@@ -241,14 +241,14 @@ namespace Server.SF_ItemsManager {
                     dbBo.BillOfMaterials.Where(w => w.ItemId == t.ID).DeleteFromQuery();
                 }
 
-                var plu = t.PLUTable.Where(w => w.BalanceID != null).Select(s => s).ToList();
+                var plu = t.PLUTable.Where(w => w.BalanceID != null).ToList();
                 if (plu.Any()) {
                     foreach (var p in plu) {
                         p.ItemID = t.ID;
                         p.BalanceID = keyBalance[p.BalanceID.Value];
                         // Frees this PLU on the same balance from any other branch item before it
                         // is synced to this one.
-                        dbBo.PLUTable.Where(w => w.PLU == p.PLU && w.PLU == p.PLU && w.BalanceID == p.BalanceID && w.ItemID != t.ID).DeleteFromQuery();
+                        dbBo.PLUTable.Where(w => w.PLU == p.PLU && w.BalanceID == p.BalanceID && w.ItemID != t.ID).DeleteFromQuery();
                     }
                     pluItems.AddRange(plu);
                 }

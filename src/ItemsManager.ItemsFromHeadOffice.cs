@@ -166,7 +166,7 @@ namespace Server.SF_ItemsManager
                 // Accounts are written before the VATs, warehouses, suppliers and customers, which
                 // were loaded with their AccountingAccounts. Price groups are written before
                 // items, whose price table depends on them below.
-                res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
+                res = res && dbBo.ExecuteTransaction(t =>
                 {
                     tick = mainAccountToSend(dbBo, accountToSend);
                     if (tick > maxTick) maxTick = tick;
@@ -237,14 +237,14 @@ namespace Server.SF_ItemsManager
 
                     // Because of res && ..., this transaction is skipped if the master data
                     // transaction failed.
-                    res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
+                    res = res && dbBo.ExecuteTransaction(t =>
                     {
                         itemToSend(db, dbBo, items, serverSlave);
                     });
                 }
 
                 //5. Groups ot Promo
-                res = res && dbBo.ExecuteTransaction((Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction t) =>
+                res = res && dbBo.ExecuteTransaction(t =>
                 {
                     // Groups and promotions go last, after the items their lines refer to. The
                     // return values of these two helpers are not used; their stamps are taken from

@@ -105,7 +105,7 @@ namespace Server.SF_ItemsManager
                             PriceDiscount = o.PriceDiscount,
                             UpdateBy = o.UpdateBy,
                             UpdateDate = o.UpdateDate,
-                            ID_Reference = o.ID_Reference == null ? null : (long?)dbBo.SuppliersReference.AsNoTracking().Where(w => w.Item == itemId.Value && w.Supplier == curr.SupplierId.Value).Select(S => S.ID).First(),
+                            ID_Reference = o.ID_Reference == null ? null : (long?)dbBo.SuppliersReference.AsNoTracking().Where(w => w.Item == itemId.Value && w.Supplier == curr.SupplierId.Value).Select(s => s.ID).First(),
                             OnlyFidelity = o.OnlyFidelity
                         });
                 }

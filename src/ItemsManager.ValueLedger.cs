@@ -285,7 +285,7 @@ namespace Server.SF_ItemsManager
                                                     line.DocumentLines.TotalCost = valueAfterMov;
                                                 }
 
-                                                line.Value = Math.Abs(valueAfterMov); ;
+                                                line.Value = Math.Abs(valueAfterMov);
                                                 break;
                                             case EntryType.PurchaseValue:
                                             case EntryType.ProductionExit:

@@ -173,7 +173,7 @@ namespace Server.SF_ItemsManager
                             Documents[] documentsArr = (new Documents[0]);
                             AccountingLeadgerEntry[] accountingLeadgerEntriesArr = (new AccountingLeadgerEntry[0]);
                             PointFidelityLeadgerEntry[] pointFidelityLeadgerEntry = (new PointFidelityLeadgerEntry[0]);
-                            switch (((int)doc.Type).ToEnum<DocumentType>())
+                            switch (doc.Type.ToEnum<DocumentType>())
                             {
                                 case DocumentType.Inventory:
                                     confirmDocInventary(db, doc, out leadgerEntriesArr, out leadgerValueEntriesArr);

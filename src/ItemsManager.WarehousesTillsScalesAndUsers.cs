@@ -38,7 +38,7 @@ namespace Server.SF_ItemsManager
             {
                 if (currServerAccountIds.ContainsKey(warehousesAccountingAccount.ServerID.Value))
                 {
-                    warehousesAccountingAccount.ID = (Int64)currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
+                    warehousesAccountingAccount.ID = currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
                 }
                 else
                 {
@@ -47,7 +47,7 @@ namespace Server.SF_ItemsManager
                     // inserting again.
                     dbBo.AccountingAccounts.SingleInsert(warehousesAccountingAccount);
                     currServerAccountIds.Add(warehousesAccountingAccount.ServerID.Value, warehousesAccountingAccount.ID);
-                    warehousesAccountingAccount.ID = (Int64)currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
+                    warehousesAccountingAccount.ID = currServerAccountIds[warehousesAccountingAccount.ServerID.Value];
                 }
             }
             // The merge also covers rows that were just inserted, which rewrites them with the
@@ -56,7 +56,7 @@ namespace Server.SF_ItemsManager
             
             
             // This is read after the account merge and holds server warehouse ID to local ID.
-            var currServerWhsIds = dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, v => v.ID); ;
+            var currServerWhsIds = dbBo.Warehouses.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => k.ServerID.Value, v => v.ID);
 
             Warehouses[] warehousesArray = warehousesToSend.AsEnumerable().Select(s => new Warehouses
             {
@@ -79,13 +79,13 @@ namespace Server.SF_ItemsManager
                 
                 if (currServerWhsIds.ContainsKey(warehouse.ServerID.Value))
                 {
-                    warehouse.ID = (Int64)currServerWhsIds[warehouse.ServerID.Value];
+                    warehouse.ID = currServerWhsIds[warehouse.ServerID.Value];
                 }
                 else
                 {
                     dbBo.Warehouses.SingleInsert(warehouse);
                     currServerWhsIds.Add(warehouse.ServerID.Value, warehouse.ID);
-                    warehouse.ID = (Int64)currServerWhsIds[warehouse.ServerID.Value];
+                    warehouse.ID = currServerWhsIds[warehouse.ServerID.Value];
                 
                 }
             }
@@ -134,14 +134,14 @@ namespace Server.SF_ItemsManager
                 // ones start with State 0.
                 if (currServerIds.ContainsKey(cashBarrier.ServerID.Value))
                 {
-                    cashBarrier.ID = (Int64)currServerIds[cashBarrier.ServerID.Value].ID;
+                    cashBarrier.ID = currServerIds[cashBarrier.ServerID.Value].ID;
                     cashBarrier.State = currServerIds[cashBarrier.ServerID.Value].State;
                 }
                 else
                 {
                     dbBo.CashBarrier.SingleInsert(cashBarrier);
                     currServerIds.Add(cashBarrier.ServerID.Value, new { cashBarrier.ID, State = (int?)0 });
-                    cashBarrier.ID = (Int64)currServerIds[cashBarrier.ServerID.Value].ID;
+                    cashBarrier.ID = currServerIds[cashBarrier.ServerID.Value].ID;
                     cashBarrier.State = currServerIds[cashBarrier.ServerID.Value].State;
                 }
             }
@@ -203,14 +203,14 @@ namespace Server.SF_ItemsManager
                     // gets 0.
                     if (currServerIds.ContainsKey(balance.ServerID.Value))
                     {
-                        balance.ID = (Int64)currServerIds[balance.ServerID.Value].ID;
+                        balance.ID = currServerIds[balance.ServerID.Value].ID;
                         balance.State = currServerIds[balance.ServerID.Value].State;
                     }
                     else
                     {
                         dbBo.Balances.SingleInsert(balance);
                         currServerIds.Add(balance.ServerID.Value, new { balance.ID, State = (int?)0 });
-                        balance.ID = (Int64)currServerIds[balance.ServerID.Value].ID;
+                        balance.ID = currServerIds[balance.ServerID.Value].ID;
                         balance.State = currServerIds[balance.ServerID.Value].State;
                     }
 
