@@ -135,9 +135,9 @@ namespace Server.SF_ItemsManager
 
                                         break;
                                     case ItemsType.Service:
-                                        // Only entry types 1 and 2 move stock for a service. Any
+                                        // Only sales and sales returns move stock for a service. Any
                                         // other service line is flagged without touching stock.
-                                        if ((line.EntryType == 1 || line.EntryType == 2) &&
+                                        if ((line.EntryType == (int)EntryType.Sales || line.EntryType == (int)EntryType.SalesReturn) &&
                                             !processItemLeadgerEntry(listItemStock,
                                                 listLotsAndExp,
                                                 line,

@@ -220,7 +220,7 @@ namespace Server.SF_ItemsManager
                     if (tick > maxTick) maxTick = tick;
                 });
 
-                //3. Items selected:
+                // Items selected:
                 var priceGroupsIDsToSend = dbBo.PriceGroups.AsNoTracking().Where(w => w.ServerID.HasValue).Select(s => s.ServerID).ToArray(); //Only receive price groups sent from BO.
                 // This must run after the first transaction so that price groups just written to
                 // the branch are included. Price rows for other groups are left out.
@@ -243,7 +243,7 @@ namespace Server.SF_ItemsManager
                     });
                 }
 
-                //5. Groups ot Promo
+                // Groups and promotions
                 res = res && dbBo.ExecuteTransaction(t =>
                 {
                     // Groups and promotions go last, after the items their lines refer to. The

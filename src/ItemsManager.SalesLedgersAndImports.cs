@@ -23,7 +23,7 @@ namespace Server.SF_ItemsManager
         /// Funzione per la conferma delle fatture emesse ad un cliente
         /// </summary>
         /// <param name="documents"> Documento fattura </param>
-        /// <param name="itemLeadgerEntries"> Registro inceppature dei prodotti </param>
+        /// <param name="itemLeadgerEntries"> Registro movimenti dei prodotti </param>
         /// <param name="itemValueLeadgerEntries"> Registro valori </param>
         /// <param name="packingSlipLineToUpdate"> Aggiornare le righe nei documenti di vendita (Packing List) </param>
         /// <param name="packingSlipToUpdate"> Aggiornare i documenti di vendita (Packing List) </param>
@@ -136,7 +136,7 @@ namespace Server.SF_ItemsManager
         /// Funzione per la conferma delle riordino di magazzino (Inventario, trasferimenti ecc.)
         /// </summary>
         /// <param name="documents">Documento riordino di magazzino</param>
-        /// <param name="itemLeadgerEntries"> Registro inceppature dei prodotti </param>
+        /// <param name="itemLeadgerEntries"> Registro movimenti dei prodotti </param>
         /// <param name="itemValueLeadgerEntries">Registro dei valori relativi ai prodotti</param>
         private void confirmDocWarehouseAdj(Documents documents, out ItemLeadgerEntry[] itemLeadgerEntries, out ItemValueLeadgerEntry[] itemValueLeadgerEntries)
         {
@@ -188,7 +188,7 @@ namespace Server.SF_ItemsManager
         /// Funzione per la conferma delle vendite cassa
         /// </summary>
         /// <param name="documents">Documento vendita</param>
-        /// <param name="itemLeadgerEntries">Registro inceppature dei prodotti</param>
+        /// <param name="itemLeadgerEntries">Registro movimenti dei prodotti</param>
         /// <param name="itemValueLeadgerEntries">Registro dei valori relativi ai prodotti</param>
         /// <param name="pointFidelityLeadgerEntry">Registro dei punti fedeltà</param>
         private void confirmDocSellCash(Documents documents, out ItemLeadgerEntry[] itemLeadgerEntries, out ItemValueLeadgerEntry[] itemValueLeadgerEntries, out PointFidelityLeadgerEntry[] pointFidelityLeadgerEntry)
@@ -216,7 +216,7 @@ namespace Server.SF_ItemsManager
         /// Funzione per la conferma delle vendite cassa
         /// </summary>
         /// <param name="documentLines"> Righe documento vendita </param>
-        /// <param name="itemLeadgerEntries"> Registro inceppature dei prodotti </param>
+        /// <param name="itemLeadgerEntries"> Registro movimenti dei prodotti </param>
         /// <param name="itemValueLeadgerEntries"> Registro dei valori relativi ai prodotti </param>
         /// <param name="pointFidelityLeadgerEntry">Registro dei punti fedeltà</param>
         private void confirmDocSellCash(DocumentLines[] documentLines, out ItemLeadgerEntry[] itemLeadgerEntries, out ItemValueLeadgerEntry[] itemValueLeadgerEntries, out PointFidelityLeadgerEntry[] pointFidelityLeadgerEntry)
@@ -245,7 +245,7 @@ namespace Server.SF_ItemsManager
         /// <summary>
         /// Funzione per la conferma di una riga di vendita cassa
         /// </summary>
-        /// <param name="leadgerEntries">Registro degli inceppature prodotti</param>
+        /// <param name="leadgerEntries">Registro dei movimenti prodotti</param>
         /// <param name="leadgerValueEntries">Registro dei valori dei prodotti</param>
         /// <param name="pointFidelityLeadgerEntries">Registro dei movimenti punti fedeltà</param>
         /// <param name="currLine">Riga del documento</param>
@@ -315,7 +315,7 @@ namespace Server.SF_ItemsManager
         }
 
         /// <summary>
-        /// Inizializza inceppature prodotti
+        /// Inizializza movimenti prodotti
         /// </summary>
         /// <param name="documents">Documento</param>
         /// <param name="currLine">Riga del documento</param>
@@ -353,7 +353,7 @@ namespace Server.SF_ItemsManager
         }
 
         /// <summary>
-        /// Inizializza inceppature prodotti valori
+        /// Inizializza movimenti prodotti valori
         /// </summary>
         /// <param name="documents">Documento</param>
         /// <param name="currLine">Riga del documento</param>
@@ -452,7 +452,7 @@ namespace Server.SF_ItemsManager
             }
         }
 
-        // genera inceppatura dei prodotti per gli articoli in arrivo da HO al negozio
+        // genera movimenti dei prodotti per gli articoli in arrivo da HO al negozio
         // worker type: Documents
         private void manageItemsFromHO()
         {

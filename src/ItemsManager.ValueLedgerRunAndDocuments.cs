@@ -55,7 +55,7 @@ namespace Server.SF_ItemsManager
                             .ThenBy(o => o.EntryValueType)
                             .Take(10000)
                             .ToList();
-                        var stockFactors = formatStockFactors(db, listToProcess.Where(w => w.Items.Type == 4 || w.Items.Type == 6).Select(s => s.DocumentLineId));
+                        var stockFactors = formatStockFactors(db, listToProcess.Where(w => w.Items.Type == (int)ItemsType.Production || w.Items.Type == (int)ItemsType.Assembly).Select(s => s.DocumentLineId));
 
                         var maxID = listToProcess.Select(s => (long?)s.ID).Max();
 
