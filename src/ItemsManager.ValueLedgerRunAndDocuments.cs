@@ -9,12 +9,6 @@ using Common.Helper.Extention;
 using static DbManager.DbManager;
 using DbManager.DbOperatons;
 using Z.EntityFramework.Extensions;
-using DocumentLines = DbManager.DbOperatons.DocumentLines;
-using Documents = DbManager.DbOperatons.Documents;
-using ItemLeadgerEntry = DbManager.DbOperatons.ItemLeadgerEntry;
-using ItemValueLeadgerEntry = DbManager.DbOperatons.ItemValueLeadgerEntry;
-using ItemValueStocks = DbManager.DbOperatons.ItemValueStocks;
-using SuppliersReference = DbManager.DbOperatons.SuppliersReference;
 
 namespace Server.SF_ItemsManager
 {
