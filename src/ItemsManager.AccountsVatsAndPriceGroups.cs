@@ -16,7 +16,7 @@ namespace Server.SF_ItemsManager
             // ServerID that appears twice locally makes ToDictionary throw.
             var bk = dbBo.AccountingAccounts.AsNoTracking().Where(w => w.ServerID != null && w.MainAccountID == 0).ToDictionary(k => (long)k.ServerID, v => v.ID);
 
-            var s = accountToSend.AsEnumerable().Select(s => new AccountingAccounts
+            var accounts = accountToSend.AsEnumerable().Select(s => new AccountingAccounts
             {
                 ServerID = s.ID,
                 CreatedBy = s.CreatedBy,
@@ -32,7 +32,7 @@ namespace Server.SF_ItemsManager
                 UpdateDate = s.UpdateDate,
             }).ToArray();
 
-            foreach (var item in s)
+            foreach (var item in accounts)
             {
                 if (bk.ContainsKey((long)item.ServerID))
                 {
@@ -51,10 +51,10 @@ namespace Server.SF_ItemsManager
 
             // Rows inserted above are updated too. Updating them again with the same values is
             // harmless, and it keeps one code path for every row.
-            dbBo.AccountingAccounts.BulkUpdate(s, op => op.ColumnPrimaryKeyExpression = op => op.ID);
+            dbBo.AccountingAccounts.BulkUpdate(accounts, op => op.ColumnPrimaryKeyExpression = op => op.ID);
             // Max throws on an empty sequence, so an empty batch reports 0 as its newest
             // timestamp.
-            return s.Length == 0 ? 0 : s.Max(s => s.UpdateDate);
+            return accounts.Length == 0 ? 0 : accounts.Max(s => s.UpdateDate);
         }
         private long vatToSend(DatabaseEntities dbBo, IEnumerable<VAT> vatToSend, ServerSlave serverSlave, long vatMainAccountId)
         {
@@ -108,7 +108,7 @@ namespace Server.SF_ItemsManager
 
             // Only VATs mapped to this branch are copied. bk[...] throws KeyNotFoundException if a
             // VAT's sub-account was not resolved above.
-            var s = vatToSend.Where(w=>w.VatServerMap.Any(a=>a.ServerSlaveID== serverSlave.ID)).AsEnumerable().Select(s => new VAT
+            var vats = vatToSend.Where(w=>w.VatServerMap.Any(a=>a.ServerSlaveID== serverSlave.ID)).AsEnumerable().Select(s => new VAT
             {
                 ServerID = s.ID,
                 VatCode = s.VatCode,
@@ -120,7 +120,7 @@ namespace Server.SF_ItemsManager
                 UpdateDate = s.UpdateDate,
             }).ToArray();
 
-            foreach (var item in s)
+            foreach (var item in vats)
             {
                 if (bv.ContainsKey(item.ServerID.Value))
                 {
@@ -134,14 +134,14 @@ namespace Server.SF_ItemsManager
                 }
             }
 
-            dbBo.VAT.BulkUpdate(s, op => op.ColumnPrimaryKeyExpression = op => op.ID);
+            dbBo.VAT.BulkUpdate(vats, op => op.ColumnPrimaryKeyExpression = op => op.ID);
             // The timestamp covers the VAT rows only, not the accounts copied with them.
-            return s.Length == 0 ? 0 : s.Max(s => s.UpdateDate);
+            return vats.Length == 0 ? 0 : vats.Max(s => s.UpdateDate);
         }
         private long priceGroupToSend(DatabaseEntities dbBo, IEnumerable<PriceGroups> priceGroupsToSend, ServerSlave serverSlave)
         {
             var dp = dbBo.PriceGroups.AsNoTracking().Where(w => w.ServerID.HasValue).ToDictionary(k => (long)k.ServerID, v => v.ID);
-            var s = priceGroupsToSend.AsEnumerable().Select(s => new PriceGroups
+            var priceGroups = priceGroupsToSend.AsEnumerable().Select(s => new PriceGroups
             {
                 ServerID = s.ID,
                 Blocked = s.Blocked,
@@ -156,7 +156,7 @@ namespace Server.SF_ItemsManager
                 CreationDate = s.CreationDate,
             }).ToArray();
 
-            foreach (var item in s)
+            foreach (var item in priceGroups)
             {
                 if (dp.ContainsKey(item.ServerID.Value))
                 {
@@ -170,8 +170,8 @@ namespace Server.SF_ItemsManager
                 }
             }
 
-            dbBo.PriceGroups.BulkUpdate(s, op => op.ColumnPrimaryKeyExpression = op => op.ID);
-            return s.Length == 0 ? 0 : s.Max(s => s.UpdateDate);
+            dbBo.PriceGroups.BulkUpdate(priceGroups, op => op.ColumnPrimaryKeyExpression = op => op.ID);
+            return priceGroups.Length == 0 ? 0 : priceGroups.Max(s => s.UpdateDate);
         }
         private long mainItemsCategoryToSend(DatabaseEntities dbHo, DatabaseEntities dbBo, IEnumerable<ItemsCategories> itemCategoriesToSend, ServerSlave serverSlave)
         {
@@ -183,7 +183,7 @@ namespace Server.SF_ItemsManager
             bk.Add(0, 0);
             // ID starts as the head-office ID. It is replaced below by the local ID, whether that
             // ID is found or newly inserted.
-            var s = itemCategoriesToSend.AsEnumerable().Where(w => w.MainCategory == 0).Select(s => new ItemsCategories
+            var categories = itemCategoriesToSend.AsEnumerable().Where(w => w.MainCategory == 0).Select(s => new ItemsCategories
             {
                 ID = s.ID,
                 ServerID = s.ID,
@@ -198,7 +198,7 @@ namespace Server.SF_ItemsManager
                 UpdateDate = s.UpdateDate,
             }).ToArray();
 
-            foreach (var item in s)
+            foreach (var item in categories)
             {
                 if (item.MainCategory != null)
                 {
@@ -239,8 +239,8 @@ namespace Server.SF_ItemsManager
 
             // Matches on local ID and writes every copied column, including ServerID, over the
             // branch values.
-            dbBo.ItemsCategories.BulkUpdate(s, op => op.ColumnPrimaryKeyExpression = op => op.ID);
-            return s.Length == 0 ? 0 : s.Max(s => s.UpdateDate);
+            dbBo.ItemsCategories.BulkUpdate(categories, op => op.ColumnPrimaryKeyExpression = op => op.ID);
+            return categories.Length == 0 ? 0 : categories.Max(s => s.UpdateDate);
         }
     }
 }
