@@ -333,7 +333,7 @@ namespace Server.SF_ItemsManager
             var keys = dbBo.PaymentTypes.AsNoTracking()
                 .Where(w => w.ServerID != null)
                 .ToDictionary(k => k.ServerID.Value, v => v.ID);
-            var ccs = paymentTypesToSend.AsEnumerable().Select(s => new PaymentTypes()
+            var pts = paymentTypesToSend.AsEnumerable().Select(s => new PaymentTypes()
             {
                 ServerID = s.ID,
                 AutoClosed = s.AutoClosed,
@@ -346,56 +346,56 @@ namespace Server.SF_ItemsManager
                 UpdateDate = s.UpdateDate
             }
                                                    ).ToList();
-            if (ccs.Any())
+            if (pts.Any())
             {
                 //Get exists key
                 var pms = dbBo.PaymentMethods.AsNoTracking().Where(w => w.ServerID != null)
                     .ToDictionary(k => k.ServerID.Value, v => v.ID);
                 #region "Check foreign relation"
-                foreach (var cc in ccs)
+                foreach (var pt in pts)
                 {
                     // The lookup uses payment methods already present in the branch database that
                     // carry a ServerID.
-                    if (!pms.ContainsKey(cc.PaymentMethods))
+                    if (!pms.ContainsKey(pt.PaymentMethods))
                     {
                         _dbEvent.AddOrUpdateEvent(new EventModel()
                         {
                             HeaderKey = "ImpossibleSendForMissing",
-                            HeaderParams = new[] { LR_Properties.PaymentType, cc.PaymentType, LR_Properties.PaymentMethods },
+                            HeaderParams = new[] { LR_Properties.PaymentType, pt.PaymentType, LR_Properties.PaymentMethods },
                             BodyKey = "ImpossibleSendForMissingWithServer",
-                            BodyParams = new[] { LR_Properties.PaymentType, cc.PaymentType, LR_Properties.PaymentMethods, serverSlave.Name },
+                            BodyParams = new[] { LR_Properties.PaymentType, pt.PaymentType, LR_Properties.PaymentMethods, serverSlave.Name },
                             Priority = Priority.Normal,
                             Checked = false,
                             Timestamp = DateTime.Now,
                         });
-                        Logger.Warning(string.Format(LR_Message.ImpossibleSendForMissing, LR_Properties.PaymentType, cc.PaymentType, LR_Properties.PaymentMethods));
+                        Logger.Warning(string.Format(LR_Message.ImpossibleSendForMissing, LR_Properties.PaymentType, pt.PaymentType, LR_Properties.PaymentMethods));
                         // The payment type is left out of this send; the others go on.
                         continue;
                     }
-                    cc.PaymentMethods = pms[cc.PaymentMethods];
-                    if (keys.ContainsKey(cc.ServerID.Value))
+                    pt.PaymentMethods = pms[pt.PaymentMethods];
+                    if (keys.ContainsKey(pt.ServerID.Value))
                     {
-                        cc.ID = keys[cc.ServerID.Value];
+                        pt.ID = keys[pt.ServerID.Value];
                     }
                     else
                     {
-                    dbBo.PaymentTypes.SingleInsert(cc);
-                    keys.Add(cc.ServerID.Value, cc.ID);
-                    cc.ID = keys[cc.ServerID.Value];
+                    dbBo.PaymentTypes.SingleInsert(pt);
+                    keys.Add(pt.ServerID.Value, pt.ID);
+                    pt.ID = keys[pt.ServerID.Value];
                     }
                 }
                 #endregion
                
 
-                dbBo.PaymentTypes.BulkMerge(ccs.Where(w => w.ID != 0),
+                dbBo.PaymentTypes.BulkMerge(pts.Where(w => w.ID != 0),
                                                operation =>
                                                {
                                                    operation.ColumnPrimaryKeyExpression = op => op.ID;
                                                });
             }
-            if (ccs.Count <= 0)
+            if (pts.Count <= 0)
                 return 0;
-            return ccs.Select(s => s.UpdateDate).Max().GetValueOrDefault();
+            return pts.Select(s => s.UpdateDate).Max().GetValueOrDefault();
         }
 
 

@@ -102,18 +102,18 @@ namespace Server.SF_ItemsManager
                     foreach (var gcts in giftCards)
                     {
                         DbManager.DbManager.Instance(ref dbGiftCards);
-                        GiftCardsModel c_BO = dbGiftCards.GetGiftCard(gcts.ID);
-                        c_BO.ID = c_BO.ServerID ?? 0;
+                        GiftCardsModel gc_BO = dbGiftCards.GetGiftCard(gcts.ID);
+                        gc_BO.ID = gc_BO.ServerID ?? 0;
 
                         //fix object and save on ho database
-                        GiftCardsModel c_ho = dbGiftCards.AddOrUpdateGiftCardDb(dbHo, c_BO, true);
+                        GiftCardsModel gc_ho = dbGiftCards.AddOrUpdateGiftCardDb(dbHo, gc_BO, true);
                         //save serverid on bo database
 
                         dbBo.GiftCards
                             .Where(w => w.ID == gcts.ID)
                             .UpdateFromQuery(u => new GiftCards()
                             {
-                                ServerID = c_ho.ID
+                                ServerID = gc_ho.ID
                             });
                     }
 
